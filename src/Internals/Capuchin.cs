@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using Database;
 using Framealyzer.MainWindow;
-using Framealyzer.MainWindow.Tabs.NotADraw;
+using static Framealyzer.MainWindow.Tabs.NotADraw;
 using Framealyzer.MainWindow.TopLevel;
 using Framealyzer.Tabs;
 

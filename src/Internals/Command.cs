@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
-using Framealyzer.MainWindow.MainLayout;
+using static Framealyzer.MainWindow.MainLayout;
 
 namespace Framealyzer.Internals
 {

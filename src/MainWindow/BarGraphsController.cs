@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Database;
-using Database.FrameDB;
+using static Database.FrameDB;
 using Framealyzer.MainWindow.Controls;
 using Framealyzer.MainWindow.TopLevel;
 using Framealyzer.Properties;

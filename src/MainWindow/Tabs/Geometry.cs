@@ -17,7 +17,7 @@ using Framealyzer.Internals;
 using Framealyzer.MainWindow.Anchorage;
 using Framealyzer.MainWindow.Controls;
 using Framealyzer.MainWindow.Pipeline;
-using Database.FrameDB;
+using static Database.FrameDB;
 
 namespace Framealyzer.MainWindow.Tabs
 {

@@ -2,7 +2,6 @@ namespace Framealyzer.MainWindow.Tabs {
     using System;
     using System.Windows.Forms;
     using System.Collections.Generic;
-    using Database = FrameDB.Database;
     using System.Linq;
     using Framealyzer.MainWindow.Tabs.ShadersControls;
     using Framealyzer.MainWindow.Tabs.ShadersControls.Model;

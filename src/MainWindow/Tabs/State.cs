@@ -13,7 +13,6 @@ using Database.Elements;
 
 using Framealyzer.MainWindow.Controls;
 using Framealyzer.Internals;
-using Cutie.ControlUtilities;
 using Database.Liaisons.DX9.Structures;
 using Database.Liaisons.OGL.Structures;
 

@@ -9,7 +9,7 @@ using System.Linq;
 using Database;
 using Database.Elements;
 using Database.Liaisons;
-using Database.FrameDB;
+using static Database.FrameDB;
 using DBCommon;
 
 using Framealyzer.MainWindow.Controls;

@@ -4,7 +4,7 @@ using System.Threading;
 using Database;
 using DBCommon;
 using Database.Liaisons;
-using Database.Liaisons.State;
+using static Database.Liaisons.State;
 
 namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
 {

@@ -7,7 +7,7 @@ using DBCommon;
 using Database;
 using Database.Elements;
 using Database.Liaisons;
-using Database.Liaisons.State;
+using static Database.Liaisons.State;
 using Database.Liaisons.XmlDataFormats;
 
 namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls 

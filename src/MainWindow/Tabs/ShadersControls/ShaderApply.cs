@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Framealyzer.Internals;
-using FrameDB;
 using PipelineAnalyzer.Internals;
 using melteRen.Helpers;
 using Database.Elements;

@@ -9,7 +9,7 @@ using Framealyzer.Internals;
 using Framealyzer.MainWindow.Controls;
 using Framealyzer.MainWindow.Tabs.ShadersControls.Model;
 
-using Database.FrameDB;
+using static Database.FrameDB;
 
 
 namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
