@@ -7,7 +7,6 @@ using Database;
 using Framealyzer.MainWindow;
 using static Framealyzer.MainWindow.Tabs.NotADraw;
 using Framealyzer.MainWindow.TopLevel;
-using Framealyzer.Tabs;
 
 namespace Framealyzer.Internals
 {
@@ -407,7 +406,7 @@ namespace Framealyzer.Internals
         /// <summary>
         /// Python ints are converted to erg indices, see ConvertListUint.
         /// </summary>
-        public void Select(IronPython.Runtime.List ergs)
+        public void Select(IronPython.Runtime.PythonList ergs)
         {
             SelectErgs selectErgs = new SelectErgs(ConvertListUint(ergs), m_testInterface);
             selectErgs.RunCommand();
@@ -425,7 +424,7 @@ namespace Framealyzer.Internals
         /// <summary>
         /// Python ints are converted to erg indices, see ConvertListUint.
         /// </summary>
-        public void Unselect(IronPython.Runtime.List ergs)
+        public void Unselect(IronPython.Runtime.PythonList ergs)
         {
             DeselectErgs deselectErgs = new DeselectErgs(ConvertListUint(ergs), m_testInterface);
             deselectErgs.RunCommand();
@@ -473,7 +472,7 @@ namespace Framealyzer.Internals
             m_testInterface.RTDependenciesShow(); 
         }
 
-        public void SelectMetrics(IronPython.Runtime.List list)
+        public void SelectMetrics(IronPython.Runtime.PythonList list)
         {
             ConvertListString(list);
             SelectMetrics selectMetrics = new SelectMetrics(m_testInterface);
@@ -486,7 +485,7 @@ namespace Framealyzer.Internals
             selectMetrics.RunCommand();
         }
 
-        public void DeselectMetrics(IronPython.Runtime.List list)
+        public void DeselectMetrics(IronPython.Runtime.PythonList list)
         {
             List<string> metrics = ConvertListString(list);
             DeselectMetrics selectMetrics = new DeselectMetrics(metrics, m_testInterface);
@@ -683,7 +682,7 @@ namespace Framealyzer.Internals
         /// <summary>
         /// Every item must be a string. Any other type throws InvalidCastException.
         /// </summary>
-        private List<string> ConvertListString(IronPython.Runtime.List list)
+        private List<string> ConvertListString(IronPython.Runtime.PythonList list)
         {
             List<String> converted = new List<String>();
 
@@ -699,7 +698,7 @@ namespace Framealyzer.Internals
         /// Each item must be a boxed Int32, as small Python ints are. Larger or non-int values
         /// throw on unboxing. Negative values wrap, e.g. -1 becomes 4294967295.
         /// </summary>
-        private List<uint> ConvertListUint(IronPython.Runtime.List list)
+        private List<uint> ConvertListUint(IronPython.Runtime.PythonList list)
         {
             List<uint> items = new List<uint>();
 

@@ -24,7 +24,7 @@ using Database.RenderTargetLogic.FlowAnalyzers;
 
 namespace Framealyzer.Internals {
     public partial class TestInterface : IProgress {
-        Playback.MetricValueSet m_rtTimings;
+        Database.Playback.MetricValueSet m_rtTimings;
         List<ID> m_ergIDs;
         Dictionary<ID, Erg> m_ergs;
 
@@ -55,7 +55,7 @@ namespace Framealyzer.Internals {
             Main.Cutie.GetRegionMetrics( rtIDs, new List<ID>() { timingsMID }, GotTheRTMetrics, VERSION.ORIGINAL, false );
         }
 
-        private void GotTheRTMetrics( Playback.MetricValueSet mvs )
+        private void GotTheRTMetrics( Database.Playback.MetricValueSet mvs )
         {
             m_rtTimings = mvs;
             RenderTargetDependencyCalculator dep = new RenderTargetDependencyCalculator( m_writer );
@@ -334,7 +334,7 @@ namespace Framealyzer.Internals {
         public void ListAvailableCaptures()
         {
             m_writer.WriteLine( "Available capture files:" );
-            string[] files = m_cutie.RemoteFileList();
+            string[,] files = m_cutie.RemoteFileList();
             foreach ( string file in files )
             {
                 m_writer.WriteLine( "\t" + file );

@@ -45,7 +45,8 @@ namespace Framealyzer.MainWindow.Controls
                 }
                 catch (Exception e)
                 {
-                    Main.HandleError(e);
+                    GT.ManagedException error = new GT.ManagedException(e);
+                    Main.HandleError(ref error);
                 }
             });
         }

@@ -9,7 +9,7 @@ using Database;
 using Database.Elements;
 using Database.Playback.Metrics;
 using Framealyzer.Internals;
-using MainWindow.Tabs;
+using Framealyzer.MainWindow.Controls;
 using RicherComponents.ControlsV4.Common;
 using RicherComponents.ControlsV4.RichTreeListNS;
 using CALL_TYPE = DBCommon.CALL_TYPE;

@@ -812,7 +812,7 @@ namespace Framealyzer.MainWindow.Tabs
 			m_playbackReady = true;
 			// From this point on, edit notifications set m_anythingChanged, which turns on the
 			// modified columns.
-			Main.Cutie.DirtyLiaisonsNotifications += new VoidCallback(SomethingIsDirty);
+			Main.Cutie.DirtyLiaisonsNotifications += new Database.VoidCallback(SomethingIsDirty);
 
 			// subscribe to metric notifications
 			if (m_frameOverview)	{

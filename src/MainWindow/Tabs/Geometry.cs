@@ -396,7 +396,7 @@ namespace Framealyzer.MainWindow.Tabs
         {
             m_currentStage = e.NewSelection;
 
-            if (m_currentStage == GeometryPipelineStage.INACTIVE)
+            if (m_currentStage == GeometryPipelineStage.None)
             {
                 ClearDisplay();
             }

@@ -25,7 +25,7 @@ namespace Framealyzer.MainWindow.Tabs
         private GeometryPipelineStage m_stage = GeometryPipelineStage.IA;
 
         Dictionary<PipelineStage, Dictionary<uint, ShaderConstantBuffer>> m_constantBuffers = new Dictionary<PipelineStage, Dictionary<uint, ShaderConstantBuffer>>();
-        Dictionary<PipelineStage, Dictionary<uint, Texture>> m_textures = new Dictionary<PipelineStage, Dictionary<uint, Texture>>();
+        Dictionary<PipelineStage, Dictionary<uint, ThreeD.Texture>> m_textures = new Dictionary<PipelineStage, Dictionary<uint, ThreeD.Texture>>();
 
         /// <summary>
         /// The stream output buffer is pre-filled with these four values before rendering, and the
@@ -698,7 +698,7 @@ namespace Framealyzer.MainWindow.Tabs
 
         private void CreateTextures(PipelineStage stage, PipelineGeometryLoader pipelineGeometryLoader)
         {
-            var container = new Dictionary<uint, Texture>();
+            var container = new Dictionary<uint, ThreeD.Texture>();
 
             // Determine stage.
             List<TextureLoader> loaders = null;
@@ -752,7 +752,7 @@ namespace Framealyzer.MainWindow.Tabs
         {
             foreach (var kvp in m_textures[stage])
             {
-                Texture texture = kvp.Value;
+                ThreeD.Texture texture = kvp.Value;
                 texture.BindToPipeline(stage, (int)kvp.Key);
             }
         }
@@ -761,7 +761,7 @@ namespace Framealyzer.MainWindow.Tabs
         {
             foreach (var kvp in m_textures[stage])
             {
-                Texture texture = kvp.Value;
+                ThreeD.Texture texture = kvp.Value;
                 texture.Unbind(stage, (int)kvp.Key);
             }
         }

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Drawing.Imaging;
 using System.IO;
-using Framealyzer.DataGridViewCellAdvancedSorting;
 using Database;
 using Database.Elements;
 using Database.Liaisons;

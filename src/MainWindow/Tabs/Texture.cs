@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Cutie = Database.FrameDB.MrsCutie;
 
 using DBCommon;
 using GT;
@@ -23,6 +22,7 @@ namespace Framealyzer.MainWindow.Tabs
 {
 	public class Texture : UserControl, IControl
 	{
+		private static Database.FrameDB Cutie { get { return Database.FrameDB.MrsCutie; } }
 		private class TextureReference
 		{
 			public int count;
@@ -218,7 +218,7 @@ namespace Framealyzer.MainWindow.Tabs
 		{
 			// The revert notice may come from another thread, so the work is moved onto the UI
 			// thread.
-			this.Invoke(new VoidCallback(ReallyRevert));
+			this.Invoke(new Database.VoidCallback(ReallyRevert));
 		}
 
 		void ReallyRevert()
@@ -233,7 +233,7 @@ namespace Framealyzer.MainWindow.Tabs
 		{
 			if (this.InvokeRequired)
 			{
-				this.Invoke(new VoidCallback(ResetControlStates));
+				this.Invoke(new Database.VoidCallback(ResetControlStates));
 				return;
 			}
 
@@ -646,7 +646,7 @@ namespace Framealyzer.MainWindow.Tabs
 				this.listViewTextures.Parent = splitContainer2.Panel1;
 				this.splitContainer2.Show();
 				// send a message to highlight the first image - requires a delayed invoke to successfully get its timing not wrong
-				this.BeginInvoke(new VoidCallback(SelectTheFirstSubImage));
+				this.BeginInvoke(new Database.VoidCallback(SelectTheFirstSubImage));
 			}
 			else
 			{
@@ -903,7 +903,7 @@ namespace Framealyzer.MainWindow.Tabs
 
 		string TexSlotsToString(StateBlock sb, ID texID)
 		{
-			List<State.ResourceSlots> slots = sb.MyLiaison.GetTextureSlots(texID);
+			List<Database.Liaisons.State.ResourceSlots> slots = sb.MyLiaison.GetTextureSlots(texID);
 			string retVal = null;
 
 			foreach (Database.Liaisons.State.ResourceSlots resourceSlot in slots)
@@ -928,11 +928,11 @@ namespace Framealyzer.MainWindow.Tabs
 				if (m_states.TryGetValue(erg_id, out sb))
 				{
 					int stage = 0;
-					List<State.ResourceSlots> slots = sb.MyLiaison.GetTextureSlots(texID);
+					List<Database.Liaisons.State.ResourceSlots> slots = sb.MyLiaison.GetTextureSlots(texID);
 
 					// Slot groups are taken in pipeline-stage order, so the n-th ResourceSlots
 					// entry is counted toward the n-th stage name.
-					foreach (State.ResourceSlots resourceSlot in slots)
+					foreach (Database.Liaisons.State.ResourceSlots resourceSlot in slots)
 						stageCounter[stage++] += resourceSlot.Slots.Count;
 				}
 			}

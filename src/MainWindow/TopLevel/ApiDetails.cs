@@ -14,7 +14,6 @@ using Database;
 using GT;
 
 using Framealyzer.Internals;
-using Framealyzer.MainWindow.TopLevel.Internals;
 using Framealyzer.Properties;
 
 

@@ -8,7 +8,6 @@ using Database.Playback;
 using Database.Playback.Metrics;
 using Framealyzer.Internals;
 using Framealyzer.MainWindow.Controls;
-using Framealyzer.Sideshows;
 
 using DBCommon;
 using System.Windows.Forms;

@@ -24,7 +24,7 @@ namespace Framealyzer.MainWindow.TopLevel
         /// <summary>
         /// Constructor
         /// </summary>
-        public ErgBarGraphController(IBarGraphButtons toolBar, IBarGraphView barGraph, MenuBar menuBar)
+        public ErgBarGraphController(IBarGraphButtons toolBar, gpaBarGraph.IBarGraphView barGraph, MenuBar menuBar)
             : base(toolBar, barGraph, menuBar)
         {
             // These three grey shades are handed to the graph as the region brushes.

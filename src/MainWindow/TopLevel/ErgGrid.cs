@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using RicherComponents.ControlsV4.RichTreeListNS;
 using RicherComponents.ControlsV4.Common;
 using Database.Elements;
+using Region = Database.Elements.Region;
 using Database.Playback;
 using Database.Playback.Metrics;
 using Database.Playback.State;

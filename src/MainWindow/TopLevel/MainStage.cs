@@ -8,6 +8,7 @@ using System.Linq;
 
 using Database;
 using Database.Elements;
+using Region = Database.Elements.Region;
 using Database.Liaisons;
 using static Database.FrameDB;
 using DBCommon;

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using Database;
 using Database.Elements;
+using Region = Database.Elements.Region;
 using DBCommon;
 using Framealyzer.MainWindow.Controls;
 using gpaBarGraph;
@@ -32,7 +33,7 @@ namespace Framealyzer.MainWindow.TopLevel
 
         private List<ID> m_renderTargetRegionIds;
 
-        public RenderTargetBarGraphController(IBarGraphButtons toolBar, IBarGraphView barGraph, IRegionMetricProvider cutie, MenuBar menuBar)
+        public RenderTargetBarGraphController(IBarGraphButtons toolBar, gpaBarGraph.IBarGraphView barGraph, IRegionMetricProvider cutie, MenuBar menuBar)
             : base(toolBar, barGraph, menuBar)
         {
             m_cutie = cutie;

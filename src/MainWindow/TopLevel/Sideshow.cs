@@ -16,7 +16,6 @@ using Region = Database.Elements.Region;
 
 namespace Framealyzer.MainWindow.TopLevel
 {
-    public delegate void RendertargetSelectedHandler(object sender, RendertargetState attraction);
 
     public class Sideshow : UserControl, IControl, ISideshowTest
     {
@@ -517,8 +516,8 @@ namespace Framealyzer.MainWindow.TopLevel
                 int count = (int) dl.NumColorBuffers;
                 if (count != 0)
                 {
-                    uint remaining;
-                    List<SurfaceBitmap> surfaces = dl.GetColorBuffers(VERSION.VERSION_OLD, null, out remaining);
+                    int remaining = 0;
+                    List<SurfaceBitmap> surfaces = dl.GetColorBuffers(VERSION.VERSION_OLD, null, ref remaining);
                     // Only the first color buffer is rendered. The remaining buffers appear as
                     // blank back pages.
                     SurfaceBitmap surface = surfaces[0];

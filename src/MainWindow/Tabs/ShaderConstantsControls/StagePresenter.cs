@@ -6,7 +6,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
     using System.Threading;
     using System.Threading.Tasks;
     using Database;
-    using Database.Liaisons.State;
+    using static Database.Liaisons.State;
     using DBCommon;
 
 

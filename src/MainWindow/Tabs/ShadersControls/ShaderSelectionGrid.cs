@@ -149,7 +149,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls
             foreach (DataGridViewRow row in m_shaderGrid.Rows)
             {
                 // Rows whose Tag does not implement IShaderMetrics keep their old or empty values.
-                var stage = row.Cells[0].Tag as IShaderMetrics;
+                var stage = row.Cells[0].Tag as Presenter.IShaderMetrics;
                 if (stage != null)
                 {
                     row.Cells[1].Value = stage.GPUTime;

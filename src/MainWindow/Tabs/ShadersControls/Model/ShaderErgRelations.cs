@@ -5,7 +5,6 @@ using Database;
 using Database.Elements;
 using Database.Liaisons;
 using DBCommon;
-using Framealyzer.MainWindow.Tabs.ShadersControls.Controls.ShaderPairListBox;
 
 namespace Framealyzer.MainWindow.Tabs.ShadersControls.Model
 {

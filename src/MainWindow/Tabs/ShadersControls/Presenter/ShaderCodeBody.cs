@@ -13,7 +13,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
 
         public ShaderCodeBody(IEnumerable<HLSLLine> hlslLines,
             IEnumerable<ILLine> ilLines,
-            IEnumerable<GenAsmLine> genAsmLines)
+            IEnumerable<GenAsmLine> genAsmLines = null)
         {
             HLSLLines = hlslLines;
             ILLines = ilLines;
@@ -50,7 +50,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
     {
         private readonly IEnumerable<ILLine> m_associatedIL;
 
-        public HLSLLine(string text, IEnumerable<ILLine> associatedIL) : base(text)
+        public HLSLLine(string text, IEnumerable<ILLine> associatedIL = null) : base(text)
         {
             m_associatedIL = associatedIL;
         }

@@ -22,7 +22,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
         private ShaderCodeFormat m_shaderCodeFormat;
         private ID m_currentShaderID;
         private IEnumerable<Stage> m_currentTree;
-        private IShaderMetrics m_metrics;
+        private Model.IShaderMetrics m_metrics;
         private List<ID> m_activeErgs;
         private String[] m_currentILText;
         private String[] m_currentHLSLText;
@@ -63,6 +63,9 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
             HandleAppliedOverrides();
         }
 
+        void IControl.InitializeContents() { }
+        void IControl.DeleteContents() { }
+
         public void ErgSelectionChanged(List<ID> currentlyActive, List<ID> newlyActive, List<ID> newlyInactive) {
             m_model.SelectedErgs = currentlyActive;
             m_currentTree = BuildTree();
@@ -97,7 +100,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
         }
 
         private void MetricsAreReady(Object sender, EventArgs e) {
-            var metrics = sender as IShaderMetrics;
+            var metrics = sender as Model.IShaderMetrics;
             if (metrics == null) {
                 // Only IShaderMetrics senders are expected. Any other sender is an argument error.
                 throw new ArgumentException("sender");
@@ -111,7 +114,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
         /// again when the metrics are ready. Without the reset, sums would accumulate. Ergs with no
         /// metric value add nothing and are not counted.
         /// </summary>
-        private void UpdateTreeWithMetrics(IEnumerable<Stage> tree, IShaderMetrics metrics) {
+        private void UpdateTreeWithMetrics(IEnumerable<Stage> tree, Model.IShaderMetrics metrics) {
             double time, percent;
             foreach (var stage in tree) {
                 stage.GPUTime = 0;
@@ -373,7 +376,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
             }
 
             m_view.ShowCode(collated);
-            m_view.ChangeViewState(m_model.IsShaderModified(m_currentShaderID) ? ViewState.ProfiledAndEdited : ViewState.Profiled);
+            m_view.ChangeViewState(m_model.IsShaderModified(m_currentShaderID) ? ViewState.EditsProfiled : ViewState.Profiled);
         }
 
        public void EditShader() {
@@ -596,7 +599,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
         public void SelectShader(ID shaderID) {
             DisplayShader(shaderID);
 
-            ViewState state = m_model.IsShaderModified(shaderID) ? ViewState.IsEdited : ViewState.IsNotEdited;
+            ViewState state = m_model.IsShaderModified(shaderID) ? ViewState.EditsApplied : ViewState.Normal;
             m_view.ChangeViewState(state);
 
             HandleAppliedOverrides();
@@ -614,7 +617,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
                     if (verify) {
                         m_view.ChangeViewState(ViewState.OverrideApplied);
                     } else {
-                        ViewState state = m_model.IsShaderModified(m_currentShaderID) ? ViewState.IsEdited : ViewState.IsNotEdited;
+                        ViewState state = m_model.IsShaderModified(m_currentShaderID) ? ViewState.EditsApplied : ViewState.Normal;
                         m_view.ChangeViewState(state);
                     }
                 } else {
