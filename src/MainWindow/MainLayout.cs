@@ -83,11 +83,9 @@ namespace Framealyzer.MainWindow
             graphAndRest.Panel2.Controls.Add(gridAndRest);
             gridAndRest.Panel2.Controls.Add(stageAndTabs);
 
-            gpaBarGraph.BarGraphControl barGraph = new gpaBarGraph.BarGraphControl();
-            barGraph.Dock = DockStyle.Fill;
-            graphAndRest.Panel1.Controls.Add(barGraph);
-            m_danceControllers.Add(new ErgBarGraphController(m_toolBar, barGraph, m_menuBar));
-            m_danceControllers.Add(new RenderTargetBarGraphController(m_toolBar, barGraph, Main.Cutie, m_menuBar));
+            // One graph control a controller; activating a controller shows its graph.
+            m_danceControllers.Add(new ErgBarGraphController(m_toolBar, NewBarGraph(graphAndRest.Panel1), m_menuBar));
+            m_danceControllers.Add(new RenderTargetBarGraphController(m_toolBar, NewBarGraph(graphAndRest.Panel1), Main.Cutie, m_menuBar));
             m_barGraphsController = new BarGraphsController(m_toolBar, this);
 
             TextBox statusMetrics = new TextBox();
@@ -166,6 +164,14 @@ namespace Framealyzer.MainWindow
             split.Orientation = orientation;
             split.SplitterDistance = distance;
             return split;
+        }
+
+        private static gpaBarGraph.BarGraphControl NewBarGraph(Control parent)
+        {
+            gpaBarGraph.BarGraphControl barGraph = new gpaBarGraph.BarGraphControl();
+            barGraph.Dock = DockStyle.Fill;
+            parent.Controls.Add(barGraph);
+            return barGraph;
         }
 
         private void AddTab(Tab tab, string caption, Control control, List<IControl> controlsToInitialize)

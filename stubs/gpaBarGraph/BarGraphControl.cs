@@ -501,18 +501,21 @@ namespace gpaBarGraph
                 bool sel = m_selected.Contains(i);
                 bool part = !sel && m_partial.Contains(i);
                 double bottom = 0;
+                bool seen = false;                  // a type without colours is not drawn
                 for (int s = 1; s <= values.Length; s++)
                 {
                     int k = s % values.Length;      // stacked lists first, the rest of the total last
                     float y0 = ToPy(bottom, plot, top);
                     bottom += Math.Max(0, values[k]);
                     float y1 = ToPy(bottom, plot, top);
-                    if (y0 - y1 <= 0)
+                    Color c = BarColor(types[k], sel, part);
+                    if (y0 - y1 <= 0 || c.A == 0)
                         continue;
-                    using (var b = new SolidBrush(BarColor(types[k], sel, part)))
+                    seen = true;
+                    using (var b = new SolidBrush(c))
                         g.FillRectangle(b, x0, y1, x1 - x0, y0 - y1);
                 }
-                if (x1 - x0 >= 6 && bottom > 0)
+                if (x1 - x0 >= 6 && seen)
                 {
                     g.DrawRectangle(Pens.DimGray, x0, ToPy(bottom, plot, top), x1 - x0 - 1, ToPy(0, plot, top) - ToPy(bottom, plot, top));
                 }
