@@ -95,7 +95,7 @@ namespace Framealyzer.Internals
             {
                 if (!Main.NoRedirect)
                 {
-                    String findLibraries = String.Format("print 'Libraries were found at: {0}'", m_librariesLocation);
+                    String findLibraries = String.Format("print('Libraries were found at: {0}')", m_librariesLocation);
                     RunPythonCode(findLibraries);
                 }
                 RunPythonCode("import sys");
@@ -105,8 +105,8 @@ namespace Framealyzer.Internals
             }
             else
             {
-                RunPythonCode("print 'No libraries were found. Call sys.path.append(libraryDir) to set up your Python libraries.'");
-                RunPythonCode("print 'The property LibrariesFound will return False for this session.'");
+                RunPythonCode("print('No libraries were found. Call sys.path.append(libraryDir) to set up your Python libraries.')");
+                RunPythonCode("print('The property LibrariesFound will return False for this session.')");
                 
             }
 
@@ -290,7 +290,7 @@ namespace Framealyzer.Internals
                 
                 try
                 {
-                    ScriptSource source = m_scriptEngine.CreateScriptSourceFromString("print '>{}'.format(_line)");
+                    ScriptSource source = m_scriptEngine.CreateScriptSourceFromString("print('>{}'.format(_line))");
                     source.Execute(m_scriptScope);
                     RunPythonCode(line);
                     

@@ -13,7 +13,7 @@ namespace Framealyzer.Internals
         private MainWindow.Tabs.ErgDetails m_DetailsTab;
         private MainWindow.Tabs.ErgDetails m_FrameOverviewTab;
         private MainWindow.Tabs.Experiments m_ExperimentTab;
-        private MainWindow.Tabs.Geometry m_GeometryTab;
+        private System.Windows.Forms.Control m_GeometryTab;
         private MainWindow.Tabs.PixelHistory m_PixelHistoryTab;
         private MainWindow.Tabs.ShaderConstantsView m_ShaderConstantsTab;
         private MainWindow.Tabs.Shaders2 m_ShadersTab;
@@ -33,7 +33,7 @@ namespace Framealyzer.Internals
             m_DetailsTab       = layout.GetTab(MainWindow.MainLayout.Tab.Details) as MainWindow.Tabs.ErgDetails;
             m_FrameOverviewTab = layout.GetTab(MainWindow.MainLayout.Tab.FrameOverview) as MainWindow.Tabs.ErgDetails;
             m_ExperimentTab    = layout.GetTab(MainWindow.MainLayout.Tab.Experiments) as MainWindow.Tabs.Experiments;
-            m_GeometryTab      = layout.GetTab(MainWindow.MainLayout.Tab.Geometry) as MainWindow.Tabs.Geometry;
+            m_GeometryTab      = layout.GetTab(MainWindow.MainLayout.Tab.Geometry);
             m_PixelHistoryTab  = layout.GetTab(MainWindow.MainLayout.Tab.PixelHistory) as MainWindow.Tabs.PixelHistory;
             m_StateTab         = layout.GetTab(MainWindow.MainLayout.Tab.State) as MainWindow.Tabs.State;
             m_ShaderConstantsTab = layout.GetTab(MainWindow.MainLayout.Tab.ShaderConstants) as MainWindow.Tabs.ShaderConstantsView;
@@ -49,7 +49,7 @@ namespace Framealyzer.Internals
             // Does nothing quietly when the geometry tab is missing.
             if (m_GeometryTab != null)
             {
-                m_GeometryTab.WriteVisualizationImages(basefilename);
+                ((MainWindow.Tabs.Geometry)m_GeometryTab).WriteVisualizationImages(basefilename);
             }
         }
 
@@ -85,17 +85,17 @@ namespace Framealyzer.Internals
 
         public void RotateGeometry(float x, float y, float z)
         {
-            m_GeometryTab.RotateGeometry(x, y, z);
+            ((MainWindow.Tabs.Geometry)m_GeometryTab).RotateGeometry(x, y, z);
         }
 
         public void Screenshot(string filename)
         {
-            m_GeometryTab.Screenshot(filename);
+            ((MainWindow.Tabs.Geometry)m_GeometryTab).Screenshot(filename);
         }
 
         public void SwitchPipelineStage(GeometryPipelineStage stage)
         {
-            m_GeometryTab.SwitchPipelineStage(stage);
+            ((MainWindow.Tabs.Geometry)m_GeometryTab).SwitchPipelineStage(stage);
         }
 
         /// <summary>

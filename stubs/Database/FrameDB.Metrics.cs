@@ -49,9 +49,9 @@ namespace Database
                 "Pixels of the rectangle the erg writes, inside its target."),
             Info(M.Coverage, "Target Coverage", "TargetCoverage", "%", GT_METRIC_TYPE.GT_METRIC_TYPE_RATIO, "Pixels", "sw.gpu.coverage",
                 "Share of the target's pixels the erg writes."),
-            Info(M.VsInstructions, "VS Instructions", "VsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_VALUE, "Shaders", "sw.gpu.vs.instructions",
+            Info(M.VsInstructions, "VS Instructions", "VsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_OTHER, "Shaders", "sw.gpu.vs.instructions",
                 "Length of the bound vertex shader."),
-            Info(M.PsInstructions, "PS Instructions", "PsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_VALUE, "Shaders", "sw.gpu.ps.instructions",
+            Info(M.PsInstructions, "PS Instructions", "PsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_OTHER, "Shaders", "sw.gpu.ps.instructions",
                 "Length of the bound pixel shader."),
             Info(M.TexturesRead, "Textures Read", "TexturesRead", "textures", GT_METRIC_TYPE.GT_METRIC_TYPE_COUNTER, "Textures", "sw.gpu.textures",
                 "Textures the erg binds."),
@@ -227,9 +227,11 @@ namespace Database
             return i >= 0 && i < (int)M.Count ? i : -1;
         }
 
-        /// <summary>Fills a set: for each element the erg indices it covers, combined by the metric's type.</summary>
+        /// <summary>Fills a set: for each element the erg indices it covers, combined by the metric's type.
+        /// IDs that are not metrics of the list (the graph's "Constant") are left out of the set.</summary>
         MetricValueSet Fill(List<ID> ids, List<ID> metrics, VERSION version, Func<ID, IEnumerable<int>> ergsOf)
         {
+            metrics = metrics.Where(x => MetricIndex(x) >= 0).ToList();
             var set = new MetricValueSet(ids, metrics, version);
             if (Capture == null || m_original == null)
                 return set;

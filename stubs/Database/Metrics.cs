@@ -104,8 +104,8 @@ namespace Database.Playback
 
 namespace Database.Playback.Metrics
 {
-    /// <summary>Description of one metric the library measures.</summary>
-    public class MetricInfo
+    /// <summary>Description of one metric the library measures; sorts by name.</summary>
+    public class MetricInfo : IComparable<MetricInfo>
     {
         public ID Id { get; internal set; }
         public string Name { get; internal set; }
@@ -116,6 +116,8 @@ namespace Database.Playback.Metrics
         public string Units { get; internal set; }
         public string Uri { get; internal set; }
         public GT_METRIC_TYPE Type { get; internal set; }
+
+        public int CompareTo(MetricInfo other) { return string.Compare(Name, other == null ? null : other.Name, StringComparison.CurrentCulture); }
 
         public override string ToString() { return Name; }
     }

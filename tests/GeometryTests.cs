@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Framealyzer.Internals;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The Geometry tab's data path (the tab itself needs WPF): a draw's geometry as the scripting
+    /// path grabs it, checked against the capture file.
+    /// </summary>
+    [Collection("App")]
+    public class GeometryTests
+    {
+        public GeometryTests(App app)
+        {
+        }
+
+        [Fact]
+        public void GrabbedGeometryIsTheDrawsVertexAndIndexBuffers()
+        {
+            string[] lines = File.ReadAllLines(App.Sample("sample.d3d11.gpa_frame"));
+            List<string> ergs = lines.Where(l => l.StartsWith("DRAW ") || l.StartsWith("CLEAR ") || l.StartsWith("COPY ")).ToList();
+            int erg = ergs.FindIndex(l => l.Contains(" ib="));
+            string vbLine = Buffer(lines, Field(ergs[erg], "vb"));
+            float[] vertices = Field(vbLine, "data").Substring(2).Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            int[] indices = Field(Buffer(lines, Field(ergs[erg], "ib")), "data").Substring(2).Split(',').Select(int.Parse).ToArray();
+            int components = int.Parse(Field(vbLine, "stride")) / 4;
+
+            GeometryGrabber grabber = new GeometryGrabber();
+            Assert.Equal(vertices, grabber.GetGeometryVertexData(erg, GeometryPipelineStage.IA));
+
+            // The vertex stage streams out one xyzw position per index, in index order.
+            float[] expected = indices.SelectMany(i => vertices.Skip(i * components).Take(components).Concat(new[] { 1f })).ToArray();
+            Assert.Equal(expected, grabber.GetGeometryVertexData(erg, GeometryPipelineStage.VS));
+        }
+
+        static string Buffer(string[] lines, string id)
+        {
+            return lines.First(l => l.StartsWith("BUFFER ") && Field(l, "id") == id);
+        }
+
+        static string Field(string line, string key)
+        {
+            return line.Split(' ').First(w => w.StartsWith(key + "=")).Substring(key.Length + 1);
+        }
+    }
+}
