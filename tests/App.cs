@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Framealyzer;
@@ -25,7 +26,8 @@ namespace Tests
             m_thread = new Thread(() => StartTests.RunMain("/testmode"));
             m_thread.SetApartmentState(ApartmentState.STA);
             m_thread.Start();
-            for (int i = 0; i < 600 && (Program.MainForm == null || !Program.MainForm.IsHandleCreated); i++)
+            // Main_Load has run once the layout is there.
+            for (int i = 0; i < 600 && (Program.MainForm == null || Program.MainForm.InterfaceLayout == null); i++)
                 Thread.Sleep(100);
             Open(Sample("sample.d3d11.gpa_frame"));
         }
@@ -35,10 +37,13 @@ namespace Tests
         /// </summary>
         public static string Sample(string name)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "samples", name)))
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            return Path.Combine(dir, "samples", name);
+            return Path.Combine(RepositoryDirectory(), "samples", name);
+        }
+
+        // The folder above tests/, wherever the build put Tests.dll.
+        private static string RepositoryDirectory([CallerFilePath] string here = "")
+        {
+            return Path.GetDirectoryName(Path.GetDirectoryName(here));
         }
 
         /// <summary>

@@ -82,11 +82,18 @@ namespace Framealyzer.Internals
             // keeps its default output.
             if (!Main.NoRedirect)
             {
-                m_scriptEngine.Runtime.IO.RedirectToConsole();
+                // IronPython 3 writes print output as bytes to a stream, so it gets one that passes
+                // them on to the writer.
+                m_scriptEngine.Runtime.IO.SetOutput(new WriterStream(m_writer), System.Text.Encoding.UTF8);
                 Console.SetOut(m_writer);
             }
 
             m_outputFile = outputFile;
+            // /output FILE: everything the console shows is copied to the file.
+            if (m_outputFile != null)
+            {
+                ((RtbWriter)m_writer).Copy = TextWriter.Synchronized(new StreamWriter(m_outputFile) { AutoFlush = true });
+            }
 
             // The first existing path in the list wins, and the search runs once per Initialize.
             FindPythonLibraries();
@@ -310,6 +317,38 @@ namespace Framealyzer.Internals
         public bool LibrariesFound
         {
             get { return bLibrariesFound; }
+        }
+
+        /// <summary>
+        /// A write-only stream that decodes the UTF-8 bytes written to it and passes the text on
+        /// to a writer.
+        /// </summary>
+        class WriterStream : Stream
+        {
+            readonly TextWriter m_target;
+            readonly System.Text.Decoder m_decoder = System.Text.Encoding.UTF8.GetDecoder();
+
+            public WriterStream(TextWriter target)
+            {
+                m_target = target;
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                char[] chars = new char[m_decoder.GetCharCount(buffer, offset, count)];
+                m_decoder.GetChars(buffer, offset, count, chars, 0);
+                m_target.Write(new string(chars));
+            }
+
+            public override bool CanRead { get { return false; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { }
+            public override int Read(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
         }
 
         

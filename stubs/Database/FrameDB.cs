@@ -409,7 +409,10 @@ namespace Database
 
         // ---- edits ----
 
-        /// <summary>Undoes every edit and experiment; the revert handlers and the MODIFIED metric subscribers are told.</summary>
+        /// <summary>
+        /// Undoes every edit and experiment; the revert handlers are told, and the revert fires one
+        /// dirty notification like any change (the views and the MODIFIED metrics refresh on it).
+        /// </summary>
         public void RevertAllModifications()
         {
             RevertLiaisons();
@@ -420,7 +423,7 @@ namespace Database
                 h(this, EventArgs.Empty);
             foreach (EventHandler h in HideHandlers())
                 h(this, EventArgs.Empty);
-            ModificationsChanged();
+            RaiseLiaisonsDirty();
         }
 
         public void RegisterOnRevertHandler(EventHandler handler)

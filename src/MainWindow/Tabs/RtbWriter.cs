@@ -52,6 +52,11 @@ namespace Framealyzer.MainWindow.Tabs
             }
         }
 
+        /// <summary>
+        /// When set (by /output FILE), everything written here is also written to this writer.
+        /// </summary>
+        public TextWriter Copy { get; set; }
+
         public void Clear()
         {
             if (m_rtfBox == null)
@@ -107,6 +112,10 @@ namespace Framealyzer.MainWindow.Tabs
                 return;
             }
 
+            if (Copy != null)
+            {
+                Copy.Write(value);
+            }
             m_rtfBox.AppendText(value);
             // Moves the caret to the end and scrolls, so the newest output stays visible.
             m_rtfBox.SelectionStart = m_rtfBox.Text.Length;

@@ -628,7 +628,9 @@ namespace Framealyzer.MainWindow.TopLevel
 
             // m_metricFormatString is filled with the Y total, and the stage lines and the X value
             // are appended after it. When there is no breakdown, result is still an empty string.
-            return String.Format(m_metricFormatString, YValTotal) + result + Environment.NewLine + xvalResult;
+            // The format strings take the metric's name as {0} and the value as {1}.
+            MetricInfo yInfo = GetMetricInfoForID(m_idYAxis == MetricIDGPUBreakdown ? m_idGPUDuration : m_idYAxis);
+            return String.Format(m_metricFormatString, yInfo != null ? yInfo.Name : "", YValTotal) + result + Environment.NewLine + xvalResult;
         }
 
         #region Common bargraph marvel methods

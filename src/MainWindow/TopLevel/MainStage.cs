@@ -109,6 +109,9 @@ namespace Framealyzer.MainWindow.TopLevel
             // Thumbnails are drawn at this size in SetItemThumbnail, so the ImageList must match.
             imageList.ImageSize = new Size(s_thumbnailSizeWithBorder, s_thumbnailSizeWithBorder);
             lvViews.LargeImageList = imageList;
+            // Mono's image list copies added images only once its handle exists, and
+            // SetItemThumbnail disposes its thumbnail right after adding it.
+            IntPtr imageListHandle = imageList.Handle;
 
             sideshow.RendertargetSelected  += RenderTargetSelected;
             bMaximize.Click += MaximizeButtonClicked;

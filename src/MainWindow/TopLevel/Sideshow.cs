@@ -256,6 +256,8 @@ namespace Framealyzer.MainWindow.TopLevel
             lvRendertargets.ItemSelectionChanged += RTSelectionChanged;
             if (previouslySelected != null)
             {
+                // Selecting an item that is already selected raises no event, so it is cleared first.
+                previouslySelected.Selected = false;
                 previouslySelected.Selected = true;
             }
             // This releases test callers blocked in GetRenderTargetState. Once it is set, every
