@@ -6,8 +6,8 @@ using System.Linq;
 namespace Framealyzer
 {
     /// <summary>
-    /// The list of recently opened capture files, newest first, kept in a file in the user's
-    /// application data folder. The File menu shows four entries, so four are kept.
+    /// The list of recently opened capture files, newest first, kept in a file in the data
+    /// directory beside the captures. The File menu shows four entries, so four are kept.
     /// </summary>
     public class RecentlyUsedFiles
     {
@@ -15,12 +15,7 @@ namespace Framealyzer
 
         private static string ListPath
         {
-            get
-            {
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Framealyzer");
-                Directory.CreateDirectory(dir);
-                return Path.Combine(dir, "RecentlyUsedFiles.txt");
-            }
+            get { return Path.Combine(new GT.CommonSettings().GetDataDirectory(), "RecentlyUsedFiles.txt"); }
         }
 
         public List<string> GetFileList()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -23,7 +24,8 @@ namespace Tests
             Directory.CreateDirectory(DataDirectory);
             Environment.SetEnvironmentVariable("FA_DATA_DIR", DataDirectory);
             Program.MainForm = null;
-            m_thread = new Thread(() => StartTests.RunMain("/testmode"));
+            // The command line copies the sample into the data directory, where the open path looks.
+            m_thread = new Thread(() => StartTests.RunMain("/testmode", "/localfile", Sample("sample.d3d11.gpa_frame")));
             m_thread.SetApartmentState(ApartmentState.STA);
             m_thread.Start();
             // Main_Load has run once the layout is there.
@@ -47,17 +49,48 @@ namespace Tests
         }
 
         /// <summary>
-        /// Opens a capture as File→Open does and waits until the layout has initialized.
+        /// Opens a capture as File→Open does and waits until the layout has initialized. Like the
+        /// open dialog's Browse, it first copies a capture from elsewhere into the data directory.
         /// </summary>
         public void Open(string capture)
         {
+            string inData = Path.Combine(DataDirectory, Path.GetFileName(capture));
+            if (!File.Exists(inData))
+                File.Copy(capture, inData);
             FieldInfo complete = typeof(Main).GetField("m_isInitializationComplete", BindingFlags.NonPublic | BindingFlags.Instance);
             complete.SetValue(Program.MainForm, false);
             Main.TestMode = true;
-            UI(() => Main.Instance.OpenCaptureFileAndClosePrevious(capture));
+            bool wasOpen = Main.Cutie.IsFileOpen;
+            Program.MainForm.BeginInvoke(new Func<string, bool>(Main.Instance.OpenCaptureFileAndClosePrevious), capture);
+            if (wasOpen)
+                Answer("Close File Warning", DialogResult.OK);
             for (int i = 0; i < 600 && !(bool)complete.GetValue(Program.MainForm); i++)
                 Thread.Sleep(100);
             Assert.True((bool)complete.GetValue(Program.MainForm), "the capture did not load: " + Main.CurrentError);
+        }
+
+        /// <summary>
+        /// Waits until the program shows the modal window with this title (a message box, a dialog).
+        /// </summary>
+        public Form WaitFor(string title)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                Form form = UI(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Text == title));
+                if (form != null)
+                    return form;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("no window \"" + title + "\"");
+        }
+
+        /// <summary>
+        /// Answers the modal window with this title as a click on the given button would.
+        /// </summary>
+        public void Answer(string title, DialogResult result)
+        {
+            Form form = WaitFor(title);
+            UI(() => form.DialogResult = result);
         }
 
         public T UI<T>(Func<T> action)

@@ -225,12 +225,24 @@ namespace Database.Elements
             return 0;
         }
 
-        /// <summary>Primitives the erg draws (all instances), from its topology and vertex or index count.</summary>
+        /// <summary>
+        /// What the erg grid turns into primitives: for D3D9 the primitives of one instance (the grid
+        /// multiplies by the instances it finds in the log); otherwise the vertices or indices of all
+        /// instances (the grid divides by the state block's topology).
+        /// </summary>
         public uint GetPrimitiveCount()
         {
             CaptureErg e = Call == null ? null : Call.Erg;
             if (e == null || e.Kind != "DRAW")
                 return 0;
+            if (m_cap.Api == "D3D9")
+                return (uint)Primitives(e, 1);
+            return (uint)((e.Indices > 0 ? e.Indices : e.Vertices) * Math.Max(e.Instances, 1));
+        }
+
+        /// <summary>Primitives a draw makes over the given instances, from its topology and vertex or index count.</summary>
+        internal static int Primitives(CaptureErg e, int instances)
+        {
             int n = e.Indices > 0 ? e.Indices : e.Vertices;
             int p;
             switch (e.Topology)
@@ -242,7 +254,7 @@ namespace Database.Elements
                 case "TRIANGLEFAN": p = n - 2; break;
                 default: p = n / 3; break;
             }
-            return (uint)(Math.Max(p, 0) * Math.Max(e.Instances, 1));
+            return Math.Max(p, 0) * instances;
         }
 
         public string GetPrimitiveType()

@@ -24,12 +24,14 @@ namespace Database
             VsInstructions, PsInstructions, TexturesRead, TextureBytes, Count
         }
 
-        static MetricInfo Info(M m, string name, string symbol, string units, GT_METRIC_TYPE type, string category, string uri, string description)
+        // Category is the kind of erg a metric measures (all of these are "Render"; the Details tab
+        // shows a category only when a selected erg is of that kind); the group names its rows.
+        static MetricInfo Info(M m, string name, string symbol, string units, GT_METRIC_TYPE type, string group, string uri, string description)
         {
             return new MetricInfo
             {
                 Id = MetricIdBase + 1 + (uint)m, Name = name, SymbolicName = symbol, Units = units, Type = type,
-                Category = category, MetricGroup = "", Uri = uri, Description = description,
+                Category = "Render", MetricGroup = group, Uri = uri, Description = description,
             };
         }
 
@@ -179,7 +181,7 @@ namespace Database
                         texBytes += Math.Max(tex.Width >> m, 1) * (double)Math.Max(tex.Height >> m, 1) * Math.Max(tex.Depth >> m, 1) * 4 * tex.Faces;
                 }
                 double vsInv = (e.Indices > 0 ? e.Indices : e.Vertices) * (double)Math.Max(e.Instances, 1);
-                double prims = new LogEntryLiaison(this, cap, e.Call).GetPrimitiveCount();
+                double prims = LogEntryLiaison.Primitives(e, Math.Max(e.Instances, 1));
                 if (nothing)
                 {
                     vsInv = prims = texBytes = 0;

@@ -67,9 +67,10 @@ namespace Database.Liaisons
             return Stages.Codes(LiaisonsBase.Db.Capture).IndexOf(Stages.Code(stage));
         }
 
+        /// <summary>The stage's short name ("VS"): lower-cased, it starts the stage's assembly text.</summary>
         public string GetShaderStageString(ShaderStage stage)
         {
-            return Stages.Name(LiaisonsBase.Db.Capture, Stages.Code(stage));
+            return Stages.Code(stage);
         }
 
         public IEnumerable<string> GetShaderPipelineStages()
@@ -207,11 +208,12 @@ namespace Database.Liaisons
             return (cap.IsGL ? gl : dx)[Array.IndexOf(s_all, code)];
         }
 
-        public static ConstantBufferType BufferType(Capture cap, ShaderStage stage)
+        /// <summary>D3D9: float registers, int registers for a buffer of u: data; else raw bytes.</summary>
+        public static ConstantBufferType BufferType(Capture cap, CaptureBuffer buffer)
         {
             if (cap.Api != "D3D9")
                 return ConstantBufferType.COMPUTE;
-            return stage == ShaderStage.Pixel ? ConstantBufferType.PIXEL : ConstantBufferType.VERTEX;
+            return buffer.Get("data", "").StartsWith("u:") ? ConstantBufferType.ConstantI : ConstantBufferType.ConstantF;
         }
     }
 }

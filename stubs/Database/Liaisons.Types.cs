@@ -205,16 +205,16 @@ namespace DBCommon
 
 namespace Database
 {
-    /// <summary>Kind of a constant buffer: per stage (D3D9 registers are shown by stage), COMPUTE for
-    /// the raw buffers of D3D10+ and GL; ConstantF/I/B name the D3D9 register files.</summary>
+    /// <summary>Kind of a constant buffer: the D3D9 register files (float, int, bool: the program
+    /// names them both ways) or COMPUTE for the raw buffers of D3D10+ and GL.</summary>
     public enum ConstantBufferType
     {
         VERTEX,
         PIXEL,
         INTERPOLANT,
         COMPUTE,
-        ConstantF,
-        ConstantI,
-        ConstantB,
+        ConstantF = VERTEX,
+        ConstantI = PIXEL,
+        ConstantB = INTERPOLANT,
     }
 }

@@ -176,7 +176,7 @@ namespace Database.Liaisons
             foreach (uint cb in Erg.ConstantBuffers)
             {
                 CaptureBuffer b = Db.Capture.Buffers[cb];
-                list.Add(new ConstantBufferInfo { id = cb, name = b.Name, type = Stages.BufferType(Db.Capture, stage) });
+                list.Add(new ConstantBufferInfo { id = cb, name = b.Name, type = Stages.BufferType(Db.Capture, b) });
             }
             return list;
         }

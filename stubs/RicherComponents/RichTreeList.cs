@@ -451,17 +451,19 @@ namespace RicherComponents.ControlsV4.RichTreeListNS
         {
             int rowsHeight = m_rows.Count * m_nodeHeight;
             int columnsWidth = ColumnsWidth;
+            // A list smaller than its header has no room at all (not a negative one): an empty
+            // list must not ask for a scroll bar whose maximum would be -1.
             int width = ClientSize.Width;
-            int height = ClientSize.Height - HeaderHeight;
+            int height = Math.Max(0, ClientSize.Height - HeaderHeight);
             bool needV = rowsHeight > height;
             if (needV)
             {
                 width -= m_vScroll.Width;
             }
-            bool needH = columnsWidth > width;
+            bool needH = columnsWidth > Math.Max(0, width);
             if (needH)
             {
-                height -= m_hScroll.Height;
+                height = Math.Max(0, height - m_hScroll.Height);
                 if (!needV && rowsHeight > height)
                 {
                     needV = true;

@@ -225,12 +225,11 @@ namespace Framealyzer.MainWindow.Tabs
 				object selectedObject = propGrid.SelectedObject;				
 				if (selectedObject != null)
 				{
-                    Type type = selectedObject.GetType();
-					PropertyInfo prop = type.GetProperty(propertyName);
+					PropertyDescriptor prop = TypeDescriptor.GetProperties(selectedObject)[propertyName];
 					if (prop != null)
 					{
 						// Throws if the property value is null.
-						string val = prop.GetValue(selectedObject, null).ToString();	
+						string val = prop.GetValue(selectedObject).ToString();	
 						return val;
 					}
 				}

@@ -340,7 +340,9 @@ namespace Framealyzer.MainWindow.TopLevel
 
          if (Program.LaunchArgs.select_all)
          {
-            Main.Cutie.GetErgIDList(SelectTheseErgsPlease);
+            // Selected once the layout's Initializing handlers have run: the bar graphs learn
+            // their ergs there and can't take a selection before.
+            Main.Instance.Initializing += (s, e) => Main.Cutie.GetErgIDList(SelectTheseErgsPlease);
          }
 
          if (!m_bDX9)

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using DBCommon;
+using Framealyzer;
+using Framealyzer.MainWindow;
+using Framealyzer.MainWindow.Tabs;
+using Framealyzer.MainWindow.TopLevel;
+using RicherComponents.ControlsV4.RichTreeListNS;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The erg grid and the tabs that follow the selection (API Log, Details, Frame Overview),
+    /// checked against what the sample capture says.
+    /// </summary>
+    [Collection("App")]
+    public class ErgGridTests
+    {
+        private readonly App m_app;
+
+        public ErgGridTests(App app)
+        {
+            m_app = app;
+        }
+
+        private static List<ID> ErgIds(params int[] indices)
+        {
+            List<ID> ids = Main.Cutie.GetErgs().Select(e => e.Id).ToList();
+            return indices.Select(i => ids[i]).ToList();
+        }
+
+        private void Select(List<ID> ergs)
+        {
+            m_app.UI(() => Main.ErgManager.SetActive(ergs));
+            Main.ErgManager.WaitUntilNotificationsProcessed();
+            m_app.UI(() => { });
+        }
+
+        /// <summary>The call names of each erg of the capture: the records up to and including its draw, clear or copy.</summary>
+        private static List<List<string>> CallsPerErg(out List<string> failed)
+        {
+            var ergs = new List<List<string>>();
+            var current = new List<string>();
+            failed = new List<string>();
+            foreach (string line in File.ReadAllLines(App.Sample("sample.d3d11.gpa_frame")))
+            {
+                string kind = line.Split(' ')[0];
+                if (!new[] { "CALL", "MARKER", "DRAW", "CLEAR", "COPY" }.Contains(kind))
+                    continue;
+                string name = line.Split(' ').First(w => w.StartsWith("name=")).Substring(5);
+                current.Add(name);
+                if (line.Contains(" result=E_"))
+                    failed.Add(name);
+                if (kind != "CALL" && kind != "MARKER")
+                {
+                    ergs.Add(current);
+                    current = new List<string>();
+                }
+            }
+            return ergs;
+        }
+
+        private static double MetricValue(ErgDetails tab, string metric)
+        {
+            RichTreeList list = (RichTreeList)MetricsTests.Get(tab, "detailsList");
+            // Each metric row carries its metric's ID.
+            ID id = Main.Cutie.MetricInfoUser.Single(m => m.Name == metric).Id;
+            RTLTreeNode row = list.AllNodes.Single(n => n.Tag is ID && (ID)n.Tag == id);
+            return double.Parse(row.SubItems[1].Text, NumberStyles.Any, CultureInfo.CurrentCulture);
+        }
+
+        [Fact]
+        public void CheckingGridRowsSelectsErgsAndSelectAllTakesEveryErg()
+        {
+            object grid = MetricsTests.Get(Main.Instance.InterfaceLayout, "m_ergGrid");
+            MethodInfo find = grid.GetType().GetMethod("FindItem", BindingFlags.NonPublic | BindingFlags.Instance);
+            object ergsOnly = Enum.ToObject(find.GetParameters()[1].ParameterType, 1);
+            Select(new List<ID>());
+            m_app.UI(() =>
+            {
+                ((ErgGrid)grid).SelectTreeViewMode("Draw");
+                ((RTLTreeNode)find.Invoke(grid, new[] { ErgIds(4)[0], ergsOnly })).Checked = true;
+                ((RTLTreeNode)find.Invoke(grid, new[] { ErgIds(2)[0], ergsOnly })).Checked = true;
+            });
+            Main.ErgManager.WaitUntilNotificationsProcessed();
+            Assert.Equal(ErgIds(2, 4), Main.ErgManager.GetActive());
+
+            // Edit→Select All Ergs checks every erg row.
+            OpenTests.Click(m_app, "menuItemSelectAllErgs");
+            m_app.UI(() => { });
+            Main.ErgManager.WaitUntilNotificationsProcessed();
+            List<ID> all = Main.Cutie.GetErgs().Select(e => e.Id).ToList();
+            Assert.Equal(all, Main.ErgManager.GetActive());
+            m_app.UI(() => { });
+            Assert.All(all, id => Assert.True(m_app.UI(() => ((RTLTreeNode)find.Invoke(grid, new object[] { id, ergsOnly })).Checked)));
+        }
+
+        [Fact]
+        public void ApiLogListsTheCallsOfTheSelectedErgsWithTheFailedCallMarked()
+        {
+            List<string> failed;
+            List<List<string>> calls = CallsPerErg(out failed);
+            ApiLog log = (ApiLog)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.API_Log);
+            RichTreeList list = (RichTreeList)MetricsTests.Get(log, "m_treeList");
+            List<List<RTLTreeNode>> rows = null;
+            for (int i = 0; i < 100 && (rows == null || rows.Count != 2); i++)
+            {
+                Select(ErgIds(0, 3));
+                Thread.Sleep(100);
+                rows = m_app.UI(() => list.Nodes.Cast<RTLTreeNode>().Select(n => n.Nodes.Cast<RTLTreeNode>().ToList()).ToList());
+            }
+            Assert.Equal(new[] { calls[0], calls[3] }, rows.Select(r => r.Select(n => n.Text.Split('(')[0]).ToList()));
+            Assert.Equal(failed, rows[0].Where(n => n.ForeColor == Color.Red).Select(n => n.Text.Split('(')[0]));
+        }
+
+        [Fact]
+        public void DetailsShowTheSelectionAndFrameOverviewTheFrame()
+        {
+            ErgDetails details = (ErgDetails)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.Details);
+            ErgDetails frame = (ErgDetails)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.FrameOverview);
+            List<float> primitives = MetricsTests.PrimitivesFromCapture();
+            Select(ErgIds(3, 4));
+            double selected = 0;
+            for (int i = 0; i < 100 && selected != primitives[3] + primitives[4]; i++)
+            {
+                Thread.Sleep(100);
+                selected = m_app.UI(() => MetricValue(details, "Primitives"));
+            }
+            Assert.Equal(primitives[3] + primitives[4], selected);
+            Assert.Equal(primitives.Sum(), m_app.UI(() => MetricValue(frame, "Primitives")));
+        }
+    }
+}
