@@ -23,6 +23,10 @@ namespace Tests
         {
             Directory.CreateDirectory(DataDirectory);
             Environment.SetEnvironmentVariable("FA_DATA_DIR", DataDirectory);
+            // Every run starts from the default settings, as after View→Restore Defaults.
+            // (Mono resets only the values already loaded, so they are read first.)
+            Framealyzer.Properties.Settings.Default.MainSize.ToString();
+            Framealyzer.Properties.Settings.Default.Reset();
             Program.MainForm = null;
             // The command line copies the sample into the data directory, where the open path looks.
             m_thread = new Thread(() => StartTests.RunMain("/testmode", "/localfile", Sample("sample.d3d11.gpa_frame")));
@@ -61,7 +65,7 @@ namespace Tests
             complete.SetValue(Program.MainForm, false);
             Main.TestMode = true;
             bool wasOpen = Main.Cutie.IsFileOpen;
-            Program.MainForm.BeginInvoke(new Func<string, bool>(Main.Instance.OpenCaptureFileAndClosePrevious), capture);
+            Later(() => Main.Instance.OpenCaptureFileAndClosePrevious(capture));
             if (wasOpen)
                 Answer("Close File Warning", DialogResult.OK);
             for (int i = 0; i < 600 && !(bool)complete.GetValue(Program.MainForm); i++)
@@ -91,6 +95,25 @@ namespace Tests
         {
             Form form = WaitFor(title);
             UI(() => form.DialogResult = result);
+        }
+
+        /// <summary>
+        /// Runs the action later on the UI thread, as a click runs, and returns at once; like the
+        /// forms library does for an event handler, an exception goes to Application.ThreadException.
+        /// </summary>
+        public void Later(Action action)
+        {
+            Program.MainForm.BeginInvoke(new Action(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    Application.OnThreadException(ex);
+                }
+            }));
         }
 
         public T UI<T>(Func<T> action)

@@ -100,6 +100,17 @@ namespace Tests
             Assert.Equal(all, Main.ErgManager.GetActive());
             m_app.UI(() => { });
             Assert.All(all, id => Assert.True(m_app.UI(() => ((RTLTreeNode)find.Invoke(grid, new object[] { id, ergsOnly })).Checked)));
+
+            // A click on the Old Value header orders the erg rows by that value.
+            RichTreeList view = (RichTreeList)MetricsTests.Get(grid, "m_viewErgs");
+            List<double> values = m_app.UI(() =>
+            {
+                int column = view.Columns.Cast<RTLColumn>().ToList().FindIndex(c => c.Text == "Old Value");
+                typeof(RichTreeList).GetMethod("SortByColumn", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { column });
+                return view.Nodes.Cast<RTLTreeNode>().Where(n => n.Tag is Database.Elements.Erg).Select(n => double.Parse(n.SubItems[column].Text)).ToList();
+            });
+            Assert.Equal(all.Count, values.Count);
+            Assert.Equal(values.OrderBy(v => v), values);
         }
 
         [Fact]

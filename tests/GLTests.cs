@@ -25,33 +25,34 @@ namespace Tests
         [Fact]
         public void GLSampleOpensOnTheNamedDeviceAndTheViewsSeeGL()
         {
-            // The GL dialog lists the data directory's GL captures; put the sample there.
             string sample = App.Sample("sample.gl.gpa_frame");
-            File.Copy(sample, Path.Combine(App.DataDirectory, Path.GetFileName(sample)), true);
             string device;
             using (OpenFileModel model = new OpenFileModel())
             {
-                Assert.Contains(Path.GetFileName(sample), model.GetGLFiles().Select(f => f.Name));
                 device = model.GetDeviceNames().First();
             }
             try
             {
                 Program.LaunchArgs.device = device;
-                // The user's answer to the close-file question.
-                m_app.UI(() => Program.MainForm.CloseCaptureFilePlease());
+                Main.CurrentError = null;
                 m_app.Open(sample);
 
+                Assert.Null(Main.CurrentError);
                 Assert.Equal(GRAPHICS_API.OPENGL, Main.Cutie.GraphicsApi);
                 Assert.Equal(device, Main.Cutie.ServerAddress);
                 Assert.Equal(2, Main.Cutie.GetErgs().Count);
                 // The not-a-draw tab is for D3D9 captures only.
                 Control notADraw = Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.NotADraw);
                 Assert.Null(notADraw.Parent.Parent);
+                // File→Open a GL capture lists it (GL captures of the data directory only).
+                using (OpenFileModel model = new OpenFileModel())
+                {
+                    Assert.Equal(new[] { Path.GetFileName(sample) }, model.GetGLFiles().Select(f => f.Name));
+                }
             }
             finally
             {
                 Program.LaunchArgs.device = null;
-                m_app.UI(() => Program.MainForm.CloseCaptureFilePlease());
                 m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
             }
         }

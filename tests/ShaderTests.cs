@@ -75,10 +75,10 @@ namespace Tests
         {
             try
             {
-                m_app.UI(() => Program.MainForm.CloseCaptureFilePlease());
                 m_app.Open(App.Sample("sample.d3d9.gpa_frame"));
                 StateTests.Select(m_app, StateTests.ErgIds(1, 2));
                 ShaderConstantsView tab = (ShaderConstantsView)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.ShaderConstants);
+                Main.Instance.InterfaceLayout.SelectTab(MainLayout.Tab.ShaderConstants);
                 StageView vs = m_app.UI(() => All(tab).OfType<StageView>().First(v => v.Name == "VS"));
                 BufferView registers = m_app.UI(() => All(vs).OfType<BufferView>().Single());
                 ListView list = m_app.UI(() => All(vs).OfType<ListView>().Single());
@@ -89,10 +89,10 @@ namespace Tests
                 for (int i = 0; i < 50 && c4 == null; i++)
                 {
                     Thread.Sleep(100);
-                    c4 = m_app.UI(() => registers.NumColumns == 4 && ((DataGridView)All(registers).Single()).RowCount == 5
+                    c4 = m_app.UI(() => registers.NumColumns == 4 && All(registers).OfType<DataGridView>().Single().RowCount == 5
                         ? Enumerable.Range(1, 4).Select(c => registers.GetCellData(c, 4)).ToArray() : null);
                 }
-                System.Console.WriteLine("DBG rows " + m_app.UI(() => ((DataGridView)All(registers).Single()).RowCount) + " cols " + m_app.UI(() => registers.NumColumns) + " sel " + m_app.UI(() => vs is IStageView ? ((IStageView)vs).CurrentConstantID : ""));
+                System.Console.WriteLine("DBG rows " + m_app.UI(() => All(registers).OfType<DataGridView>().Single().RowCount) + " cols " + m_app.UI(() => registers.NumColumns) + " sel " + m_app.UI(() => vs is IStageView ? ((IStageView)vs).CurrentConstantID : ""));
                 var model = new StageModel(ShaderStage.Vertex);
                 foreach (var t in model.ConstantsList) System.Console.WriteLine("DBG erg " + t.Item1 + " " + string.Join(",", t.Item2.Select(b => b.name + ":" + b.id + ":" + b.type)));
                 var data = model.GetConstantData(new List<ID> { (ID)21u }, StateTests.ErgIds(1), Database.ConstantBufferType.ConstantF, CancellationToken.None).ToList();
@@ -102,7 +102,6 @@ namespace Tests
             }
             finally
             {
-                m_app.UI(() => Program.MainForm.CloseCaptureFilePlease());
                 m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
             }
         }

@@ -50,13 +50,21 @@ namespace Tests
             return OpenTests.Field<List<PropertyGrid>>(Tab, "m_propertyGrids").Single(g => g.Name == "propGrid" + page);
         }
 
-        /// <summary>The row of a property as the grid shows it (blank where the selected ergs differ).</summary>
+        /// <summary>The row of a property of the grid.</summary>
         private static GridItem Row(PropertyGrid grid, string name)
         {
             GridItem root = grid.SelectedGridItem;
             while (root.Parent != null)
                 root = root.Parent;
             return Rows(root).Single(i => i.Label == name);
+        }
+
+        /// <summary>The text the grid shows for a property (blank where the selected ergs differ).</summary>
+        private static string Shown(string page, string name)
+        {
+            GridItem row = Row(Grid(page), name);
+            Func<string, object> get = p => row.GetType().GetProperty(p, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(row);
+            return (bool)get("HasMergedValue") ? (string)get("ValueText") : "";
         }
 
         private static IEnumerable<GridItem> Rows(GridItem item)
@@ -77,8 +85,8 @@ namespace Tests
             Select(m_app, ErgIds(2, 3));
             Assert.Equal("BACK", m_app.UI(() => Tab.GetPropertyValueDisplay("General", "CullMode")));
             Select(m_app, ErgIds(3, 5));
-            Assert.Equal("SOLID", m_app.UI(() => Row(Grid("General"), "FillMode").Value as string));
-            Assert.Null(m_app.UI(() => Row(Grid("General"), "CullMode").Value));
+            Assert.Equal("SOLID", m_app.UI(() => Shown("General", "FillMode")));
+            Assert.Equal("", m_app.UI(() => Shown("General", "CullMode")));
 
             // An edit as the grid makes it: the value is written to every selected erg, then the
             // grid reports the change.

@@ -474,8 +474,7 @@ namespace Framealyzer.Internals
 
         public void SelectMetrics(IronPython.Runtime.PythonList list)
         {
-            ConvertListString(list);
-            SelectMetrics selectMetrics = new SelectMetrics(m_testInterface);
+            SelectMetrics selectMetrics = new SelectMetrics(ConvertListString(list), m_testInterface);
             selectMetrics.RunCommand();
         }
 

@@ -157,6 +157,25 @@ namespace Framealyzer.MainWindow
             Controls.Add(m_statusStrip);
         }
 
+        /// <summary>
+        /// The erg manager notifies some parts through BeginInvoke, which needs their handles even
+        /// while their tab is hidden.
+        /// </summary>
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            CreateHandles(this);
+        }
+
+        private static void CreateHandles(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                IntPtr handle = child.Handle;
+                CreateHandles(child);
+            }
+        }
+
         private static SplitContainer NewSplit(Orientation orientation, int distance)
         {
             SplitContainer split = new SplitContainer();

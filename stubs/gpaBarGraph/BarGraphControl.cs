@@ -66,6 +66,8 @@ namespace gpaBarGraph
                 Invalidate();
             };
             Controls.Add(m_scroll);
+            // Hidden until its controller activates it (several graphs share one place).
+            Visible = false;
         }
 
         protected override void Dispose(bool disposing)

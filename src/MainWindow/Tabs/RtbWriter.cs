@@ -123,6 +123,14 @@ namespace Framealyzer.MainWindow.Tabs
             m_rtfBox.ScrollToCaret();
         }
 
+        /// <summary>
+        /// The writes that TextWriter builds from characters (such as WriteLine()) end here.
+        /// </summary>
+        public override void Write(char value)
+        {
+            Write(value.ToString());
+        }
+
         public override void WriteLine(string text)
         {
             // Sent as two separate writes; from another thread both are queued in order.

@@ -380,7 +380,7 @@ namespace Framealyzer.MainWindow.Tabs
 				int texInfoIndex = 0;
 				m_textureIdToInfoIndex.TryGetValue(texID, out texInfoIndex);
 				TextureInfo info = m_info[texInfoIndex];
-				string useCount = count == 1 ? LocalizationStrings.Texture_UseCount1 : string.Format(LocalizationStrings.Texture_UseCountN, count);
+				string useCount = string.Format(count == 1 ? LocalizationStrings.Texture_UseCount1 : LocalizationStrings.Texture_UseCountN, count);
 
 				// The node index is the item's position in the list and stays valid only until the
 				// list is rebuilt. Loader callbacks look items up through this map, so it is

@@ -1878,7 +1878,8 @@ namespace Framealyzer.MainWindow.TopLevel
       // 
       // imageList
       // 
-      this.imageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList.ImageStream")));
+      this.imageList.Images.Add(Resources.downGraph16);
+      this.imageList.Images.Add(Resources.rightGraph16);
       this.imageList.TransparentColor = System.Drawing.Color.Transparent;
       this.imageList.Images.SetKeyName(0, "down-graph-16.png");
       this.imageList.Images.SetKeyName(1, "right-graph-16.png");

@@ -25,6 +25,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
             InitializeComponent();
 
             dataGrid.ReadOnly = true;
+            dataGrid.AllowUserToAddRows = false;
             dataGrid.RowHeadersVisible = false;
             dataGrid.AllowUserToResizeRows = false;
 

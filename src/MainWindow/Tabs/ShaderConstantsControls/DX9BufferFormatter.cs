@@ -148,7 +148,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
         var control = _bufferView as UserControl;
         if (control != null && control.InvokeRequired)
         {
-          control.BeginInvoke(new Action<string[][]>(SetData), formattedData);
+          control.BeginInvoke(new Action<string[][]>(SetData), new object[] { formattedData });
           return;
         }
         _bufferView.SetData(formattedData);

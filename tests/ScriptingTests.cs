@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DBCommon;
+using Framealyzer;
+using Framealyzer.Internals;
+using Framealyzer.MainWindow.Tabs;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The Developer Console's Python (/xyzzy, /script): a script drives the loaded sample through
+    /// the `capuchin` object and the test interface.
+    /// </summary>
+    [Collection("App")]
+    public class ScriptingTests
+    {
+        private readonly App m_app;
+
+        public ScriptingTests(App app)
+        {
+            m_app = app;
+        }
+
+        private static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        [Fact]
+        public void ScriptSelectsTwoErgsPrintsTheirMetricsAndCallsAndSavesTheCsv()
+        {
+            TextWriter stdout = Console.Out;
+            string directory = Environment.CurrentDirectory;
+            DeveloperConsole console = null;
+            try
+            {
+                // The console's test interface keeps its memory log in the current directory.
+                Environment.CurrentDirectory = App.DataDirectory;
+                console = m_app.UI(() =>
+                {
+                    DeveloperConsole tab = new DeveloperConsole(null, null, Main.Instance.InterfaceLayout);
+                    tab.CreateControl();
+                    ((IControl)tab).InitializeContents();
+                    return tab;
+                });
+
+                string csv = Path.Combine(App.DataDirectory, "ergs.csv");
+                console.Python.RunPythonCode(string.Join("\n",
+                    "capuchin.Select([2, 3])",
+                    "print('selected {}'.format(list(capuchin.GetSelectedErgs())))",
+                    "capuchin.MetricShow()",
+                    "capuchin.GetAPI(3)"));
+                TestInterface tester = (TestInterface)Field(console, "m_tester");
+                tester.MetricSaveCsv(csv);
+
+                string output = m_app.UI(() => ((RichTextBox)Field(console, "rtbOutput")).Text).Replace("\r", "");
+                Assert.Contains("selected [2, 3]\n", output);
+                // Erg 2 writes a 24x20 rectangle, erg 3 a 30x26 one.
+                Assert.Contains("Pixels Written(pixels)\nOriginal All: 15324.00\nModified All: 15324.00\nOriginal Selected: 1260.00\n", output);
+                Assert.Contains("PSSetShaderResources( 0, 1, 11 )\nDrawIndexed( 36, 0, 0 )\n", output);
+
+                List<ID> ergs = Main.Cutie.GetErgs().Select(e => e.Id).ToList();
+                Assert.Equal(new[] { ergs[2], ergs[3] }, m_app.UI(() => Main.ErgManager.GetActive()).OrderBy(id => (uint)id));
+
+                string[] lines = File.ReadAllLines(csv);
+                int pixels = Array.IndexOf(lines[0].Split(','), "PixelsWritten");
+                Assert.Equal(new[] { "0.2", "0.3" }, lines.Skip(1).Select(l => l.Split(',')[0]));
+                Assert.Equal(new[] { "480", "780" }, lines.Skip(1).Select(l => l.Split(',')[pixels]));
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+                Environment.CurrentDirectory = directory;
+                if (console != null)
+                {
+                    m_app.UI(() =>
+                    {
+                        ((IControl)console).DeleteContents();
+                        console.Dispose();
+                    });
+                }
+            }
+        }
+    }
+}
