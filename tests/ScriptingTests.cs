@@ -67,6 +67,11 @@ namespace Tests
                 List<ID> ergs = Main.Cutie.GetErgs().Select(e => e.Id).ToList();
                 Assert.Equal(new[] { ergs[2], ergs[3] }, m_app.UI(() => Main.ErgManager.GetActive()).OrderBy(id => (uint)id));
 
+                // A selection made in the main window reaches the script's side too.
+                m_app.UI(() => Main.ErgManager.SetActive(new List<ID> { ergs[5] }));
+                Main.ErgManager.WaitUntilNotificationsProcessed();
+                Assert.Equal(new[] { 5 }, ((Capuchin)Field(console, "m_capuchin")).GetSelectedErgs());
+
                 string[] lines = File.ReadAllLines(csv);
                 int pixels = Array.IndexOf(lines[0].Split(','), "PixelsWritten");
                 Assert.Equal(new[] { "0.2", "0.3" }, lines.Skip(1).Select(l => l.Split(',')[0]));

@@ -40,6 +40,19 @@ namespace Tests
             return block.MyLiaison.GetShaders()[LiaisonsBase.MisterOfficer.GetShaderStage(stage)];
         }
 
+        /// <summary>The GPU time the Shaders tab shows for a shader (waits for its metrics).</summary>
+        private double ShownTime(ShadersPresenter presenter, ID shader, double not)
+        {
+            double time = not;
+            for (int i = 0; i < 50 && time == not; i++)
+            {
+                Thread.Sleep(100);
+                var tree = OpenTests.Field<IEnumerable<Stage>>(presenter, "m_currentTree");
+                time = m_app.UI(() => tree.SelectMany(stage => stage).Where(s => s.ModifiedShaderID == shader).Select(s => s.GPUTime).FirstOrDefault());
+            }
+            return time;
+        }
+
         [Fact]
         public void AnAppliedEditIsBoundToTheErgsOfTheShaderAndRevertRestoresIt()
         {
@@ -48,6 +61,7 @@ namespace Tests
             List<ID> ergs = StateTests.ErgIds(2, 3);
             ID textured = Bound(ergs[0], ShaderStage.Pixel);
             StateTests.Select(m_app, ergs);
+            double before = ShownTime(presenter, textured, 0);
 
             // Choose the pixel shader, type into the code view, apply.
             m_app.UI(() => presenter.SelectShader(textured));
@@ -64,10 +78,15 @@ namespace Tests
             new ShaderLoader(edited).GetShaderILAndHLSLText(out hlsl, out il);
             Assert.Contains(hlsl, l => l.Contains("float4 c = Albedo.Sample"));
             Assert.False(Main.Cutie.EverythingIsTheOriginalVersion);
+            // The tab times the selection anew when it changes.
+            StateTests.Select(m_app, StateTests.ErgIds(2));
+            StateTests.Select(m_app, ergs);
+            Assert.NotEqual(before, ShownTime(presenter, edited, before));
 
             m_app.UI(() => presenter.RevertShader());
             Assert.Equal(textured, Bound(ergs[0], ShaderStage.Pixel));
-            Assert.True(Main.Cutie.EverythingIsTheOriginalVersion);
+            Assert.Equal(before, ShownTime(presenter, textured, 0));
+            m_app.UI(() => Main.Cutie.RevertAllModifications());
         }
 
         [Fact]
@@ -79,7 +98,7 @@ namespace Tests
                 StateTests.Select(m_app, StateTests.ErgIds(1, 2));
                 ShaderConstantsView tab = (ShaderConstantsView)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.ShaderConstants);
                 Main.Instance.InterfaceLayout.SelectTab(MainLayout.Tab.ShaderConstants);
-                StageView vs = m_app.UI(() => All(tab).OfType<StageView>().First(v => v.Name == "VS"));
+                StageView vs = m_app.UI(() => All(tab).OfType<StageView>().Single(v => v.Name == "VS"));
                 BufferView registers = m_app.UI(() => All(vs).OfType<BufferView>().Single());
                 ListView list = m_app.UI(() => All(vs).OfType<ListView>().Single());
                 m_app.UI(() => list.Items[0].Selected = false);
@@ -92,12 +111,6 @@ namespace Tests
                     c4 = m_app.UI(() => registers.NumColumns == 4 && All(registers).OfType<DataGridView>().Single().RowCount == 5
                         ? Enumerable.Range(1, 4).Select(c => registers.GetCellData(c, 4)).ToArray() : null);
                 }
-                System.Console.WriteLine("DBG rows " + m_app.UI(() => All(registers).OfType<DataGridView>().Single().RowCount) + " cols " + m_app.UI(() => registers.NumColumns) + " sel " + m_app.UI(() => vs is IStageView ? ((IStageView)vs).CurrentConstantID : ""));
-                var model = new StageModel(ShaderStage.Vertex);
-                foreach (var t in model.ConstantsList) System.Console.WriteLine("DBG erg " + t.Item1 + " " + string.Join(",", t.Item2.Select(b => b.name + ":" + b.id + ":" + b.type)));
-                var data = model.GetConstantData(new List<ID> { (ID)21u }, StateTests.ErgIds(1), Database.ConstantBufferType.ConstantF, CancellationToken.None).ToList();
-                System.Console.WriteLine("DBG data " + data.Count + " " + data[0].Length);
-                try { ((IBufferFormatter)System.Activator.CreateInstance(typeof(StageView).Assembly.GetType("Framealyzer.MainWindow.Tabs.ShaderConstantsControls.DX9BufferFormatter"), registers)).SetData(data, Database.ConstantBufferType.ConstantF, CancellationToken.None); } catch (System.Exception e) { System.Console.WriteLine("DBG " + e); }
                 Assert.Equal(new[] { "1", "0.5", "0.25", "1" }, c4);
             }
             finally

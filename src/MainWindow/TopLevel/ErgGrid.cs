@@ -203,6 +203,10 @@ namespace Framealyzer.MainWindow.TopLevel
       {
          m_statusMetrics = statusMetrics;
          InitializeComponent();
+         // Docked below the tool strip rather than anchored: under Mono an anchored panel keeps a
+         // wrong bottom edge once the grid has been smaller than it, hiding the last rows.
+         panelTreeLists.Dock = DockStyle.Fill;
+         panelTreeLists.BringToFront();
          menuBar.RegisterSelectAllMenuHandler(new EventHandler(SelectAll));
          menuBar.RegisterScrollToSelectedErgMenuHandler(new EventHandler(ScrollToSelectedErg));
          Main.ErgManager.RegisterControl(this, this, NOTIFICATIONS.NeedsInvoke, GROUPSTOCALCULATE.NewlyActiveAndInactive);

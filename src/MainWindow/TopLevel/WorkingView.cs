@@ -199,7 +199,9 @@ namespace Framealyzer.MainWindow.TopLevel
                 var rect = e.Bounds;
                 var g = e.Graphics;
                 var item = e.Item;
-                var imageList = item.ImageList;
+                // The list is in tile view, which draws from the large image list (Mono's
+                // item.ImageList gives the small one there).
+                var imageList = LargeImageList;
                 var size = imageList.ImageSize;
 
                 using (var image = imageList.Images[item.ImageIndex])
