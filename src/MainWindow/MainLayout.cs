@@ -179,6 +179,8 @@ namespace Framealyzer.MainWindow
         private static SplitContainer NewSplit(Orientation orientation, int distance)
         {
             SplitContainer split = new SplitContainer();
+            // Sized like the main window first, so the distance is kept in proportion once docked.
+            split.Size = new System.Drawing.Size(1280, 900);
             split.Dock = DockStyle.Fill;
             split.Orientation = orientation;
             split.SplitterDistance = distance;

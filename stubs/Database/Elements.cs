@@ -27,7 +27,7 @@ namespace Database.Elements
         }
     }
 
-    /// <summary>A log entry that the erg lists show: an erg, a marker or a region.</summary>
+    /// <summary>A log entry as the lists show it: a call, an erg, a marker or a region.</summary>
     public class Element : LogEntry
     {
         internal Element(uint id, LogEntryLiaison liaison) : base(id, liaison)

@@ -464,7 +464,7 @@ namespace Database
                 }
                 else
                 {
-                    logs.Add(new LogEntry(c.Id, liaison));
+                    logs.Add(new Element(c.Id, liaison));
                 }
             }
 
