@@ -83,6 +83,7 @@ namespace Tests
             StateTests.Select(m_app, ergs);
             Assert.NotEqual(before, ShownTime(presenter, edited, before));
 
+            m_app.UI(() => presenter.SelectShader(edited));
             m_app.UI(() => presenter.RevertShader());
             Assert.Equal(textured, Bound(ergs[0], ShaderStage.Pixel));
             Assert.Equal(before, ShownTime(presenter, textured, 0));

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Reflection;
 using System.Threading;
 using Framealyzer;
@@ -60,6 +61,38 @@ namespace Tests
             Assert.Equal("frame.txt", launched.capture_file);
             Assert.Equal("localhost", launched.target_address);
             Assert.Equal(" /testmode /selectall", launched.GetReLaunchCommandLine());
+        }
+
+        [Fact]
+        public void WindowPlacementIsSavedAtExitAndRestoredAtStart()
+        {
+            Point location = new Point(40, 30);
+            Size size;
+            using (App app = new App())
+            {
+                size = app.UI(() =>
+                {
+                    Program.MainForm.Location = location;
+                    Program.MainForm.Size = new Size(Program.MainForm.Width - 20, Program.MainForm.Height - 10);
+                    return Program.MainForm.Size;
+                });
+            }
+            Framealyzer.Properties.Settings.Default.Reload();
+            Assert.Equal(location, Framealyzer.Properties.Settings.Default.MainLocation);
+            Assert.Equal(size, Framealyzer.Properties.Settings.Default.MainSize);
+
+            // The next start restores them before it shows the window.
+            Program.MainForm = null;
+            Thread thread = new Thread(() => RunMain("/testmode"));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            for (int i = 0; i < 600 && (Program.MainForm == null || Program.MainForm.InterfaceLayout == null); i++)
+                Thread.Sleep(100);
+            Main main = Program.MainForm;
+            Assert.Equal(location, (Point)main.Invoke(new Func<Point>(() => main.Location)));
+            Assert.Equal(size, (Size)main.Invoke(new Func<Size>(() => main.Size)));
+            main.BeginInvoke(new Action(main.Close));
+            Assert.True(thread.Join(30000));
         }
     }
 }

@@ -83,7 +83,7 @@ namespace Database
                     foreach (int i in ergIds.Select(id => raster.IndexOf(id)).Where(i => i >= 0).OrderBy(i => i))
                     {
                         CaptureErg e = Capture.Ergs[i];
-                        if (!raster.Writes(e, renderTarget) || e.Kind == "COPY")
+                        if (!raster.Writes(e, renderTarget))
                             continue;
                         Rectangle whole = e.Rect.IsEmpty ? Raster.Whole(t) : e.Rect;
                         if (!whole.Contains((int)x, (int)y))
