@@ -91,6 +91,38 @@ namespace Tests
         }
 
         [Fact]
+        public void ABadEditShowsTheCompilerErrorAndProfilingTimesTheLines()
+        {
+            Shaders2 tab = (Shaders2)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.Shaders);
+            ShadersPresenter presenter = OpenTests.Field<ShadersPresenter>(tab, "m_presenter");
+            List<ID> ergs = StateTests.ErgIds(2, 3);
+            ID textured = Bound(ergs[0], ShaderStage.Pixel);
+            StateTests.Select(m_app, ergs);
+
+            // An unclosed bracket: the Errors dialog shows the compiler's message; nothing is bound.
+            m_app.UI(() => presenter.SelectShader(textured));
+            m_app.UI(() => All(tab).OfType<RichTextBox>().Single().Text += "{");
+            Program.MainForm.BeginInvoke(new System.Action(presenter.Apply));
+            Form errors = m_app.WaitFor("Framealyzer Error");
+            Assert.Contains("error X3000", m_app.UI(() => All(errors).OfType<TextBox>().Single().Text));
+            m_app.UI(() => errors.DialogResult = DialogResult.OK);
+            Assert.Equal(textured, Bound(ergs[0], ShaderStage.Pixel));
+            m_app.UI(() => presenter.UndoEdits());
+
+            // Profiling: per-line times in the code view, and the total.
+            m_app.UI(() => presenter.SelectShader(textured));
+            // The sample's IL has no #line debug information: the tab warns and times the IL.
+            Program.MainForm.BeginInvoke(new System.Func<bool>(presenter.Profile));
+            m_app.Answer("Warning", DialogResult.OK);
+            Label total = OpenTests.Field<Label>(tab, "totalTimelabel");
+            for (int i = 0; i < 50 && !m_app.UI(() => total.Text).StartsWith("Total shader time"); i++)
+                Thread.Sleep(100);
+            Assert.StartsWith("Total shader time", m_app.UI(() => total.Text));
+            ShaderCodeBody shown = OpenTests.Field<ShaderCodeBody>(OpenTests.Field<object>(tab, "m_codeLeft"), "m_ShaderCode");
+            Assert.Contains(shown.ILLines, l => l.Timing > 0);
+        }
+
+        [Fact]
         public void ShaderConstantsShowTheRegistersOfTheFile()
         {
             try
