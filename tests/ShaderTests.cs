@@ -9,6 +9,7 @@ using Framealyzer;
 using Framealyzer.MainWindow;
 using Framealyzer.MainWindow.Tabs;
 using Framealyzer.MainWindow.Tabs.ShaderConstantsControls;
+using Framealyzer.MainWindow.Tabs.ShadersControls.Model;
 using Framealyzer.MainWindow.Tabs.ShadersControls.Presenter;
 using Xunit;
 
@@ -120,6 +121,7 @@ namespace Tests
             Assert.StartsWith("Total shader time", m_app.UI(() => total.Text));
             ShaderCodeBody shown = OpenTests.Field<ShaderCodeBody>(OpenTests.Field<object>(tab, "m_codeLeft"), "m_ShaderCode");
             Assert.Contains(shown.ILLines, l => l.Timing > 0);
+            m_app.UI(() => tab.SourceFormat = ShaderCodeFormat.ShaderCodeFormat_HLSL);
         }
 
         [Fact]

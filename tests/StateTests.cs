@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using DBCommon;
 using Framealyzer;
 using Framealyzer.MainWindow;
+using RicherComponents.ControlsV4.RichTreeListNS;
 using Xunit;
 using StateTab = Framealyzer.MainWindow.Tabs.State;
 
@@ -110,6 +111,38 @@ namespace Tests
             m_app.UI(() => { });
             Assert.True(Main.Cutie.EverythingIsTheOriginalVersion);
             Assert.Equal("LESS_EQUAL", m_app.UI(() => Tab.GetPropertyValueDisplay("General", "DepthFunc")));
+        }
+
+        /// <summary>The rows of a D3D9 sub-tab's tree list: the cells of each node, children after.</summary>
+        private static List<string> TreeRows(object view)
+        {
+            RichTreeList list = OpenTests.Field<RichTreeList>(view, "m_treeList");
+            return list.AllNodes.Select(n => string.Join(" ", Enumerable.Range(0, n.SubItems.Count).Select(i => n.SubItems[i].Text)).Trim()).ToList();
+        }
+
+        [Fact]
+        public void D3D9SubTabsShowTheClipPlanesAndMatricesOfTheFile()
+        {
+            try
+            {
+                m_app.Open(App.Sample("sample.d3d9.gpa_frame"));
+                // Ergs 1 and 2: the same clip plane 0; matrix 1 differs on its diagonal.
+                Select(m_app, ErgIds(1, 2));
+                List<string> planes = null, matrices = null;
+                for (int i = 0; i < 50 && (planes == null || planes.Count == 0 || matrices.Count == 0); i++)
+                {
+                    Thread.Sleep(100);
+                    planes = m_app.UI(() => TreeRows(OpenTests.Field<object>(Tab, "m_stateClipPlanes")));
+                    matrices = m_app.UI(() => TreeRows(OpenTests.Field<object>(Tab, "m_stateMatrices")));
+                }
+                Assert.Equal(new[] { "0 0 1 0 -0.5" }, planes);
+                Assert.Contains("#### 0 0 0", matrices);
+                Assert.Contains("0 0 5 1", matrices);
+            }
+            finally
+            {
+                m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
+            }
         }
     }
 }

@@ -158,7 +158,8 @@ namespace Database.Liaisons
         public void SudoLoadMeGeometry(GeometryLoadingInfo info, Action<GeometryLoader> done)
         {
             FrameDB db = LiaisonsBase.Db;
-            LiaisonsBase.Later(() => done(new GeometryLoader(db, info)));
+            // A draw without vertex data loads nothing: the caller gets no loader.
+            LiaisonsBase.Later(() => { var loader = new GeometryLoader(db, info); done(loader.VertexData == null ? null : loader); });
         }
 
         public PipelineGeometryLoader SudoLoadMePipelineGeometry(GeometryLoadingInfo info, Action<PipelineGeometryLoader> done)

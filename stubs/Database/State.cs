@@ -66,7 +66,18 @@ namespace Database.Liaisons
             Dirty = false;
         }
 
-        public bool Dirty { get; set; }
+        /// <summary>Setting it asks for the metrics to be worked out again.</summary>
+        public bool Dirty
+        {
+            get { return m_dirty; }
+            set
+            {
+                m_dirty = value;
+                if (value)
+                    Db.RaiseLiaisonsDirty();
+            }
+        }
+        bool m_dirty;
 
         internal uint ErgId { get { return Erg == null ? 0u : Erg.Id; } }
 

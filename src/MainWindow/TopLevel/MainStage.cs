@@ -1084,8 +1084,9 @@ namespace Framealyzer.MainWindow.TopLevel
                 // restored first.
                 if (this.Parent == m_maximizeParent) SwapParentControls();
                 // Pixel history applies only to color buffers. When depth, stencil or overdraw is
-                // selected, color buffer 0 is used.
-                uint index = m_currentRT.ColorBufferCount > lvViews.SelectedIndices[0] ? (uint)lvViews.SelectedIndices[0] : 0;
+                // selected, or a click on the list's blank area left nothing selected, color
+                // buffer 0 is used.
+                uint index = lvViews.SelectedIndices.Count != 0 && m_currentRT.ColorBufferCount > lvViews.SelectedIndices[0] ? (uint)lvViews.SelectedIndices[0] : 0;
                 PixelHistory.GetHistory((uint)p.X, (uint)p.Y, m_currentRT.DataLoader, index, m_currentRT, this);
             }
         }

@@ -573,16 +573,17 @@ namespace Framealyzer.MainWindow.TopLevel
                     newImage = CreateThumbnail(s_thumbnailSizeWithBorder, s_thumbnailSizeWithBorder, Resources.NoResource48x48);
                 }
 
-                Image oldImage = lvRendertargets.LargeImageList.Images[index];
-                // The ImageList setter stores its own copy of the image, so both the new bitmap
-                // and the replaced one are disposed here.
-                lvRendertargets.LargeImageList.Images[index] = newImage;
-                newImage.Dispose();
-                oldImage.Dispose();
                 // Invoke blocks this background thread until the UI thread repaints the item. Each
-                // thumbnail then appears as soon as it is ready.
+                // thumbnail then appears as soon as it is ready. The image list is changed there
+                // too, as the paint reads it (Mono's image list is not safe across threads).
                 lvRendertargets.Invoke(new Action(() =>
                                                         {
+                                                            Image oldImage = lvRendertargets.LargeImageList.Images[index];
+                                                            // The setter stores its own copy, so both
+                                                            // bitmaps are disposed here.
+                                                            lvRendertargets.LargeImageList.Images[index] = newImage;
+                                                            newImage.Dispose();
+                                                            oldImage.Dispose();
                                                             Rectangle r = lvRendertargets.Items[index].GetBounds(ItemBoundsPortion.Entire);
                                                             lvRendertargets.Invalidate(r);
                                                         }));
