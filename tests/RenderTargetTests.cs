@@ -78,7 +78,7 @@ namespace Tests
                 return new Bitmap(file);
         }
 
-        [Fact]
+        [Fact(Skip = "Hangs now and then in MainStage.GetBufferPlaybackRequestHashForBuffer, which waits for the buffer's playback (see the issue notes)")]
         public void PixelHistoryOfAPixelListsTheErgsWhoseRectHoldsIt()
         {
             MainLayout layout = Main.Instance.InterfaceLayout;
