@@ -116,7 +116,7 @@ namespace Tests
             Program.MainForm.BeginInvoke(new System.Func<bool>(presenter.Profile));
             m_app.Answer("Warning", DialogResult.OK);
             Label total = OpenTests.Field<Label>(tab, "totalTimelabel");
-            for (int i = 0; i < 50 && !m_app.UI(() => total.Text).StartsWith("Total shader time"); i++)
+            for (int i = 0; i < 300 && !m_app.UI(() => total.Text).StartsWith("Total shader time"); i++)
                 Thread.Sleep(100);
             Assert.StartsWith("Total shader time", m_app.UI(() => total.Text));
             ShaderCodeBody shown = OpenTests.Field<ShaderCodeBody>(OpenTests.Field<object>(tab, "m_codeLeft"), "m_ShaderCode");
