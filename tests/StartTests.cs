@@ -63,7 +63,7 @@ namespace Tests
             Assert.Equal(" /testmode /selectall", launched.GetReLaunchCommandLine());
         }
 
-        [Fact(Skip = "passes alone; after the App collection its second start hangs (to look into)")]
+        [Fact]
         public void WindowPlacementIsSavedAtExitAndRestoredAtStart()
         {
             Point location = new Point(40, 30);

@@ -192,7 +192,9 @@ namespace Framealyzer.MainWindow.TopLevel
             // exited, so this pane stays in its shutdown state.
             m_cancellationSource.Cancel();
 
-            Monitor.Enter(m_shutdownSynchronization);
+            // The loader may be waiting in Invoke for this thread; its message is run meanwhile.
+            while (!Monitor.TryEnter(m_shutdownSynchronization, 10))
+                Application.DoEvents();
 
             foreach (Image image in lvRendertargets.LargeImageList.Images)
             {
