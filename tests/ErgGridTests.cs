@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using DBCommon;
 using Framealyzer;
 using Framealyzer.MainWindow;
@@ -111,6 +113,45 @@ namespace Tests
             });
             Assert.Equal(all.Count, values.Count);
             Assert.Equal(values.OrderBy(v => v), values);
+        }
+
+        [Fact]
+        public void ExportToAPlayerCarriesTheCheckedErgsAndTheCapture()
+        {
+            object grid = MetricsTests.Get(Main.Instance.InterfaceLayout, "m_ergGrid");
+            string player = Path.Combine(App.DataDirectory, "player.exe");
+            Select(ErgIds(2, 5));
+            // The grid's save button, then the save dialog as a user answers it: the player type and a path.
+            m_app.Later(() => ((ToolStripButton)MetricsTests.Get(grid, "toolStripButtonSave")).PerformClick());
+            Form dialog = m_app.WaitFor("Save As");
+            m_app.UI(() =>
+            {
+                List<Control> controls = Descendants(dialog).ToList();
+                controls.OfType<ComboBox>().Single(c => c.Items.Count == 2 && c.Items[1].ToString().Contains("*.exe")).SelectedIndex = 1;
+                controls.OfType<ComboBox>().Single(c => c.Text == "sample.d3d11").Text = player;
+                controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+            });
+            // The export writes a CSV beside the player, builds the player and deletes the CSV.
+            for (int i = 0; i < 100 && (!File.Exists(player) || File.Exists(player + ".csv")); i++)
+                Thread.Sleep(100);
+
+            // The footer's last field is the frame's size: the capture sits just before the footer.
+            byte[] built = File.ReadAllBytes(player);
+            byte[] capture = File.ReadAllBytes(Main.Cutie.CaptureFileName);
+            Assert.Equal((ulong)capture.Length, BitConverter.ToUInt64(built, built.Length - 8));
+            Assert.Equal(capture, built.Skip(built.Length - 28 - capture.Length).Take(capture.Length));
+            // The player, run as a user runs it, names the checked ergs with their calls from the capture.
+            Process run = Process.Start(new ProcessStartInfo("mono", "\"" + player + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            List<string> lines = run.StandardOutput.ReadToEnd().Split('\n').Where(l => l.StartsWith("Erg ")).ToList();
+            run.WaitForExit();
+            Assert.Equal(0, run.ExitCode);
+            List<List<string>> calls = CallsPerErg(out _);
+            Assert.Equal(new[] { "Erg 2", calls[2].Last(), "Erg 5", calls[5].Last() }, lines.SelectMany(l => new[] { l.Substring(0, 5), l.Split(' ')[4].Split('(')[0] }));
+        }
+
+        private static IEnumerable<Control> Descendants(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
         }
 
         [Fact]

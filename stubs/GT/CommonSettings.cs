@@ -127,10 +127,10 @@ namespace GT
             return dir;
         }
 
-        // The program's own folder, with a trailing separator.
+        // The program's own folder (where this library lies beside it), with a trailing separator.
         public string GetInstallationDirectory()
         {
-            return AppDomain.CurrentDomain.BaseDirectory;
+            return Path.GetDirectoryName(typeof(CommonSettings).Assembly.Location) + Path.DirectorySeparatorChar;
         }
     }
 }
