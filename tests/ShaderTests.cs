@@ -72,6 +72,12 @@ namespace Tests
                 box.Text = box.Text.Replace("return ", "float4 c = Albedo.Sample(Linear, uv);\n    return c * ");
                 presenter.Apply();
             });
+            // The edit's notification comes after the apply: the toolbar's Revert lights and the
+            // tab's own Revert stays on.
+            for (int i = 0; i < 50 && !m_app.UI(() => StateTests.RevertEnabled()); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(300);
+            Assert.True(m_app.UI(() => OpenTests.Field<Button>(tab, "revertButton").Enabled));
             ID edited = Bound(ergs[0], ShaderStage.Pixel);
             Assert.NotEqual(textured, edited);
             Assert.Equal(edited, Bound(ergs[1], ShaderStage.Pixel));
@@ -87,6 +93,11 @@ namespace Tests
             m_app.UI(() => presenter.SelectShader(edited));
             m_app.UI(() => presenter.RevertShader());
             Assert.Equal(textured, Bound(ergs[0], ShaderStage.Pixel));
+            // The capture's shader bound again: nothing differs from the capture, the toolbar's Revert goes out.
+            Assert.True(Main.Cutie.EverythingIsTheOriginalVersion);
+            for (int i = 0; i < 50 && m_app.UI(() => StateTests.RevertEnabled()); i++)
+                Thread.Sleep(100);
+            Assert.False(m_app.UI(() => StateTests.RevertEnabled()));
             Assert.Equal(before, ShownTime(presenter, textured, 0));
             m_app.UI(() => Main.Cutie.RevertAllModifications());
         }

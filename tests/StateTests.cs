@@ -73,7 +73,7 @@ namespace Tests
             return item.GridItems.Cast<GridItem>().SelectMany(i => new[] { i }.Concat(Rows(i)));
         }
 
-        private static bool RevertEnabled()
+        internal static bool RevertEnabled()
         {
             object toolBar = OpenTests.Field<object>(Main.Instance.InterfaceLayout, "m_toolBar");
             return OpenTests.Field<ToolStripButton>(toolBar, "toolStripButtonRevert").Enabled;

@@ -411,7 +411,8 @@ namespace Database
 
         /// <summary>
         /// Undoes every edit and experiment; the revert handlers are told, and the revert fires one
-        /// dirty notification like any change (the views and the MODIFIED metrics refresh on it).
+        /// dirty notification like any change (the views and the MODIFIED metrics refresh on it),
+        /// together with any edit's still on its way, after the hide-new-values handlers.
         /// </summary>
         public void RevertAllModifications()
         {
@@ -421,9 +422,33 @@ namespace Database
                 handlers = m_revertHandlers.ToArray();
             foreach (EventHandler h in handlers)
                 h(this, EventArgs.Empty);
-            foreach (EventHandler h in HideHandlers())
-                h(this, EventArgs.Empty);
-            RaiseLiaisonsDirty();
+            LiaisonsChanged();
+        }
+
+        int m_dirtyPending;
+
+        /// <summary>
+        /// Changes come in bursts (an applied shader is set in every erg that uses it; a revert follows
+        /// edits): like the server, the program is told once, a moment after the burst, when the
+        /// caller's own work on the change is done. When the burst leaves nothing modified (a revert,
+        /// or an edit set back by hand) the views first hide their new metric values; the dirty
+        /// notification that follows is then taken as that revert.
+        /// </summary>
+        internal void LiaisonsChanged()
+        {
+            if (Interlocked.Exchange(ref m_dirtyPending, 1) == 1)
+                return;
+            LiaisonsBase.Later(() =>
+            {
+                Thread.Sleep(100);
+                Interlocked.Exchange(ref m_dirtyPending, 0);
+                if (EverythingIsTheOriginalVersion)
+                {
+                    foreach (EventHandler h in HideHandlers())
+                        h(this, EventArgs.Empty);
+                }
+                RaiseLiaisonsDirty();
+            });
         }
 
         public void RegisterOnRevertHandler(EventHandler handler)

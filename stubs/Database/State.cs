@@ -29,7 +29,6 @@ namespace Database.Liaisons
         internal RENDERING_OVERRIDES Overrides;
         internal readonly List<CUSTOM_RENDERING_MODES> Modes = new List<CUSTOM_RENDERING_MODES>();
         internal Color HighlightColor = Color.Magenta;
-        internal bool Modified;
         StateComponent[] m_components;
 
         internal State(FrameDB db, CaptureErg erg, bool original)
@@ -62,8 +61,33 @@ namespace Database.Liaisons
             Overrides = 0;
             lock (Modes)
                 Modes.Clear();
-            Modified = false;
             Dirty = false;
+        }
+
+        /// <summary>True while something differs from the capture: a value, a shader, an override or a
+        /// mip limit (setting a shader or value back to the capture's makes it false again).</summary>
+        internal bool Modified
+        {
+            get
+            {
+                if (IsOriginal || Erg == null)
+                    return false;
+                if (Overrides != 0 || MaxMips.Count > 0)
+                    return true;
+                List<string> codes = Stages.Codes(Db.Capture);
+                for (int i = 0; i < codes.Count; i++)
+                {
+                    uint id;
+                    Erg.Shaders.TryGetValue(codes[i], out id);
+                    if (Shaders[i] != id)
+                        return true;
+                }
+                CaptureState st;
+                var captured = Erg.State != 0 && Db.Capture.States.TryGetValue(Erg.State, out st)
+                    ? st.Values : new List<KeyValuePair<string, string>>();
+                return Values.Any(v => v.Value != captured.Where(c => string.Equals(c.Key, v.Key, StringComparison.OrdinalIgnoreCase))
+                    .Select(c => c.Value).DefaultIfEmpty("").First());
+            }
         }
 
         /// <summary>Setting it asks for the metrics to be worked out again.</summary>
@@ -74,21 +98,19 @@ namespace Database.Liaisons
             {
                 m_dirty = value;
                 if (value)
-                    Db.RaiseLiaisonsDirty();
+                    Db.LiaisonsChanged();
             }
         }
         bool m_dirty;
 
         internal uint ErgId { get { return Erg == null ? 0u : Erg.Id; } }
 
-        /// <summary>A change was made: mark modified and tell the program (from a worker thread).</summary>
+        /// <summary>A change was made: tell the program (from a worker thread).</summary>
         internal void Changed()
         {
             if (IsOriginal)
                 return;
-            Modified = true;
             Dirty = true;
-            Db.RaiseLiaisonsDirty();
         }
 
         public StateComponent[] GetComponents()
@@ -328,7 +350,6 @@ namespace Database.Liaisons
                 if (s.IsOriginal)
                     return;
                 s.Values[m_key] = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
-                s.Modified = true;
                 OnValueChanged(component, EventArgs.Empty);
             }
         }
