@@ -29,7 +29,20 @@ namespace Tests
             Framealyzer.Properties.Settings.Default.Reset();
             Program.MainForm = null;
             // The command line copies the sample into the data directory, where the open path looks.
-            m_thread = new Thread(() => StartTests.RunMain("/testmode", "/localfile", Sample("sample.d3d11.gpa_frame")));
+            m_thread = new Thread(() =>
+            {
+                // Mono sends every window's synchronization-context work to the thread of the first
+                // control made in the process; a test that started the program on a thread now ended
+                // would leave it dead. The program's one window thread is this one.
+                FieldInfo marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+                if (marshal != null)
+                {
+                    Control control = new Control();
+                    control.CreateControl();
+                    marshal.SetValue(null, control);
+                }
+                StartTests.RunMain("/testmode", "/localfile", Sample("sample.d3d11.gpa_frame"));
+            });
             m_thread.SetApartmentState(ApartmentState.STA);
             m_thread.Start();
             // Main_Load has run once the layout is there.

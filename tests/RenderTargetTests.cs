@@ -78,7 +78,7 @@ namespace Tests
                 return new Bitmap(file);
         }
 
-        [Fact(Skip = "Hangs now and then in MainStage.GetBufferPlaybackRequestHashForBuffer, which waits for the buffer's playback (see the issue notes)")]
+        [Fact]
         public void PixelHistoryOfAPixelListsTheErgsWhoseRectHoldsIt()
         {
             MainLayout layout = Main.Instance.InterfaceLayout;

@@ -76,6 +76,22 @@ namespace Tests
                 int pixels = Array.IndexOf(lines[0].Split(','), "PixelsWritten");
                 Assert.Equal(new[] { "0.2", "0.3" }, lines.Skip(1).Select(l => l.Split(',')[0]));
                 Assert.Equal(new[] { "480", "780" }, lines.Skip(1).Select(l => l.Split(',')[pixels]));
+
+                // Every erg, copies too, has state; a run of ergs on one target gives one image, after its last erg.
+                m_app.UI(() => ((RichTextBox)Field(console, "rtbOutput")).Clear());
+                console.Python.RunPythonCode("capuchin.GetAllRenderTargets(False)");
+                output = m_app.UI(() => ((RichTextBox)Field(console, "rtbOutput")).Text).Replace("\r", "");
+                List<string> records = RenderTargetTests.ErgLines("sample.d3d11.gpa_frame");
+                var expected = new List<string>();
+                for (int i = 0; i < records.Count; i++)
+                {
+                    string rt = RenderTargetTests.Field(records[i], "rt");
+                    int next = records.FindIndex(i + 1, l => RenderTargetTests.Field(l, "rt") != null);
+                    if (rt != null && (next < 0 || RenderTargetTests.Field(records[next], "rt") != rt))
+                        expected.Add("rtID: " + rt + "; ergID: " + (uint)ergs[i] + ";");
+                }
+                Assert.Contains("expecting " + expected.Count + " render targets\n", output);
+                Assert.Equal(expected, output.Split('\n').Where(l => l.StartsWith("rtID: ")));
             }
             finally
             {

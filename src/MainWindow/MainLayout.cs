@@ -56,6 +56,8 @@ namespace Framealyzer.MainWindow
         {
             controlsToInitialize = new List<IControl>();
             Dock = DockStyle.Fill;
+            // Sized like the main window, so its parts are not squeezed below nothing before it is shown.
+            Size = new System.Drawing.Size(1280, 900);
 
             // The tracker must run before the parts that ask it for a client are made.
             m_statusStrip = new StatusStrip();
@@ -199,8 +201,8 @@ namespace Framealyzer.MainWindow
         {
             control.Dock = DockStyle.Fill;
             TabPage page = new TabPage(caption);
-            page.Controls.Add(control);
             m_tabControl.TabPages.Add(page);
+            page.Controls.Add(control);
             m_tabs[tab] = control;
             m_tabPages[tab] = page;
             if (controlsToInitialize != null)

@@ -186,7 +186,8 @@ namespace Database.Elements
                 switch (Call.Erg.Kind)
                 {
                     case "CLEAR": return CALL_SUB_TYPE.CLEAR;
-                    case "COPY": return CALL_SUB_TYPE.ERG_StretchRect;
+                    // Of the copies, only D3D9's StretchRect has a sub type (the not-a-draw tab's).
+                    case "COPY": return n.Equals("StretchRect", StringComparison.OrdinalIgnoreCase) ? CALL_SUB_TYPE.ERG_StretchRect : CALL_SUB_TYPE.NONE;
                 }
                 if (n.IndexOf("Dispatch", StringComparison.OrdinalIgnoreCase) >= 0)
                     return CALL_SUB_TYPE.COMPUTE;

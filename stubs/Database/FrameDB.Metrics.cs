@@ -356,10 +356,15 @@ namespace Database
             Unsubscribe(true, callback, version);
         }
 
+        /// <summary>At a file's cleanup: the closing views' other notifications (new values hidden,
+        /// dirty liaisons) go too.</summary>
         public void UnSubscribeToAllMetricNotifications()
         {
             lock (m_subscriptions)
                 m_subscriptions.Clear();
+            lock (m_hideHandlers)
+                m_hideHandlers.Clear();
+            DirtyLiaisonsNotifications = null;
         }
 
         void NotifyMetricSubscribers(VERSION version)

@@ -27,7 +27,8 @@ namespace Database
         Dictionary<uint, State> m_stateOfErg;
         List<KeyValuePair<string, List<string>>> m_stateGroups;
 
-        /// <summary>One state block per draw and clear (in erg order), each with its own liaison.</summary>
+        /// <summary>One state block per erg, copies too (the program takes every erg to have one), in erg
+        /// order, each with its own liaison.</summary>
         void BuildStateBlocks()
         {
             lock (m_liaisonLock)
@@ -38,8 +39,6 @@ namespace Database
                 var map = new Dictionary<uint, State>();
                 foreach (CaptureErg e in Capture.Ergs)
                 {
-                    if (e.Kind == "COPY")
-                        continue;
                     var liaison = new State(this, e, false);
                     blocks.Add(new StateBlock((ID)(StateBlockIdBase + (uint)e.Index), liaison, new State(this, e, true)));
                     map[e.Id] = liaison;

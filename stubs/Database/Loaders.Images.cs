@@ -231,7 +231,9 @@ namespace Database.Liaisons
                 m_flags.TryGetValue(e.Id, out flags);
                 if (e.Kind == "COPY")
                 {
-                    if (type == RENDER_TARGET_TYPE.COLOR)
+                    // A copy has a state block too, so a "don't draw" experiment can leave it out.
+                    ErgEdit edit = m_db.GetErgEdit(e.Id, m_version);
+                    if (type == RENDER_TARGET_TYPE.COLOR && (edit == null || !edit.DrawNothing))
                         Copy(e, t, px, i);
                     continue;
                 }

@@ -17,9 +17,6 @@ namespace Framealyzer.MainWindow.Tabs {
 
         public Shaders2() {
             this.InitializeComponent();
-            // Mono loses the anchored panels' places once a (new, 200x100) tab page squeezes them
-            // below nothing, which hid the buttons under the code; keep room for them.
-            this.MinimumSize = new System.Drawing.Size( 460, 120 );
             this.m_shaderSelector = new ShaderSelectionGrid( this.panelShaderList );
             this.m_codeLeft = new CodeView( this.codePanel );
             this.m_presenter = new ShadersPresenter( this, new ShaderErgRelations() );
