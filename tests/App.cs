@@ -44,6 +44,8 @@ namespace Tests
                 StartTests.RunMain("/testmode", "/localfile", Sample("sample.d3d11.gpa_frame"));
             });
             m_thread.SetApartmentState(ApartmentState.STA);
+            // A window left open by a failed test must not keep the runner from ending.
+            m_thread.IsBackground = true;
             m_thread.Start();
             // Main_Load has run once the layout is there.
             for (int i = 0; i < 600 && (Program.MainForm == null || Program.MainForm.InterfaceLayout == null); i++)
