@@ -7,11 +7,9 @@ export MONO_IOMAP=all
 if [ -z "${DISPLAY:-}" ]; then
     Xvfb :97 -screen 0 1920x1200x24 >/dev/null 2>&1 &
     XVFB_PID=$!
+    trap 'kill $XVFB_PID' EXIT
     export DISPLAY=:97
     sleep 2
-    # Without a window manager Mono now and then waits forever for a window's unmap.
-    twm >/dev/null 2>&1 &
-    trap "kill $! $XVFB_PID" EXIT
 fi
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e

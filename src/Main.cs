@@ -900,7 +900,7 @@ namespace Framealyzer
             m_mainLayout.Parent = this;
 
             if (!TestMode)
-                WantToOpenCaptureFile();
+                this.Shown += delegate { WantToOpenCaptureFile(); };
         }
 
         /// <summary>
