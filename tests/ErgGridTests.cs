@@ -69,13 +69,17 @@ namespace Tests
             return ergs;
         }
 
-        private static double MetricValue(ErgDetails tab, string metric)
+        private static RTLTreeNode MetricRow(ErgDetails tab, string metric)
         {
             RichTreeList list = (RichTreeList)MetricsTests.Get(tab, "detailsList");
             // Each metric row carries its metric's ID.
             ID id = Main.Cutie.MetricInfoUser.Single(m => m.Name == metric).Id;
-            RTLTreeNode row = list.AllNodes.Single(n => n.Tag is ID && (ID)n.Tag == id);
-            return double.Parse(row.SubItems[1].Text, NumberStyles.Any, CultureInfo.CurrentCulture);
+            return list.AllNodes.Single(n => n.Tag is ID && (ID)n.Tag == id);
+        }
+
+        private static double MetricValue(ErgDetails tab, string metric)
+        {
+            return double.Parse(MetricRow(tab, metric).SubItems[1].Text, NumberStyles.Any, CultureInfo.CurrentCulture);
         }
 
         [Fact]
@@ -187,6 +191,11 @@ namespace Tests
             }
             Assert.Equal(primitives[3] + primitives[4], selected);
             Assert.Equal(primitives.Sum(), m_app.UI(() => MetricValue(frame, "Primitives")));
+
+            // A row is named by its metric and units; the status line counts the selected ergs.
+            Assert.Equal("Primitives (primitives)", m_app.UI(() => MetricRow(details, "Primitives").Text));
+            string status = m_app.UI(() => ((ToolStripStatusLabel)MetricsTests.Get(details, "m_statusLabel")).Text);
+            Assert.StartsWith("The 2 of " + primitives.Count + " ERGs does not modify GPU state", status);
         }
     }
 }

@@ -114,6 +114,9 @@ namespace Tests
             }
             Assert.Equal(new[] { 0, 2, 5 }, expected);
             Assert.Equal(expected, ergs);
+            // The summary names the pixel, its touches and the ergs asked of (the scene target's run, 0 to 5).
+            TextBox summary = (TextBox)MetricsTests.Get(layout.GetTab(MainLayout.Tab.PixelHistory), "textRenderTarget");
+            Assert.Equal("Pixel (10, 10): Touched 3 times in the range of ERGs 0 to 5.", m_app.UI(() => summary.Text));
 
             // Select makes them the selection.
             Assert.True(tabs.AttemptPixelHistorySelectErgs());

@@ -6,6 +6,7 @@ using Database.Elements;
 using Database.Liaisons;
 using DBCommon;
 using Framealyzer;
+using Framealyzer.Internals;
 using Framealyzer.MainWindow;
 using Framealyzer.MainWindow.Tabs;
 using Framealyzer.MainWindow.Tabs.ShaderConstantsControls;
@@ -133,6 +134,32 @@ namespace Tests
             ShaderCodeBody shown = OpenTests.Field<ShaderCodeBody>(OpenTests.Field<object>(tab, "m_codeLeft"), "m_ShaderCode");
             Assert.Contains(shown.ILLines, l => l.Timing > 0);
             m_app.UI(() => tab.SourceFormat = ShaderCodeFormat.ShaderCodeFormat_HLSL);
+        }
+
+        [Fact]
+        public void ReplaceFileLoadsTheFileChosenInItsDialog()
+        {
+            Shaders2 tab = (Shaders2)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.Shaders);
+            ShadersPresenter presenter = OpenTests.Field<ShadersPresenter>(tab, "m_presenter");
+            List<ID> ergs = StateTests.ErgIds(2);
+            StateTests.Select(m_app, ergs);
+            m_app.UI(() => new TestTabInterface(Main.Instance.InterfaceLayout).SelectTab(MainLayout.Tab.Shaders));
+            m_app.UI(() => presenter.SelectShader(Bound(ergs[0], ShaderStage.Pixel)));
+            string file = System.IO.Path.Combine(App.DataDirectory, "replacement.hlsl");
+            System.IO.File.WriteAllText(file, "float4 main() : SV_Target { return 1; } // from the file\n");
+
+            // The dialog lists the HLSL files and all files; the chosen file fills the code view.
+            m_app.Later(() => OpenTests.Field<Button>(tab, "fileButton").PerformClick());
+            Form dialog = m_app.WaitFor("Open");
+            m_app.UI(() =>
+            {
+                All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+            });
+            for (int i = 0; i < 50 && !m_app.UI(() => All(tab).OfType<RichTextBox>().Single().Text).Contains("from the file"); i++)
+                Thread.Sleep(100);
+            Assert.Contains("from the file", m_app.UI(() => All(tab).OfType<RichTextBox>().Single().Text));
+            m_app.UI(() => presenter.UndoEdits());
         }
 
         [Fact]
