@@ -162,6 +162,43 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void WorkingViewDeliversTheThumbnailsOfEachSelection()
+        {
+            try
+            {
+                // As /enableworkingview does: the layout made at the next open holds the Work Items tab.
+                Program.LaunchArgs.enable_working_view = true;
+                m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
+                WorkingView view = Find<WorkingView>(Main.Instance.InterfaceLayout);
+                ListView thumbnails = Find<WorkingView.SquareSelectionListView>(view);
+
+                // One thumbnail per render-target region that the selection reaches (the scene
+                // target's, ergs 0 to 5, at its last erg), then the frame buffer's: for erg 2, for
+                // erg 3, and for all ergs.
+                foreach (int[] selection in new[] { new[] { 2 }, new[] { 3 }, Enumerable.Range(0, 9).ToArray() })
+                {
+                    ListViewItem[] before = m_app.UI(() => thumbnails.Items.Cast<ListViewItem>().ToArray());
+                    Select(selection);
+                    // Each thumbnail is replaced when the selection's set is made, and again when its image comes.
+                    ListViewItem[] items = before;
+                    for (int i = 0; i < 100 && (items.Length == 0 || items.Intersect(before).Any() || items.Any(it => it.SubItems[1].Text == "(loading)")); i++)
+                    {
+                        Thread.Sleep(100);
+                        items = m_app.UI(() => thumbnails.Items.Cast<ListViewItem>().ToArray());
+                    }
+                    Assert.Equal(2, items.Length);
+                    Assert.All(items, it => Assert.NotEqual("(loading)", it.SubItems[1].Text));
+                }
+            }
+            finally
+            {
+                Program.LaunchArgs.enable_working_view = false;
+                Select();
+                m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
+            }
+        }
+
         internal static string Hex(Color c)
         {
             return string.Format("{0:X2}{1:X2}{2:X2}", c.R, c.G, c.B);

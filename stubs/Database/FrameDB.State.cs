@@ -26,6 +26,7 @@ namespace Database
         List<StateBlock> m_stateBlocks;
         Dictionary<uint, State> m_stateOfErg;
         List<KeyValuePair<string, List<string>>> m_stateGroups;
+        readonly Dictionary<uint, Resource> m_resources = new Dictionary<uint, Resource>();
 
         /// <summary>One state block per erg, copies too (the program takes every erg to have one), in erg
         /// order, each with its own liaison.</summary>
@@ -173,13 +174,25 @@ namespace Database
 
         public void GetResources(List<ID> ids, ResourcesCallback done)
         {
-            var list = ids.Where(id => Capture.Objects.ContainsKey(id)).Select(id => new Resource((int)(uint)id)).ToList();
+            var list = ids.Where(id => Capture.Objects.ContainsKey(id)).Select(ResourceOf).ToList();
             LiaisonsBase.Later(() => done(list));
         }
 
         public Resource GetResourceElementByIdButNotNecessarilyTheContents(ID id)
         {
-            return Capture.Objects.ContainsKey(id) ? new Resource((int)(uint)id) : null;
+            return Capture.Objects.ContainsKey(id) ? ResourceOf(id) : null;
+        }
+
+        /// <summary>One object per resource, as the library hands out (callers compare them by reference).</summary>
+        Resource ResourceOf(ID id)
+        {
+            lock (m_resources)
+            {
+                Resource r;
+                if (!m_resources.TryGetValue(id, out r))
+                    m_resources[id] = r = new Resource((int)(uint)id);
+                return r;
+            }
         }
 
         /// <summary>

@@ -479,10 +479,11 @@ namespace Database.Liaisons
                 m_cancelled.Add(requestId);
         }
 
+        /// <summary>CancelPlayback(id) drops the requests made before request id; -1 drops all.</summary>
         bool IsCancelled(long requestId)
         {
             lock (m_cancelled)
-                return m_cancelled.Contains(requestId) || m_cancelled.Contains(-1);
+                return m_cancelled.Any(c => requestId < c) || m_cancelled.Contains(-1);
         }
 
         public void PlaybackToGenerateRenderTargets(Database.IO.RenderTargetRequest request, RenderTargetReadyCallback ready)
