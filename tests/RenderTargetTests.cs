@@ -115,6 +115,13 @@ namespace Tests
             Assert.Equal(new[] { 0, 2, 5 }, expected);
             Assert.Equal(expected, ergs);
 
+            // The overdraw buffer counts their draws there, in the red channel that its hover label reads.
+            int draws = expected.Count(i => lines[i].StartsWith("DRAW "));
+            stage.GetBufferPlaybackRequestHashForBuffer(3);
+            stage.SelectBuffer(3);
+            Assert.Equal(draws, m_app.UI(() => Find<ImageViewer.mainImagePanel>((Control)stage).GetCurrentImage.GetPixel(x, y).R));
+            stage.SelectBuffer(0);
+
             // Select makes them the selection.
             Assert.True(tabs.AttemptPixelHistorySelectErgs());
             Main.ErgManager.WaitUntilNotificationsProcessed();

@@ -332,7 +332,6 @@ namespace Database.Liaisons
             CaptureTarget t = Cap.Targets[target];
             int w = t.Width, h = t.Height;
             var rgba = new byte[w * h * 4];
-            int max = type == RENDER_TARGET_TYPE.OVERDRAW ? Math.Max(1, px.Max()) : 1;
             hash = 17;
             for (int i = 0; i < px.Length; i++)
             {
@@ -351,7 +350,7 @@ namespace Database.Liaisons
                         r = g = b = (byte)Math.Max(0, Math.Min(255, px[i]));
                         break;
                     default:
-                        r = g = b = (byte)(px[i] * 255 / max);
+                        r = g = b = (byte)Math.Min(255, px[i]);     // the count, as the viewer reads it
                         break;
                 }
                 rgba[i * 4] = r;
