@@ -227,6 +227,9 @@ namespace Database.Liaisons
                 CaptureErg e = Cap.Ergs[i];
                 if (!Writes(e, target))
                     continue;
+                // A custom depth clear keeps the erg's depth work and leaves its colour out (hidden).
+                if (type == RENDER_TARGET_TYPE.COLOR && HasMode(e, CUSTOM_RENDERING_MODES.CUSTOM_DEPTH_CLEAR))
+                    continue;
                 uint flags;
                 m_flags.TryGetValue(e.Id, out flags);
                 if (e.Kind == "COPY")
