@@ -102,6 +102,10 @@ namespace Tests
                 heights = m_app.UI(() => ((List<List<gpaBarGraph.GraphDataPoint>>)Get(Get(ergGraph, "m_barGraph"), "m_seriesY"))[0].Select(p => p.dataValue).ToList());
             }
             Assert.Equal(PrimitivesFromCapture(), heights);
+            // The first erg, a clear, has the graph's Clear bar type.
+            object graph = Get(ergGraph, "m_barGraph");
+            int type = m_app.UI(() => ((List<List<gpaBarGraph.GraphDataPoint>>)Get(graph, "m_seriesY"))[0][0].type);
+            Assert.Equal("Clear", m_app.UI(() => ((List<gpaBarGraph.BarTypeProperties>)Get(graph, "m_types"))[type].name));
 
             // A drag over bars 2..3 selects those ergs; a selection made elsewhere shows in the graph.
             SelectBars(ergGraph, 2, 3);

@@ -48,17 +48,18 @@ namespace DBCommon
         Type_CallLogMarker = 2,
     }
 
+    /// <summary>An erg's bar type too: numbered as the bar graphs' type lists are (Other, Draw, Clear, ..., Dispatch 8, StretchRect 10).</summary>
     public enum CALL_SUB_TYPE
     {
         NONE = 0,
         DRAW,
         Draw = DRAW,
         ClientDraw = DRAW,
-        DRAW_INDIRECT,
         CLEAR,
-        COMPUTE,
+        COMPUTE = 8,
         CALL_SUB_COMPUTE = COMPUTE,
-        ERG_StretchRect,
+        ERG_StretchRect = 10,
+        DRAW_INDIRECT,
         PRESENT,
         SET_RENDER_TARGET,
         SHADER_MANIPULATION,

@@ -108,15 +108,15 @@ namespace Database.Elements
         DEPTH_STENCIL_AVAILABLE = 4,
     }
 
-    /// <summary>Bar types of the per-stage parts of an erg's bar (after the CALL_SUB_TYPE values).</summary>
+    /// <summary>Bar types of the per-stage parts of an erg's bar: the VS, PS, GS, HS, DS and CS entries of the bar graphs' type lists.</summary>
     public enum GraphSubCallTypes
     {
-        RenderTVertex_CUSTOM = 100,
-        RenderTGeometry_Hull_CUSTOM,
-        RenderTGeometry_Domain_CUSTOM,
-        RenderTGeometry_CUSTOM,
-        RenderTPixel_CUSTOM,
-        RenderTCompute_CUSTOM,
+        RenderTVertex_CUSTOM = 3,
+        RenderTGeometry_Hull_CUSTOM = 6,
+        RenderTGeometry_Domain_CUSTOM = 7,
+        RenderTGeometry_CUSTOM = 5,
+        RenderTPixel_CUSTOM = 4,
+        RenderTCompute_CUSTOM = 9,
     }
 
     /// <summary>The API-specific side of a call (or the name of a region).</summary>
