@@ -227,6 +227,9 @@ namespace Database.Liaisons
                 CaptureErg e = Cap.Ergs[i];
                 if (!Writes(e, target))
                     continue;
+                // A custom depth clear keeps the erg's depth work and leaves its colour out (hidden).
+                if (type == RENDER_TARGET_TYPE.COLOR && HasMode(e, CUSTOM_RENDERING_MODES.CUSTOM_DEPTH_CLEAR))
+                    continue;
                 uint flags;
                 m_flags.TryGetValue(e.Id, out flags);
                 if (e.Kind == "COPY")
@@ -332,7 +335,6 @@ namespace Database.Liaisons
             CaptureTarget t = Cap.Targets[target];
             int w = t.Width, h = t.Height;
             var rgba = new byte[w * h * 4];
-            int max = type == RENDER_TARGET_TYPE.OVERDRAW ? Math.Max(1, px.Max()) : 1;
             hash = 17;
             for (int i = 0; i < px.Length; i++)
             {
@@ -351,7 +353,7 @@ namespace Database.Liaisons
                         r = g = b = (byte)Math.Max(0, Math.Min(255, px[i]));
                         break;
                     default:
-                        r = g = b = (byte)(px[i] * 255 / max);
+                        r = g = b = (byte)Math.Min(255, px[i]);     // the count, as the viewer reads it
                         break;
                 }
                 rgba[i * 4] = r;
@@ -479,10 +481,11 @@ namespace Database.Liaisons
                 m_cancelled.Add(requestId);
         }
 
+        /// <summary>CancelPlayback(id) drops the requests made before request id; -1 drops all.</summary>
         bool IsCancelled(long requestId)
         {
             lock (m_cancelled)
-                return m_cancelled.Contains(requestId) || m_cancelled.Contains(-1);
+                return m_cancelled.Any(c => requestId < c) || m_cancelled.Contains(-1);
         }
 
         public void PlaybackToGenerateRenderTargets(Database.IO.RenderTargetRequest request, RenderTargetReadyCallback ready)
