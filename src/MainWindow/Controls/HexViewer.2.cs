@@ -77,9 +77,6 @@ namespace Framealyzer.MainWindow.Controls
 
             if (m_currentDisplay != null)
             {
-                newDisplay.Stride = m_currentDisplay.Stride;
-                newDisplay.Display = m_currentDisplay.Display;
-
                 // The stride maximum is only capped to the data length when a display was already
                 // shown; the first call keeps the designer maximum.
                 if (data.Length >= MAX_STRIDE)
@@ -92,6 +89,10 @@ namespace Framealyzer.MainWindow.Controls
                     // then raises the minimum to match.
                     nudStride.Maximum = data.Length;
                 }
+
+                // Read after the cap, which clamps the shown stride to the data length.
+                newDisplay.Stride = m_currentDisplay.Stride;
+                newDisplay.Display = m_currentDisplay.Display;
             }
             ShowData(newDisplay);
         }

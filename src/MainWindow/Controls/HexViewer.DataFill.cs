@@ -232,10 +232,10 @@ namespace Framealyzer.MainWindow.Controls
             if (firstBlock)
             {
                 dataGridHex.AutoResizeColumns();
-                // Auto-resizing widens the hidden hex column again, so it is zeroed a second time
-                // here.
+                // Auto-resizing must not bring the hidden hex column back, so it is hidden a
+                // second time here.
                 if (!m_currentDisplay.ShowRawBytes)
-                    dataGridHex.Columns[1].Width = 0;
+                    dataGridHex.Columns[1].Visible = false;
             }
         }
 
@@ -298,8 +298,9 @@ namespace Framealyzer.MainWindow.Controls
 
             if (!m_currentDisplay.ShowRawBytes)
             {
-                // The column is kept with zero width so that column indices stay fixed.
-                dataGridHex.Columns[1].Width = 0;
+                // The column is kept, hidden, so that column indices stay fixed (a width of 0 is
+                // below its minimum width and throws).
+                dataGridHex.Columns[1].Visible = false;
             }
 
             foreach (DataGridViewColumn c in dataGridHex.Columns)
