@@ -176,7 +176,8 @@ namespace Database
                         texBytes += 2 * 2 * 4 * tex.Faces;
                         continue;
                     }
-                    int firstMip = edit != null && edit.MaxMip > 0 ? Math.Min(edit.MaxMip, tex.Mips - 1) : 0;
+                    int maxMip;
+                    int firstMip = edit != null && edit.MaxMips.TryGetValue(id, out maxMip) && maxMip > 0 ? Math.Min(maxMip, tex.Mips - 1) : 0;
                     for (int m = firstMip; m < tex.Mips; m++)
                         texBytes += Math.Max(tex.Width >> m, 1) * (double)Math.Max(tex.Height >> m, 1) * Math.Max(tex.Depth >> m, 1) * 4 * tex.Faces;
                 }

@@ -14,7 +14,7 @@ namespace Database
     internal class ErgEdit
     {
         public bool DrawNothing, Scissor1x1, SimplePixelShader, Textures2x2;
-        public int MaxMip = -1;
+        public Dictionary<uint, int> MaxMips;
         /// <summary>Per stage code (VS..CS): the length of the shader bound now, where it differs.</summary>
         public Dictionary<string, int> ShaderLength = new Dictionary<string, int>();
     }
@@ -141,7 +141,7 @@ namespace Database
                 Scissor1x1 = (s.Overrides & RENDERING_OVERRIDES.MODIFIED_SCISSOR) != 0,
                 SimplePixelShader = (s.Overrides & RENDERING_OVERRIDES.REPLACED_PIXEL_SHADER) != 0,
                 Textures2x2 = (s.Overrides & RENDERING_OVERRIDES.REPLACED_TEXTURE) != 0,
-                MaxMip = s.MaxMips.Count == 0 ? -1 : s.MaxMips.Values.Min(),
+                MaxMips = new Dictionary<uint, int>(s.MaxMips),
             };
             List<string> codes = Stages.Codes(Capture);
             for (int i = 0; i < codes.Count; i++)
