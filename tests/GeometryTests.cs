@@ -15,8 +15,11 @@ namespace Tests
     [Collection("App")]
     public class GeometryTests
     {
+        private readonly App m_app;
+
         public GeometryTests(App app)
         {
+            m_app = app;
         }
 
         [Fact]
@@ -36,6 +39,37 @@ namespace Tests
             // The vertex stage streams out one xyzw position per index, in index order.
             float[] expected = indices.SelectMany(i => vertices.Skip(i * components).Take(components).Concat(new[] { 1f })).ToArray();
             Assert.Equal(expected, grabber.GetGeometryVertexData(erg, GeometryPipelineStage.VS));
+        }
+
+        [Fact]
+        public void D3D11ErgWithAGeometryShaderListsVertexAndGeometryStages()
+        {
+            // The sample with a geometry shader bound to its first draw, hull and domain shaders to its second.
+            string[] lines = File.ReadAllLines(App.Sample("sample.d3d11.gpa_frame"));
+            List<string> ergs = lines.Where(l => l.StartsWith("DRAW ") || l.StartsWith("CLEAR ") || l.StartsWith("COPY ")).ToList();
+            int first = ergs.FindIndex(l => l.StartsWith("DRAW "));
+            int second = ergs.FindIndex(first + 1, l => l.StartsWith("DRAW "));
+            int calls = Array.FindIndex(lines, l => l.StartsWith("CALL "));
+            IEnumerable<string> shaders = new[] { "GS", "HS", "DS" }.SelectMany((stage, i) => new[]
+            {
+                "SHADER id=" + (90 + i) + " stage=" + stage + " name=Main" + stage + " entry=main profile=" + stage.ToLowerInvariant() + "_5_0",
+                "void main() { }",
+                "ENDSHADER",
+            });
+            string capture = Path.Combine(App.DataDirectory, "geometry_shader.gpa_frame");
+            File.WriteAllLines(capture, lines.Take(calls).Concat(shaders).Concat(lines.Skip(calls)
+                .Select(l => l == ergs[first] ? l + " gs=90" : l == ergs[second] ? l + " hs=91 ds=92" : l)));
+            try
+            {
+                m_app.Open(capture);
+                GeometryGrabber grabber = new GeometryGrabber();
+                Assert.Equal(new List<GeometryPipelineStage> { GeometryPipelineStage.VS, GeometryPipelineStage.GS }, grabber.GetAvailableStages(first));
+                Assert.Equal(new List<GeometryPipelineStage> { GeometryPipelineStage.VS }, grabber.GetAvailableStages(second));
+            }
+            finally
+            {
+                m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
+            }
         }
 
         static string Buffer(string[] lines, string id)

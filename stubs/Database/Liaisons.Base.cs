@@ -176,7 +176,8 @@ namespace Database.Liaisons
         }
     }
 
-    /// <summary>Shader stages of each API, by the capture's stage codes (VS, HS, DS, GS, PS, CS).</summary>
+    /// <summary>Shader stages of each API in its slot order (GetShaders, GetShaderStage), by the capture's
+    /// stage codes (VS, HS, DS, GS, PS, CS).</summary>
     internal static class Stages
     {
         static readonly string[] s_all = { "VS", "HS", "DS", "GS", "PS", "CS" };
@@ -187,6 +188,8 @@ namespace Database.Liaisons
             {
                 case "D3D9": return new List<string> { "VS", "PS" };
                 case "D3D10": return new List<string> { "VS", "GS", "PS" };
+                // D3D11: D3D10's slots, then its own stages (the geometry code reads slot 1 as GS).
+                case "D3D11": return new List<string> { "VS", "GS", "PS", "HS", "DS", "CS" };
                 case "GLES": return new List<string> { "VS", "PS" };
                 default: return s_all.ToList();
             }

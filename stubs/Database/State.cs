@@ -167,7 +167,7 @@ namespace Database.Liaisons
             return Erg == null ? new List<ID>() : Erg.Textures.Select(t => (ID)t).ToList();
         }
 
-        /// <summary>One entry per shader stage in pipeline order; textures are bound to the pixel stage
+        /// <summary>One entry per shader stage in slot order; textures are bound to the pixel stage
         /// (the last stage with a shader when there is none), slot = position in tex=.</summary>
         public List<ResourceSlots> GetTextureSlots(ID texture)
         {
