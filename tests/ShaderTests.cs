@@ -122,6 +122,7 @@ namespace Tests
             m_app.UI(() => presenter.UndoEdits());
 
             // Profiling: per-line times in the code view, and the total.
+            m_app.UI(() => Main.Instance.InterfaceLayout.SelectTab(MainLayout.Tab.Shaders));
             m_app.UI(() => presenter.SelectShader(textured));
             // The sample's IL has no #line debug information: the tab warns and times the IL.
             Program.MainForm.BeginInvoke(new System.Func<bool>(presenter.Profile));
@@ -132,6 +133,17 @@ namespace Tests
             Assert.StartsWith("Total shader time", m_app.UI(() => total.Text));
             ShaderCodeBody shown = OpenTests.Field<ShaderCodeBody>(OpenTests.Field<object>(tab, "m_codeLeft"), "m_ShaderCode");
             Assert.Contains(shown.ILLines, l => l.Timing > 0);
+            // The code view's margin shows each timed line's cost beside it.
+            var margin = new Dictionary<int, string>();
+            var editor = m_app.UI(() => All(tab).OfType<ActiproSoftware.SyntaxEditor.SyntaxEditor>().Single());
+            m_app.UI(() => editor.UserMarginPaint += (s, e) => margin[e.DocumentLineIndex] = e.Text);
+            for (int i = 0; i < 50 && margin.Count == 0; i++)
+            {
+                Thread.Sleep(100);
+                m_app.UI(() => editor.Controls.OfType<Panel>().Single().Refresh());
+            }
+            var timed = shown.ILLines.Select((l, i) => new { l.Timing, i }).Where(l => l.Timing > 0).ToList();
+            Assert.Equal(timed.Select(l => string.Format("{0,7:0.00}", l.Timing)), timed.Select(l => margin.ContainsKey(l.i) ? margin[l.i] : null));
             m_app.UI(() => tab.SourceFormat = ShaderCodeFormat.ShaderCodeFormat_HLSL);
         }
 

@@ -115,7 +115,7 @@ namespace Framealyzer.MainWindow.Tabs {
             // OverrideApplied states. Profiled and EditsProfiled enable file, settings and the
             // combo box without checking it.
             bool disableEdits = Database.GRAPHICS_API.DX9 == m_presenter.GraphicsApi;
-            m_codeLeft.ChangeShaderCodeViewState( viewState, disableEdits );
+            m_codeLeft.ChangeShaderCodeViewState( viewState, !disableEdits );
             switch( viewState ) {
                 case ViewState.Empty:
                     this.profileButton.Enabled = false;
