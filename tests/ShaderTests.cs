@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Database.Elements;
@@ -7,6 +12,7 @@ using Database.Liaisons;
 using DBCommon;
 using Framealyzer;
 using Framealyzer.MainWindow;
+using Framealyzer.MainWindow.Controls;
 using Framealyzer.MainWindow.Tabs;
 using Framealyzer.MainWindow.Tabs.ShaderConstantsControls;
 using Framealyzer.MainWindow.Tabs.ShadersControls.Model;
@@ -148,7 +154,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ShaderConstantsShowTheRegistersOfTheFile()
+        public void ShaderConstantsShowTheRegistersAndBuffersOfTheFiles()
         {
             try
             {
@@ -175,6 +181,29 @@ namespace Tests
             {
                 m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
             }
+
+            // D3D11: the hex view, in its place in the tab, shows the bytes of the buffer chosen (PerFrameCB).
+            StateTests.Select(m_app, StateTests.ErgIds(2, 3));
+            Main.Instance.InterfaceLayout.SelectTab(MainLayout.Tab.ShaderConstants);
+            ShaderConstantsView tab11 = (ShaderConstantsView)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.ShaderConstants);
+            StageView vs11 = m_app.UI(() => All(tab11).OfType<StageView>().Single(v => v.Name == "VS"));
+            HexViewer hex = m_app.UI(() => All(vs11).OfType<HexViewer>().Single());
+            ListView buffers = m_app.UI(() => All(vs11).OfType<ListView>().Single());
+            for (int i = 0; i < 50 && m_app.UI(() => buffers.Items.Count) == 0; i++)
+                Thread.Sleep(100);
+            m_app.UI(() => buffers.Items.Cast<ListViewItem>().Single(item => item.Text == "PerFrameCB").Selected = true);
+            string line = File.ReadLines(App.Sample("sample.d3d11.gpa_frame")).Single(l => l.StartsWith("BUFFER ") && l.Contains(" name=PerFrameCB "));
+            string bytes = string.Concat(Regex.Match(line, @" data=f:(\S+)").Groups[1].Value.Split(',')
+                .SelectMany(f => BitConverter.GetBytes(float.Parse(f, CultureInfo.InvariantCulture))).Select(b => b.ToString("X2")));
+            DataGridView grid = m_app.UI(() => All(hex).OfType<DataGridView>().Single());
+            string shown = null;
+            for (int i = 0; i < 50 && shown != bytes; i++)
+            {
+                Thread.Sleep(100);
+                shown = m_app.UI(() => string.Concat(grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value)).Replace(" ", ""));
+            }
+            Assert.Equal(bytes, shown);
+            Assert.True(m_app.UI(() => hex.Visible && hex.PointToScreen(Point.Empty) == hex.Parent.PointToScreen(hex.Location)));
         }
     }
 }

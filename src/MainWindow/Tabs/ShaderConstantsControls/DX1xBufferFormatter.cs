@@ -110,7 +110,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
         private void ShowData(byte[] dataToView, bool visible)
         {
             var parentControl = _dataView as UserControl;
-            if (parentControl != null && parentControl.InvokeRequired)
+            if (parentControl != null && parentControl.TopLevelControl.InvokeRequired)
             {
                 parentControl.BeginInvoke(new Action<byte[], bool>(ShowData),
                     new object[] { dataToView, visible });
