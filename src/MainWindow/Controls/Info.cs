@@ -117,7 +117,7 @@ namespace Framealyzer.MainWindow.Controls
 				// Bolding has to come after all text is appended, because assigning Text again
 				// would drop the formatting. Find selects only the first case-sensitive match of
 				// each heading.
-				using (Font oMyFont = new Font(textBoxSysInfo.Font.ToString(), 9, FontStyle.Bold))
+				Font oMyFont = new Font(textBoxSysInfo.Font.ToString(), 9, FontStyle.Bold);
 				{
 					foreach (string oSection in oLines)
 					{
