@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -16,7 +17,7 @@ namespace Tests
 {
     /// <summary>
     /// View→API Details: the window lists the calls of the sample capture, filters them, sets the
-    /// main selection and exports them.
+    /// main selection and exports them; it comes back where it was closed.
     /// </summary>
     [Collection("App")]
     public class ApiDetailsTests
@@ -121,6 +122,14 @@ namespace Tests
             Assert.Equal("Draw", Main.Cutie.GetErgs().Single(e => e.Id == strip.ErgId).MyLiaison.GetCall(false));
 
             Filter(window, "");
+
+            // Closed where the user moved it, the window comes back there when the next start makes it anew.
+            Point moved = new Point(40, 30);
+            m_app.UI(() => window.Location = moved);
+            m_app.UI(() => window.Close());
+            m_app.UI(() => typeof(Main).GetField("m_apiDetailsForm", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Main.Instance, null));
+            ApiDetails again = Open();
+            Assert.Equal(moved, m_app.UI(() => again.Location));
         }
 
         [Fact]

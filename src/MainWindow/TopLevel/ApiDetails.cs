@@ -480,6 +480,7 @@ namespace Framealyzer.MainWindow.TopLevel
     {
       if (Settings.Default.APIDetailsLocation != Point.Empty)
       {
+        StartPosition = FormStartPosition.Manual;
         Location = Settings.Default.APIDetailsLocation;
       }
 
