@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Database.Elements;
@@ -8,6 +13,7 @@ using DBCommon;
 using Framealyzer;
 using Framealyzer.Internals;
 using Framealyzer.MainWindow;
+using Framealyzer.MainWindow.Controls;
 using Framealyzer.MainWindow.Tabs;
 using Framealyzer.MainWindow.Tabs.ShaderConstantsControls;
 using Framealyzer.MainWindow.Tabs.ShadersControls.Model;
@@ -123,6 +129,7 @@ namespace Tests
             m_app.UI(() => presenter.UndoEdits());
 
             // Profiling: per-line times in the code view, and the total.
+            m_app.UI(() => Main.Instance.InterfaceLayout.SelectTab(MainLayout.Tab.Shaders));
             m_app.UI(() => presenter.SelectShader(textured));
             // The sample's IL has no #line debug information: the tab warns and times the IL.
             Program.MainForm.BeginInvoke(new System.Func<bool>(presenter.Profile));
@@ -133,6 +140,17 @@ namespace Tests
             Assert.StartsWith("Total shader time", m_app.UI(() => total.Text));
             ShaderCodeBody shown = OpenTests.Field<ShaderCodeBody>(OpenTests.Field<object>(tab, "m_codeLeft"), "m_ShaderCode");
             Assert.Contains(shown.ILLines, l => l.Timing > 0);
+            // The code view's margin shows each timed line's cost beside it.
+            var margin = new Dictionary<int, string>();
+            var editor = m_app.UI(() => All(tab).OfType<ActiproSoftware.SyntaxEditor.SyntaxEditor>().Single());
+            m_app.UI(() => editor.UserMarginPaint += (s, e) => margin[e.DocumentLineIndex] = e.Text);
+            for (int i = 0; i < 50 && margin.Count == 0; i++)
+            {
+                Thread.Sleep(100);
+                m_app.UI(() => editor.Controls.OfType<Panel>().Single().Refresh());
+            }
+            var timed = shown.ILLines.Select((l, i) => new { l.Timing, i }).Where(l => l.Timing > 0).ToList();
+            Assert.Equal(timed.Select(l => string.Format("{0,7:0.00}", l.Timing)), timed.Select(l => margin.ContainsKey(l.i) ? margin[l.i] : null));
             m_app.UI(() => tab.SourceFormat = ShaderCodeFormat.ShaderCodeFormat_HLSL);
         }
 
@@ -145,8 +163,8 @@ namespace Tests
             StateTests.Select(m_app, ergs);
             m_app.UI(() => new TestTabInterface(Main.Instance.InterfaceLayout).SelectTab(MainLayout.Tab.Shaders));
             m_app.UI(() => presenter.SelectShader(Bound(ergs[0], ShaderStage.Pixel)));
-            string file = System.IO.Path.Combine(App.DataDirectory, "replacement.hlsl");
-            System.IO.File.WriteAllText(file, "float4 main() : SV_Target { return 1; } // from the file\n");
+            string file = Path.Combine(App.DataDirectory, "replacement.hlsl");
+            File.WriteAllText(file, "float4 main() : SV_Target { return 1; } // from the file\n");
 
             // The dialog lists the HLSL files and all files; the chosen file fills the code view.
             m_app.Later(() => OpenTests.Field<Button>(tab, "fileButton").PerformClick());
@@ -163,7 +181,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ShaderConstantsShowTheRegistersOfTheFile()
+        public void ShaderConstantsShowTheRegistersAndBuffersOfTheFiles()
         {
             try
             {
@@ -190,6 +208,29 @@ namespace Tests
             {
                 m_app.Open(App.Sample("sample.d3d11.gpa_frame"));
             }
+
+            // D3D11: the hex view, in its place in the tab, shows the bytes of the buffer chosen (PerFrameCB).
+            StateTests.Select(m_app, StateTests.ErgIds(2, 3));
+            Main.Instance.InterfaceLayout.SelectTab(MainLayout.Tab.ShaderConstants);
+            ShaderConstantsView tab11 = (ShaderConstantsView)Main.Instance.InterfaceLayout.GetTab(MainLayout.Tab.ShaderConstants);
+            StageView vs11 = m_app.UI(() => All(tab11).OfType<StageView>().Single(v => v.Name == "VS"));
+            HexViewer hex = m_app.UI(() => All(vs11).OfType<HexViewer>().Single());
+            ListView buffers = m_app.UI(() => All(vs11).OfType<ListView>().Single());
+            for (int i = 0; i < 50 && m_app.UI(() => buffers.Items.Count) == 0; i++)
+                Thread.Sleep(100);
+            m_app.UI(() => buffers.Items.Cast<ListViewItem>().Single(item => item.Text == "PerFrameCB").Selected = true);
+            string line = File.ReadLines(App.Sample("sample.d3d11.gpa_frame")).Single(l => l.StartsWith("BUFFER ") && l.Contains(" name=PerFrameCB "));
+            string bytes = string.Concat(Regex.Match(line, @" data=f:(\S+)").Groups[1].Value.Split(',')
+                .SelectMany(f => BitConverter.GetBytes(float.Parse(f, CultureInfo.InvariantCulture))).Select(b => b.ToString("X2")));
+            DataGridView grid = m_app.UI(() => All(hex).OfType<DataGridView>().Single());
+            string shown = null;
+            for (int i = 0; i < 50 && shown != bytes; i++)
+            {
+                Thread.Sleep(100);
+                shown = m_app.UI(() => string.Concat(grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value)).Replace(" ", ""));
+            }
+            Assert.Equal(bytes, shown);
+            Assert.True(m_app.UI(() => hex.Visible && hex.PointToScreen(Point.Empty) == hex.Parent.PointToScreen(hex.Location)));
         }
     }
 }
