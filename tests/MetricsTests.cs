@@ -68,6 +68,20 @@ namespace Tests
             return indices.Select(i => ids[i]).ToList();
         }
 
+        /// <summary>The graph's tooltip for a bar, once the bar shows the newly chosen Y metric.</summary>
+        private string TipAfterChoosingY(object ergGraph, string metric, int bar)
+        {
+            object graph = Get(ergGraph, "m_barGraph");
+            Func<float> value = () => m_app.UI(() => ((List<List<gpaBarGraph.GraphDataPoint>>)Get(graph, "m_seriesY"))[0][bar].dataValue);
+            float before = value();
+            ChooseY(metric);
+            for (int i = 0; i < 100 && value() == before; i++)
+                Thread.Sleep(100);
+            float total = value();
+            var tip = (Func<int, float, int, float[], int[], float, string>)Get(graph, "m_barString");
+            return m_app.UI(() => tip(bar, total, 0, new[] { total }, new[] { 0 }, 1));
+        }
+
         /// <summary>Primitives of each erg as the capture's DRAW records imply (0 for clears and copies).</summary>
         internal static List<float> PrimitivesFromCapture()
         {
@@ -102,6 +116,9 @@ namespace Tests
                 heights = m_app.UI(() => ((List<List<gpaBarGraph.GraphDataPoint>>)Get(Get(ergGraph, "m_barGraph"), "m_seriesY"))[0].Select(p => p.dataValue).ToList());
             }
             Assert.Equal(PrimitivesFromCapture(), heights);
+            // The bar tooltip reads a ratio as a share (erg 5 draws a third of its target) and a counter in its own unit.
+            Assert.Contains("Target Coverage: 33.33", TipAfterChoosingY(ergGraph, "Target Coverage", 5));
+            Assert.EndsWith(" instructions", TipAfterChoosingY(ergGraph, "VS Instructions", 5).TrimEnd());
             // The first erg, a clear, has the graph's Clear bar type.
             object graph = Get(ergGraph, "m_barGraph");
             int type = m_app.UI(() => ((List<List<gpaBarGraph.GraphDataPoint>>)Get(graph, "m_seriesY"))[0][0].type);

@@ -117,6 +117,10 @@ namespace Tests
             // The summary names the pixel, its touches and the ergs asked of (the scene target's run, 0 to 5).
             TextBox summary = (TextBox)MetricsTests.Get(layout.GetTab(MainLayout.Tab.PixelHistory), "textRenderTarget");
             Assert.Equal("Pixel (10, 10): Touched 3 times in the range of ERGs 0 to 5.", m_app.UI(() => summary.Text));
+            // Each entry's lines lie inside its own tile, so none is cut off or covered by the next.
+            ListView list = (ListView)MetricsTests.Get(layout.GetTab(MainLayout.Tab.PixelHistory), "listViewErgs");
+            foreach (Rectangle[] tile in m_app.UI(() => list.Items.Cast<ListViewItem>().Select(item => new[] { item.GetBounds(ItemBoundsPortion.Entire), item.GetBounds(ItemBoundsPortion.Label) }).ToList()))
+                Assert.True(tile[1].Top >= tile[0].Top && tile[1].Bottom <= tile[0].Bottom, tile[0] + " holds " + tile[1]);
 
             // The overdraw buffer counts their draws there, in the red channel that its hover label reads.
             int draws = expected.Count(i => lines[i].StartsWith("DRAW "));

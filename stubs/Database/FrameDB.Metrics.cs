@@ -49,12 +49,12 @@ namespace Database
                 "Primitives the erg draws, from its topology and count, all instances."),
             Info(M.PixelsWritten, "Pixels Written", "PixelsWritten", "pixels", GT_METRIC_TYPE.GT_METRIC_TYPE_COUNTER, "Pixels", "sw.gpu.pixels",
                 "Pixels of the rectangle the erg writes, inside its target."),
-            Info(M.Coverage, "Target Coverage", "TargetCoverage", "%", GT_METRIC_TYPE.GT_METRIC_TYPE_RATIO, "Pixels", "sw.gpu.coverage",
-                "Share of the target's pixels the erg writes."),
-            Info(M.VsInstructions, "VS Instructions", "VsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_OTHER, "Shaders", "sw.gpu.vs.instructions",
-                "Length of the bound vertex shader."),
-            Info(M.PsInstructions, "PS Instructions", "PsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_OTHER, "Shaders", "sw.gpu.ps.instructions",
-                "Length of the bound pixel shader."),
+            Info(M.Coverage, "Target Coverage", "TargetCoverage", "", GT_METRIC_TYPE.GT_METRIC_TYPE_RATIO, "Pixels", "sw.gpu.coverage",
+                "Share of the target's pixels the erg writes, as a fraction (0.75 is three quarters)."),
+            Info(M.VsInstructions, "VS Instructions", "VsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_COUNTER, "Shaders", "sw.gpu.vs.instructions",
+                "Vertex shader instructions executed: invocations x the bound vertex shader's length."),
+            Info(M.PsInstructions, "PS Instructions", "PsInstructions", "instructions", GT_METRIC_TYPE.GT_METRIC_TYPE_COUNTER, "Shaders", "sw.gpu.ps.instructions",
+                "Pixel shader instructions executed: pixels x the bound pixel shader's length."),
             Info(M.TexturesRead, "Textures Read", "TexturesRead", "textures", GT_METRIC_TYPE.GT_METRIC_TYPE_COUNTER, "Textures", "sw.gpu.textures",
                 "Textures the erg binds."),
             Info(M.TextureBytes, "Texture Bytes Read", "TextureBytes", "bytes", GT_METRIC_TYPE.GT_METRIC_TYPE_COUNTER, "Textures", "sw.gpu.texture_bytes",
@@ -189,8 +189,8 @@ namespace Database
                 }
                 v[(int)M.VsInvocations] = vsInv;
                 v[(int)M.Primitives] = prims;
-                v[(int)M.VsInstructions] = vsLen;
-                v[(int)M.PsInstructions] = psLen;
+                v[(int)M.VsInstructions] = vsInv * vsLen;
+                v[(int)M.PsInstructions] = pixels * psLen;
                 v[(int)M.TexturesRead] = nothing ? 0 : e.Textures.Count;
                 v[(int)M.TextureBytes] = texBytes;
                 v[(int)M.VsDuration] = vsInv * vsLen / 2000.0 + prims / 100.0;
@@ -203,7 +203,7 @@ namespace Database
                 v[(int)M.GpuDuration] = 0.5 + v[(int)M.PsDuration];
             }
             v[(int)M.PixelsWritten] = pixels;
-            v[(int)M.Coverage] = tw * th == 0 ? 0 : 100.0 * pixels / (tw * (double)th);
+            v[(int)M.Coverage] = tw * th == 0 ? 0 : pixels / (tw * (double)th);
             return v;
         }
 

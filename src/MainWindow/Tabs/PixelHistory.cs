@@ -246,6 +246,8 @@ namespace Framealyzer.MainWindow.Tabs
             il.ImageSize = newSize;
 
             listViewErgs.LargeImageList = il;
+            // Each tile holds the swatch and four lines of text; without a size Mono makes tiles shorter than both.
+            listViewErgs.TileSize = new Size(180, Math.Max(newSize.Height, 5 * listViewErgs.Font.Height));
 
             m_imageViewer = new ImageViewer("pixelHistory");
             m_imageViewer.Dock = DockStyle.Fill;
