@@ -63,8 +63,8 @@ namespace Tests
             {
                 m_app.Open(capture);
                 GeometryGrabber grabber = new GeometryGrabber();
-                Assert.Equal(new List<GeometryPipelineStage> { GeometryPipelineStage.VS, GeometryPipelineStage.GS }, grabber.GetAvailableStages(first));
-                Assert.Equal(new List<GeometryPipelineStage> { GeometryPipelineStage.VS }, grabber.GetAvailableStages(second));
+                Assert.Equal(new List<GeometryPipelineStage> { GeometryPipelineStage.IA, GeometryPipelineStage.VS, GeometryPipelineStage.GS }, grabber.GetAvailableStages(first));
+                Assert.Equal(new List<GeometryPipelineStage> { GeometryPipelineStage.IA, GeometryPipelineStage.VS }, grabber.GetAvailableStages(second));
             }
             finally
             {

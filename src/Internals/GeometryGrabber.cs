@@ -126,6 +126,7 @@ namespace Framealyzer.Internals
             }
             else if (FrameDB.MrsCutie.GraphicsApi == GRAPHICS_API.DX && GRAPHICS_DX_VERSION.DX11 == FrameDB.MrsCutie.GraphicsDXVersion)
             {
+                availableStages.Add(GeometryPipelineStage.IA);
                 if (shaders[0] != ID.NOID)
                     availableStages.Add(GeometryPipelineStage.VS);
                 if (shaders[1] != ID.NOID)
@@ -133,6 +134,7 @@ namespace Framealyzer.Internals
             }
             else if (FrameDB.MrsCutie.GraphicsApi == GRAPHICS_API.DX && GRAPHICS_DX_VERSION.DX12 == FrameDB.MrsCutie.GraphicsDXVersion)
             {
+                availableStages.Add(GeometryPipelineStage.IA);
                 if (shaders[0] != ID.NOID)
                     availableStages.Add(GeometryPipelineStage.VS);
                 // The hull/domain stage counts only when both of its shaders are bound.
