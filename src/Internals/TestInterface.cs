@@ -122,7 +122,7 @@ namespace Framealyzer.Internals {
         private StreamWriter GetStreamWriter()
         {
             // There is one log file for the whole process, shared by every instance. After Close
-            // closes the writer, later instances get the closed stream.
+            // closes the writer, the next instance opens a new one.
             if ( s_streamWriter == null )
             {
                 s_streamWriter = new StreamWriter( s_logName );
@@ -262,6 +262,7 @@ namespace Framealyzer.Internals {
             m_cutie.Dispose();
             CreateMemoryLogEntry( "closed" );
             m_logWriter.Close();
+            s_streamWriter = null;
             if ( m_closeCallback != null )
             {
                 m_closeCallback();
@@ -657,7 +658,7 @@ namespace Framealyzer.Internals {
             m_writer.WriteLine( "texID: {0}", loader.m_elementId.value );
             if ( !m_saveImagery )
             {
-                s_initialized.Set();
+                m_textureEvent.Set();
                 return;
             }
 
@@ -678,12 +679,13 @@ namespace Framealyzer.Internals {
                     bitmaps[i][j].Bitmap.Save( "textures\\" + loader.m_elementId.value + i + "-" + j + ".bmp" );
                 }
             }
-            s_initialized.Set();
+            m_textureEvent.Set();
         }
 
         private void SetRenderingOverride( RENDERING_OVERRIDES ovr )
         {
             m_dirtyEvent.Reset();
+            m_metricsEvent.Reset();
 
             CreateMemoryLogEntry( ovr.ToString() );
 
@@ -768,10 +770,11 @@ namespace Framealyzer.Internals {
             Erg winner = null;
             foreach ( ID ergId in ergs )
             {
-                // If an erg has no state, TryGetValue sets winner to null. The loop below then
-                // dereferences that null.
-                m_ergsWithState.TryGetValue( ergId, out winner );
-                ergsWithState.Add( winner );
+                // Ergs with no state are skipped.
+                if ( m_ergsWithState.TryGetValue( ergId, out winner ) )
+                {
+                    ergsWithState.Add( winner );
+                }
             }
 
             m_renderTargetRequestInfo.Erg_IDs = new List<ID>();
@@ -865,7 +868,7 @@ namespace Framealyzer.Internals {
             m_writer.WriteLine( "expecting {0:d} render targets", m_renderTargetRequestInfo.RT_IDs.Count );
             m_IRTLoader.PlaybackToGenerateRenderTargets( m_renderTargetRequestInfo, RenderTargetReady );
             // m_rtEvent is only set once m_rtRemaining drops below 1. A callback with a null
-            // bitmap returns early without decrementing, so this wait would never end.
+            // bitmap still decrements before returning early.
             m_rtEvent.WaitOne();
 
             m_writer.WriteLine( "size of RTs: {0}", rtSize );
@@ -878,6 +881,10 @@ namespace Framealyzer.Internals {
             // scaled image is null for default losses
             if ( bmp == null )
             {
+                if ( Interlocked.Decrement( ref m_rtRemaining ) < 1 )
+                {
+                    m_rtEvent.Set();
+                }
                 return;
             }
 
@@ -1034,7 +1041,10 @@ namespace Framealyzer.Internals {
                 if ( mi.Uri.Equals( metricUri ) )
                 {
                     exists = true;
-                    this.m_selectedMetrics.Add( mi.Id );
+                    if ( !this.m_selectedMetrics.Contains( mi.Id ) )
+                    {
+                        this.m_selectedMetrics.Add( mi.Id );
+                    }
                     break;
                 }
             }
@@ -1304,7 +1314,7 @@ namespace Framealyzer.Internals {
         void GotErgMetrics( MetricValueSet metricValueSet )
         {
             List<MetricInfo> metricInfos = FrameDB.MrsCutie.MetricInfoAll;
-            MetricInfo timing = metricInfos[FrameDB.MrsCutie.TimingMetricIndexUserSelected];
+            MetricInfo timing = metricInfos[FrameDB.MrsCutie.TimingMetricIndexAllAvailable];
 
             List<double> normalization = new List<double>();
             List<double> normalizationSelected = new List<double>();
