@@ -1219,9 +1219,8 @@ namespace Framealyzer
                 bool supported;
                 try
                 {
-                    // resultsOkToLoad is only set when the check returns normally. If it throws,
-                    // resultsOkToLoad stays true from the connection step, whatever supported ends
-                    // up as.
+                    // resultsOkToLoad is set here when the check returns normally. If it throws,
+                    // the handlers below decide whether loading may continue.
                     resultsOkToLoad = supported = FrameDB.MrsCutie.IsSupportedDevice();
                 }
                 catch (ManagedException ex)
@@ -1234,10 +1233,11 @@ namespace Framealyzer
                     else if (ex.GetErrCode() == (int)MANAGED_RETURN.MANAGED_RET_WARN_UNSUPPORTED_DEVICE) // this device is unsupported but can still be adjusted to be the right minimum
                     {
                         // Present unsupported device dialog but continue on if user confirms
-                        supported = ContinueDespiteUnsupportedDevice(ex);
+                        resultsOkToLoad = supported = ContinueDespiteUnsupportedDevice(ex);
                     }
                     else if (ex.GetErrCode() == (int)MANAGED_RETURN.MANAGED_RET_ERR_UNSUPPORTED_DEVICE) // this device is absolutely unsupported by GPA
                     {
+                        resultsOkToLoad = false;
                         ErrorReportDialog errorDialog = new ErrorReportDialog(ex, ErrorReportDialog.ERROR_TYPE.USER_ERROR_RECOVERABLE);
                         errorDialog.ShowErrorDialog(this);
                     }
