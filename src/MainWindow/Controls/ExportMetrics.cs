@@ -460,7 +460,8 @@ namespace Framealyzer.MainWindow.Controls
                     {
                         // Relies on ValueList following metricInfo order and Values following
                         // ergOrRegionIds order.
-                        AddItem(requestData.mvs.ValueList[metric_i].Values[i].value.ToString());
+                        AddItem(requestData.mvs.ValueList[metric_i].Values[i].value.ToString(
+                            System.Globalization.CultureInfo.InvariantCulture));
                     }
 
                     EndLine();
@@ -590,9 +591,13 @@ namespace Framealyzer.MainWindow.Controls
             double totalDuration = 0;
             double[] weights = new double[count];
 
-            foreach (var value in separate.ValueList[indexTime].Values)
+            // Without the timing metric the total stays 0, so no weights are computed.
+            if (indexTime >= 0)
             {
-                totalDuration += value.value;
+                foreach (var value in separate.ValueList[indexTime].Values)
+                {
+                    totalDuration += value.value;
+                }
             }
 
             // With zero total time every weight stays 0, so rate and percent metrics combine to 0.
