@@ -230,6 +230,15 @@ namespace Tests
                 shown = m_app.UI(() => string.Concat(grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value)).Replace(" ", ""));
             }
             Assert.Equal(bytes, shown);
+            // As 16-bit floats the first row's 1.0f (bytes 00 00 80 3F) reads as the halves 0x0000 and 0x3F80, which is 1.875.
+            m_app.UI(() => All(hex).OfType<ComboBox>().Single().SelectedItem = "16-bit float");
+            object[] halves = null;
+            for (int i = 0; i < 50 && (halves == null || halves[0] == null); i++)
+            {
+                Thread.Sleep(100);
+                halves = m_app.UI(() => grid.Rows.Count == 0 ? null : grid.Rows[0].Cells.Cast<DataGridViewCell>().Skip(2).Take(8).Select(c => c.Value).ToArray());
+            }
+            Assert.Equal(new object[] { 0f, 1.875f, 0f, 0f, 0f, 0f, 0f, 0f }, halves);
             Assert.True(m_app.UI(() => hex.Visible && hex.PointToScreen(Point.Empty) == hex.Parent.PointToScreen(hex.Location)));
         }
     }

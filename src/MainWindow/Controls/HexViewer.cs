@@ -241,7 +241,7 @@ namespace Framealyzer.MainWindow.Controls
             // Rebias from 15 to 127: for example half exponent 15 (value 1.0) becomes 127, which
             // gives 0x3F800000 once shifted.
             int newE = ((e - 15 + 127) & 0xFF) << 23; // remap exponent to 32-bit encoding
-            int newM = m << 15; // 10-bit fraction becomes the leading 10 bits of a 23-bit fraction
+            int newM = m << 13; // 10-bit fraction becomes the leading 10 bits of a 23-bit fraction
             int asInt = (s << 31) | newE | newM; // move sign bit into position
             byte[] lilEndianFloat = new byte[4];
 
