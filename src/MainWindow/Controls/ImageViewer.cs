@@ -195,7 +195,7 @@ namespace Framealyzer.MainWindow.Controls
         /// </summary>
         private void GetPixelHistory()
         {
-            // Convert.ToInt32 can still throw on pasted text, because the key filter only sees
+            // Pasted text that is not a number is ignored, because the key filter only sees
             // typed keys.
             if (textX.Text.Equals(""))   //y = Y axis value and X = X axis value
                 textX.Text = "0";
@@ -204,8 +204,9 @@ namespace Framealyzer.MainWindow.Controls
                 textY.Text = "0";
 
 
-            int iXCoord = Convert.ToInt32(textX.Text);
-            int iYCoord = Convert.ToInt32(textY.Text);
+            int iXCoord, iYCoord;
+            if (!int.TryParse(textX.Text, out iXCoord) || !int.TryParse(textY.Text, out iYCoord))
+                return;
 
             if (iXCoord < ImageSize.Width)
             {
