@@ -420,10 +420,12 @@ namespace Framealyzer.MainWindow.Controls
             }
             else
             {
-                // Adds without checking for duplicates, so it relies on this event firing only on
-                // real changes of the tick state.
+                // Adds only metrics not yet in the selection, since this event also fires when
+                // ticked rows are added to the list view again.
                 if (e.Item.Checked)
-                    m_selectedMetricData.Add((MetricInfo)e.Item.Tag);
+                {
+                    if (!m_selectedMetricData.Contains((MetricInfo)e.Item.Tag)) m_selectedMetricData.Add((MetricInfo)e.Item.Tag);
+                }
                 else
                     m_selectedMetricData.Remove((MetricInfo)e.Item.Tag);
             }
