@@ -174,6 +174,8 @@ namespace Tests
             }
             Assert.Equal(new[] { calls[0], calls[3] }, rows.Select(r => r.Select(n => n.Text.Split('(')[0]).ToList()));
             Assert.Equal(failed, rows[0].Where(n => n.ForeColor == Color.Red).Select(n => n.Text.Split('(')[0]));
+            // The erg's own row is red and counts its failed calls.
+            Assert.EndsWith("(" + failed.Count + " errors)", m_app.UI(() => list.Nodes[0].Text));
         }
 
         [Fact]

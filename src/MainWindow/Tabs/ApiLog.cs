@@ -472,14 +472,15 @@ namespace Framealyzer.MainWindow.Tabs
                                 }
                                 node.Font = m_displayErrorFont;
                                 node.ForeColor = Color.Red;
+                                errorCount++;
                             }
                         }
                     }
                     if (CALL_TYPE.DEVICE == log.Type)
                     {
                         var ergText = string.Format("{0}: {1}", m_currentErgIndex++, log.MyLiaison.GetCall(true));
-                        // errorCount is never incremented in this method, so the error format
-                        // branch is not reached from the shown code.
+                        // errorCount holds the failing top-level calls seen since the previous
+                        // device call in this chunk.
                         if (errorCount == 0)
                         {
                             m_currentParentNode.Text = String.Format(LocalizationStrings.ApiLogErgDisplayNormal_FormatString, ergText);
