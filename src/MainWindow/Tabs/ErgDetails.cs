@@ -199,6 +199,7 @@ namespace Framealyzer.MainWindow.Tabs
 		void IControl.DeleteContents()
 		{
 			m_dying = true;
+			Main.Cutie.DirtyLiaisonsNotifications -= new Database.VoidCallback(SomethingIsDirty);
 		}
 
 		private void CheckErgsForGeometryShaders()
@@ -509,9 +510,7 @@ namespace Framealyzer.MainWindow.Tabs
 							// while category and group nodes carry other Tags.
 							ID id = (ID) rtlChildNode.Tag;
 
-							if			(m_bSelectedErgsHaveGS)	{
-								sglErg = (id == m_gsDurationMetricId);
-							}
+							sglErg = (id == m_gsDurationMetricId);
 
 							if			(id == values.MetricID)	{
 								rtlGroupNode = rtlChildNode;
@@ -840,6 +839,11 @@ namespace Framealyzer.MainWindow.Tabs
 
 		private void NewMetricsAvailable(VERSION version)
 		{
+			//# avoid late incoming
+			if (m_dying || IsDisposed || !IsHandleCreated)	{
+				return;
+			}
+
 			// handle it on the UI thread
 			bool original = (version == VERSION.ORIGINAL);
 			// The notification may arrive off the UI thread. Only the version that changed is
