@@ -35,6 +35,7 @@ namespace Framealyzer.MainWindow.Tabs
         GeometryPipelineStage m_currentStage = GeometryPipelineStage.IA;
         int m_currentRequest = 0;
         PipelineGeometryLoader m_currentLoadOperation = null;
+        readonly object m_refreshLock = new object();
 
         Dictionary<ID, StateBlock> m_ergIdToStateBlock = new Dictionary<ID, StateBlock>();
         HexViewer m_hexViewerPosition;
@@ -922,39 +923,42 @@ namespace Framealyzer.MainWindow.Tabs
 
             // Any stage other than IA is run through post-transform processing. IA shows the raw
             // input positions directly.
-            if (m_currentStage != GeometryPipelineStage.IA)
+            lock (m_refreshLock)
             {
-                m_pipelineProcessing.PipelineGeometryLoaded(pipelineData);
-                m_pipelineProcessing.SetOutputStage(m_currentStage);
-                var processResult = m_pipelineProcessing.Process();
-
-                // Make sure we are still the active request
-                int requestNumber = ((GeometryRequest)pipelineData.LoadingInfo).requestNumber;
-                if (requestNumber != m_currentRequest)
-                    return;
-
-                if (processResult != null)
+                if (m_currentStage != GeometryPipelineStage.IA)
                 {
-                    m_geoViewer.SetVertexPositions(processResult.TransformedData,
-                                                   processResult.Indices,
-                                                   processResult.UniqueIndices,
-                                                   processResult.Topology);
-                    BeginInvoke(new Action<byte[], ThreeD.Topology, uint, ThreeD.Vector, ThreeD.Vector>(HandleTransformedDataLoaded),
-                                processResult.CoordsRaw,
-                                processResult.Topology,
-                                processResult.Register,
-                                m_geoViewer.GetMinimumBounds(),
-                                m_geoViewer.GetMaximumBounds());
+                    m_pipelineProcessing.PipelineGeometryLoaded(pipelineData);
+                    m_pipelineProcessing.SetOutputStage(m_currentStage);
+                    var processResult = m_pipelineProcessing.Process();
+
+                    // Make sure we are still the active request
+                    int requestNumber = ((GeometryRequest)pipelineData.LoadingInfo).requestNumber;
+                    if (requestNumber != m_currentRequest)
+                        return;
+
+                    if (processResult != null)
+                    {
+                        m_geoViewer.SetVertexPositions(processResult.TransformedData,
+                                                       processResult.Indices,
+                                                       processResult.UniqueIndices,
+                                                       processResult.Topology);
+                        BeginInvoke(new Action<byte[], ThreeD.Topology, uint, ThreeD.Vector, ThreeD.Vector>(HandleTransformedDataLoaded),
+                                    processResult.CoordsRaw,
+                                    processResult.Topology,
+                                    processResult.Register,
+                                    m_geoViewer.GetMinimumBounds(),
+                                    m_geoViewer.GetMaximumBounds());
+                    }
+                    else
+                    {
+                        BeginInvoke(new Action<string>(SetErrorMessage),
+                            "Frame Analyzer did not find any position data.");
+                    }
                 }
                 else
                 {
-                    BeginInvoke(new Action<string>(SetErrorMessage),
-                        "Frame Analyzer did not find any position data.");
+                    GeometryLoaded(pipelineData);
                 }
-            }
-            else
-            {
-                GeometryLoaded(pipelineData);
             }
         }
 
