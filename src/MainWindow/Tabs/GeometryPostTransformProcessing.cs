@@ -539,7 +539,7 @@ namespace Framealyzer.MainWindow.Tabs
                     break;
                 default:
                     // This looks like a patch topology.
-                    controlPointCount = ((uint)inputTopology) - (uint)Topology.Patch1;
+                    controlPointCount = ((uint)inputTopology) - (uint)Topology.Patch1 + 1;
                     if (controlPointCount == 1)
                     {
                         numInputVertices = numOutputVertices = 1;
