@@ -279,7 +279,7 @@ namespace Framealyzer.MainWindow.Tabs
 
             // Only StretchRect ergs from the active set are listed. The cell shows the erg index
             // and the Tag holds the ID.
-            foreach (ID ergId in currentlyActive)
+            foreach (ID ergId in currentlyActive ?? new List<ID>())
             {
                 bool callSubTypeIsIWantIt = ((LogEntry)Main.Cutie.GetErgById(ergId)).MyLiaison.GetCallSubType() == DBCommon.CALL_SUB_TYPE.ERG_StretchRect;
 
