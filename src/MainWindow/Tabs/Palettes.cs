@@ -88,14 +88,16 @@ namespace Framealyzer.MainWindow.Tabs
             {
                 List<PaletteData.Palette> list = dic[index];
                 RTLTreeNode rootNode = new RTLTreeNode(index.ToString());
-                // Every palette with this index is assumed to have at least as many colours as the
-                // first one. A shorter palette would throw when indexed at i.
+                // Rows follow the colours of the first palette with this index. A shorter palette
+                // adds no row for the colours it lacks.
                 for (int i = 0; i < list[0].colors.Length; i++)
                 {
                     RTLTreeNode paletteNode = new RTLTreeNode(i.ToString());
                     rootNode.Nodes.Add(paletteNode);
                     for (int j = 0; j < list.Count; j++)
                     {
+                        if (i >= list[j].colors.Length)
+                            continue;
                         RTLTreeNode colorNode = new RTLTreeNode("");
                         colorNode.BackColor = Color.LightYellow;
                         paletteNode.Nodes.Add(colorNode);
