@@ -513,6 +513,7 @@ namespace Framealyzer.MainWindow.Tabs
             // With no ergs the view is left cleared and nothing is queued.
             if (request.roustabout.ErgIds.Count == 0)
             {
+                m_pixelHistoryValid.Set();
                 return;
             }
 
