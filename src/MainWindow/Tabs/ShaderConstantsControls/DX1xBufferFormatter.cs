@@ -38,7 +38,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
                 throw new GT.ManagedException(GT.MANAGED_ERROR_CLASS.Internal, GT.MANAGED_RETURN.FailedCheck, "Invalid data size");
             }
 
-            _hashSet = new HashSet<int>();
+            var hashSet = new HashSet<int>();
 
             int min = int.MaxValue;
             int max = 0;
@@ -69,7 +69,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
                     {
                         if (item[i] != dataToView[i])
                         {
-                            _hashSet.Add(i);
+                            hashSet.Add(i);
                         }
                     }
                     token.ThrowIfCancellationRequested();
@@ -79,7 +79,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
                 // 16 and 32, offsets 16 to 31 are marked.
                 for (int i = min; i < max; i++)
                 {
-                    _hashSet.Add(i);
+                    hashSet.Add(i);
                     token.ThrowIfCancellationRequested();
                 }
             }
@@ -93,6 +93,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
                 }
                 else
                 {
+                    _hashSet = hashSet;
                     ShowData(dataToView, true);
                 }
             }
