@@ -88,7 +88,7 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
             // while this runs.
             var constantDictionary = _constantDictionary;
             Tuple<ConstantBufferType, List<ID>, List<ID>> constantData;
-            if (_currentConstantID != null && constantDictionary.TryGetValue(_currentConstantID, out constantData))
+            if (_currentConstantID != null && constantDictionary != null && constantDictionary.TryGetValue(_currentConstantID, out constantData))
             {
                 var selectedErgs = constantData.Item3;
                 var selectedBuffers = constantData.Item2;
