@@ -103,6 +103,8 @@ namespace Framealyzer.MainWindow.Tabs.ShaderConstantsControls
         {
             // The object must be a UserControl, or the cast throws. Its parent is replaced rather
             // than added to, so a second call moves the new view into the right panel.
+            if (_dataView != null && _dataView != view)
+                _dataView.Parent = null;
             _dataView = (UserControl)view;
             _dataView.Dock = DockStyle.Fill;
             _dataView.Parent = splitContainer1.Panel2;
