@@ -139,8 +139,8 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls
             // body is ignored while nothing is stored.
             if (m_ShaderCode != null)
             {
-                // The handler is added on every call that shows code. Each extra subscription
-                // repaints the margin once more.
+                // The handler is removed before it is added, so it stays subscribed at most once.
+                m_syntaxEditor.UserMarginPaint -= m_SyntaxEditor_UserMarginPaint;
                 m_syntaxEditor.UserMarginPaint += m_SyntaxEditor_UserMarginPaint;
 
                 IEnumerable<CodeLine> displayableCode = null;
@@ -182,7 +182,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls
             }
             else // Or display empty panel:
             {
-                // With no shader stored, only one of the subscriptions added above is removed.
+                // With no shader stored, the subscription added above is removed.
                 m_syntaxEditor.UserMarginPaint -= m_SyntaxEditor_UserMarginPaint;
                 m_syntaxEditor.Text = string.Empty;
             }
