@@ -136,6 +136,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Model
         {
             lock(_dataLock)
             {
+                if (_dirty) BuildRelationships();
                 return _shaderStageDictionary[shaderID];
             }
         }
@@ -159,6 +160,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Model
         {
             lock(_dataLock)
             {
+                if (_dirty) BuildRelationships();
                 Boolean isModified = false;
                 List<ID> ergs = null;
                 if (_shaderErgDictionary.TryGetValue(shaderID, out ergs))
@@ -190,6 +192,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Model
         {
             lock(_dataLock)
             {
+                if (_dirty) BuildRelationships();
                 List<ID> ergs = _shaderErgDictionary[shaderID];
                 IEnumerable<StateBlock> blocks = ergs.Select((ID ergID) => { return _ergStateblockDictionary[ergID]; });
                 // All ergs recorded for one edited shader share its stage, so one stage index
