@@ -647,6 +647,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
                 GRAPHICS_API api = m_model.GetGraphicsAPI();
                 if (GRAPHICS_API.GRAPHICS_API_GL == api) {
                     MessageBox.Show("FIXME - handle opengl");
+                    return;
                 } else if (ShaderCodeFormat.ShaderCodeFormat_HLSL == m_view.SourceFormat) {
                     GRAPHICS_DX_VERSION version = m_model.GetDXVersion();
 
@@ -669,6 +670,7 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls.Presenter
                     dlg.Filter = LocalizationStrings.Shader_FileOpenDlg_Filter_asm + LocalizationStrings.Shader_FileOpenDlg_Filter_all;
                 } else {
                     MessageBox.Show("Gen Assembly shader editing currently not supported");
+                    return;
                 }
 
                 if (dlg.ShowDialog() == DialogResult.OK) {
