@@ -185,6 +185,8 @@ namespace Framealyzer.MainWindow.Tabs.ShadersControls
             // Reselecting raises this event again; the Tag then matches, so it does not loop.
             if (!AllowSelectionChanges)
             {
+                if (m_shaderGrid.SelectedCells.Count == 0)
+                    return;
                 var newSelectedShader = m_shaderGrid.SelectedCells[0].Tag;
 
                 if (newSelectedShader != _selectedShader)
