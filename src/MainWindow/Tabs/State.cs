@@ -328,6 +328,11 @@ namespace Framealyzer.MainWindow.Tabs
 				m_statePalettes.Deleting();
 				m_stateClipPlanes.Deleting();
 			}
+
+			m_propertyGrids.Clear();
+			componentTabControl.TabPages.Clear();
+			m_states.Clear();
+			m_currentStates.Clear();
 		}
 		#endregion
 
