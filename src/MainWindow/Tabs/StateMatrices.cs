@@ -99,12 +99,12 @@ namespace Framealyzer.MainWindow.Tabs
                         matrixDictionary.Add(matrix.index, matrices);
                     }
                     matrices.Add(matrix);
-                    // The size is taken from the first matrix only; every other matrix is assumed
-                    // to be at least that large.
-                    if (height == 0)
+                    // The size is the largest of all matrices; cells missing from a smaller matrix
+                    // are treated as not agreeing.
+                    height = System.Math.Max(height, matrix.data.Length);
+                    if (matrix.data.Length > 0)
                     {
-                        height = matrix.data.Length;
-                        width = matrix.data[0].Length;
+                        width = System.Math.Max(width, matrix.data[0].Length);
                     }
                 }
             }
@@ -128,11 +128,11 @@ namespace Framealyzer.MainWindow.Tabs
                         // A cell shows its value only if every selected instance agrees on it,
                         // otherwise "####". For example 1.0 in all instances shows "1", while 1.0
                         // and 0.5 shows "####".
-                        float firstElement = matrixInstances[0].data[j][k];
-                        bool canAggregate = true;
-                        for(int i = 1; i < matrixInstances.Count; i++)
+                        bool canAggregate = HasCell(matrixInstances[0], j, k);
+                        float firstElement = canAggregate ? matrixInstances[0].data[j][k] : 0f;
+                        for(int i = 1; canAggregate && i < matrixInstances.Count; i++)
                         {
-                            if (firstElement != matrixInstances[i].data[j][k])
+                            if (!HasCell(matrixInstances[i], j, k) || firstElement != matrixInstances[i].data[j][k])
                             {
                                 canAggregate = false;
                                 break; 
@@ -151,6 +151,11 @@ namespace Framealyzer.MainWindow.Tabs
             }
             m_treeList.EndNodeListChange();
             m_treeList.EndUpdate();
+        }
+
+        private static bool HasCell(Matrix matrix, int row, int col)
+        {
+            return row < matrix.data.Length && col < matrix.data[row].Length;
         }
     }
 }
