@@ -437,6 +437,8 @@ namespace Framealyzer.MainWindow.TopLevel
     private string[] m_filterList;
     private Point m_lastKnownLocation;
     private int m_updateListQueue;
+    private readonly object m_updateListLock = new object();
+    private int m_queuedEnsureVisibleIndex;
     private int m_drawCallCount;
     private ApiInfo m_statsSelectedApi;
 
@@ -714,11 +716,19 @@ namespace Framealyzer.MainWindow.TopLevel
 
     private void UpdateListView(int ensureVisibleIndex)
     {
-      // only start one thread to update the list view
-      if (Interlocked.Increment(ref m_updateListQueue) > 1)
-      {
-        Interlocked.Decrement(ref m_updateListQueue);
+      // nothing to show until the log entries are loaded
+      if (m_virtualList == null)
         return;
+
+      // only start one thread to update the list view; a request made while
+      // it runs is queued and run once it is done
+      lock (m_updateListLock)
+      {
+        if (++m_updateListQueue > 1)
+        {
+          m_queuedEnsureVisibleIndex = ensureVisibleIndex;
+          return;
+        }
       }
 
       // clear the list
@@ -737,7 +747,8 @@ namespace Framealyzer.MainWindow.TopLevel
 
       new Thread(new ThreadStart(delegate
       {
-        m_virtualList.Clear();
+        // build into a new list; the UI thread keeps using the current one until it is swapped in
+        List<ItemInfo> virtualList = new List<ItemInfo>(m_virtualList.Capacity);
         m_ergGroups.ForEach(x => x.ClearLVI());
         m_funcGroups.ForEach(x => x.ClearLVI());
         m_apiInfoList.ForEach(x => x.ClearLVI());
@@ -747,7 +758,7 @@ namespace Framealyzer.MainWindow.TopLevel
           List<GroupInfo> groups = m_apiListSort == APIListSorts.ErgId ? m_ergGroups : m_funcGroups;
           foreach (var group in groups)
           {
-            m_virtualList.Add(group);
+            virtualList.Add(group);
 
             // an erg may have no elements selected in the filtering options,
             // this would cause an empty erg entry to appear, which is confusing
@@ -775,12 +786,12 @@ namespace Framealyzer.MainWindow.TopLevel
 
               // filter passed
               if (!group.Collapsed)
-                m_virtualList.Add(api);
+                virtualList.Add(api);
               containsData = true;
             }
 
             if (!containsData)
-              m_virtualList.RemoveAt(m_virtualList.Count - 1);
+              virtualList.RemoveAt(virtualList.Count - 1);
           }
         }
         else if (m_apiListSort == APIListSorts.ErgId)
@@ -788,7 +799,7 @@ namespace Framealyzer.MainWindow.TopLevel
           // filter ALL ergs
           foreach (var group in m_ergGroups)
           {
-            m_virtualList.Add(group);
+            virtualList.Add(group);
 
             bool containsData = false;
             foreach (var api in group.APIs)
@@ -816,7 +827,7 @@ namespace Framealyzer.MainWindow.TopLevel
               if (m_filterList.FirstOrDefault(x => name.Contains(x)) != null)
               {
                 if (!group.Collapsed)
-                  m_virtualList.Add(api);
+                  virtualList.Add(api);
                 containsData = true;
               }
               else
@@ -827,7 +838,7 @@ namespace Framealyzer.MainWindow.TopLevel
                   if (m_filterList.FirstOrDefault(x => value.Contains(x)) != null)
                   {
                     if (!group.Collapsed)
-                      m_virtualList.Add(api);
+                      virtualList.Add(api);
                     containsData = true;
                     break;
                   }
@@ -835,14 +846,14 @@ namespace Framealyzer.MainWindow.TopLevel
               }
             }
             if (!containsData)
-              m_virtualList.RemoveAt(m_virtualList.Count - 1);
+              virtualList.RemoveAt(virtualList.Count - 1);
           }
         }
         else
         {
           foreach (var group in m_funcGroups)
           {
-            m_virtualList.Add(group);
+            virtualList.Add(group);
 
             bool containsData = false;
             var groupName = group.Name.ToUpper();
@@ -869,7 +880,7 @@ namespace Framealyzer.MainWindow.TopLevel
                 }
 
                 if (!group.Collapsed)
-                  m_virtualList.Add(api);
+                  virtualList.Add(api);
                 containsData = true;
               }
             }
@@ -903,7 +914,7 @@ namespace Framealyzer.MainWindow.TopLevel
                   if (m_filterList.FirstOrDefault(x => value.Contains(x)) != null)
                   {
                     if (!group.Collapsed)
-                      m_virtualList.Add(api);
+                      virtualList.Add(api);
                     containsData = true;
                     break;
                   }
@@ -912,7 +923,7 @@ namespace Framealyzer.MainWindow.TopLevel
             }
 
             if (!containsData)
-              m_virtualList.RemoveAt(m_virtualList.Count - 1);
+              virtualList.RemoveAt(virtualList.Count - 1);
           }
         }
 
@@ -921,15 +932,16 @@ namespace Framealyzer.MainWindow.TopLevel
         {
           if (!IsDisposed)
           {
-            m_apiListView.VirtualListSize = m_virtualList.Count;
-            if (ensureVisibleIndex >= 0 && ensureVisibleIndex < m_virtualList.Count)
+            m_virtualList = virtualList;
+            m_apiListView.VirtualListSize = virtualList.Count;
+            if (ensureVisibleIndex >= 0 && ensureVisibleIndex < virtualList.Count)
             {
               m_apiListView.EnsureVisible(ensureVisibleIndex);
             }
 
             // update API stats
             m_apiStats.Clear();
-            m_virtualList.ForEach(itemInfo =>
+            virtualList.ForEach(itemInfo =>
             {
               ApiInfo apiInfo = itemInfo as ApiInfo;
               if (apiInfo != null)
@@ -942,7 +954,16 @@ namespace Framealyzer.MainWindow.TopLevel
           }
         };
         this.BeginInvoke(asyncUpdateList);
-        Interlocked.Decrement(ref m_updateListQueue);
+        bool requeue;
+        int queuedIndex;
+        lock (m_updateListLock)
+        {
+          requeue = m_updateListQueue > 1;
+          queuedIndex = m_queuedEnsureVisibleIndex;
+          m_updateListQueue = 0;
+        }
+        if (requeue)
+          UpdateListView(queuedIndex);
       }))
       {
         IsBackground = true
