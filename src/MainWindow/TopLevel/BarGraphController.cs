@@ -346,7 +346,7 @@ namespace Framealyzer.MainWindow.TopLevel
             m_menuSelectionIndexX = value;
             // A selected index past the metric list is ignored. The axis and its values stay as
             // they were, but the graph is still redrawn.
-            if (value < m_userMetricsX.Count)
+            if (value >= 0 && value < m_userMetricsX.Count)
             {
                 m_idXAxis = m_userMetricsX[value];
                 m_valuesX = QueryAxisVals(m_idXAxis);
@@ -396,7 +396,7 @@ namespace Framealyzer.MainWindow.TopLevel
             int value = ((ToolStripComboBox)sender).SelectedIndex;
             m_menuSelectionIndexY = value;
 
-            if (value < m_userMetricsY.Count)
+            if (value >= 0 && value < m_userMetricsY.Count)
             {
                 m_idYAxis = m_userMetricsY[value];
                 // The stage values are cleared on every Y change. Only the GPU breakdown choice
@@ -696,8 +696,6 @@ namespace Framealyzer.MainWindow.TopLevel
             m_userMetrics = new List<MetricInfo>(Main.Cutie.MetricInfoUser);
             m_userMetrics.Sort();
 
-            m_nameOfMetricId.Clear();
-
             m_idVS = MetricInvalid;
             m_idHS = MetricInvalid;
             m_idDS = MetricInvalid;
@@ -777,6 +775,7 @@ namespace Framealyzer.MainWindow.TopLevel
                 m_userMetricNamesY.Clear();     //populate array of metrics
                 m_userMetricsX.Clear();     //populate array of metrics
                 m_userMetricsY.Clear();     //populate array of metrics
+                m_nameOfMetricId.Clear();
 
                 m_userMetricNamesX.Add("Constant - no metric");
                 m_userMetricNamesY.Add("Constant - no metric");
@@ -924,19 +923,23 @@ namespace Framealyzer.MainWindow.TopLevel
             // false and the processing below runs.
             if (m_barGraph.InvokeRequired)
             {
-                string msg = m_metricValuesForID.Count == 0 ? "First graph display" : "Graph update";
-                msg += string.Format(" [{0}] (", metricValueSet.Version);
-                string sep = ", ";
-                for (int i = 0; i < metricValueSet.Metrics.Count; i++)
+                string msg;
+                lock (m_unwarrantedParanoiaLockObject)
                 {
-                    ID metric = metricValueSet.Metrics[i];
-                    if (metricValueSet.Metrics.Count - 1 == i)
+                    msg = m_metricValuesForID.Count == 0 ? "First graph display" : "Graph update";
+                    msg += string.Format(" [{0}] (", metricValueSet.Version);
+                    string sep = ", ";
+                    for (int i = 0; i < metricValueSet.Metrics.Count; i++)
                     {
-                        sep = " )";
+                        ID metric = metricValueSet.Metrics[i];
+                        if (metricValueSet.Metrics.Count - 1 == i)
+                        {
+                            sep = " )";
+                        }
+                        // Every metric in the set has to be in m_nameOfMetricId, or the indexer throws
+                        // KeyNotFoundException on this worker thread.
+                        msg += m_nameOfMetricId[metric] + sep;
                     }
-                    // Every metric in the set has to be in m_nameOfMetricId, or the indexer throws
-                    // KeyNotFoundException on this worker thread.
-                    msg += m_nameOfMetricId[metric] + sep;
                 }
                 Program.mem_perf.SnapShot(msg, ref t0, ref m0);
             }
