@@ -290,7 +290,14 @@ namespace Framealyzer.MainWindow.TopLevel
         {
             // This selects graph regions that lie entirely inside the represented region's erg
             // index span.
-            IEnumerable<GraphRegion> selection = from region in m_chartNewRegions where region.m_firstErgIndex >= m_ergIdToIndexLookup[rts.RegionRepresented.ErgStart] && region.m_lastErgIndex <= m_ergIdToIndexLookup[rts.RegionRepresented.ErgEnd] select region;
+            int startIndex;
+            int endIndex;
+            if (!m_ergIdToIndexLookup.TryGetValue(rts.RegionRepresented.ErgStart, out startIndex) || !m_ergIdToIndexLookup.TryGetValue(rts.RegionRepresented.ErgEnd, out endIndex))
+            {
+                m_barGraph.SetRegionSelection(Enumerable.Empty<GraphRegion>());
+                return;
+            }
+            IEnumerable<GraphRegion> selection = from region in m_chartNewRegions where region.m_firstErgIndex >= startIndex && region.m_lastErgIndex <= endIndex select region;
             m_barGraph.SetRegionSelection(selection);
         }
 
