@@ -519,7 +519,7 @@ namespace Framealyzer.MainWindow.TopLevel
                break;
 
             case (uint) D3DPRIMITIVETOPOLOGY.TRIANGLEFAN:
-               rval -= 3;
+               rval = (rval >= 3) ? rval - 2 : 0;
                break;
 
             case (uint) D3DPRIMITIVETOPOLOGY.PATCH:
@@ -1061,6 +1061,7 @@ namespace Framealyzer.MainWindow.TopLevel
          }
 
          m_Stream = stream;
+         Exception exportError = null;
 
          List<ID> metricIDs = new List<ID>(Main.Cutie.MetricInfoUser.Count);
          foreach (MetricInfo metricInfo in Main.Cutie.MetricInfoUser)
@@ -1080,7 +1081,18 @@ namespace Framealyzer.MainWindow.TopLevel
             Main.Cutie.GetErgMetrics(ergIDs, metricIDs, GotExportMetricResults, VERSION.Original, false);
             Main.Cutie.GetErgMetrics(ergIDs, metricIDs, GotExportMetricResults, VERSION.Modified, false);
 
-            Thread writeOut = new Thread(ExportDataThread);
+            Thread writeOut = new Thread(() =>
+            {
+               try
+               {
+                  ExportDataThread();
+               }
+               catch (Exception ex)
+               {
+                  exportError = ex;
+                  m_bExportPending = false;
+               }
+            });
             writeOut.Name = "ExportDataThread";
             writeOut.Start();
          }
@@ -1091,6 +1103,11 @@ namespace Framealyzer.MainWindow.TopLevel
          {
             Thread.Sleep(50);
             UpdateMetricStatus();
+         }
+
+         if (null != exportError)
+         {
+            throw exportError;
          }
       }
 
