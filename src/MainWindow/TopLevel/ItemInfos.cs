@@ -67,7 +67,10 @@ namespace Framealyzer.MainWindow.TopLevel
                     m_lvi = new ListViewItem();
                     // Gives each row four sub-items after the first column, so per-column text can
                     // be set without checking the count.
-                    m_lvi.SubItems.AddRange(m_dummySubItems);
+                    for (int i = 0; i < m_dummySubItems.Length; i++)
+                    {
+                        m_lvi.SubItems.Add(new ListViewItem.ListViewSubItem());
+                    }
                     // Tag points back to this row so list view handlers can find it from the item.
                     m_lvi.Tag = this;
                 }
