@@ -755,8 +755,8 @@ namespace Framealyzer.MainWindow.TopLevel
             if (overrideErgsIdsToRender != null)
             {
                 rrq.ErgRT_Flags = null;
-                rrq.requestID = m_requestID;
-                rrq.requestSubID = ++m_requestSubID;
+                rrq.requestID = view.m_requestID;
+                rrq.requestSubID = ++view.m_requestSubID;
                 eh.RequestRenderTargets(rrq);
             }
             else
@@ -787,8 +787,8 @@ namespace Framealyzer.MainWindow.TopLevel
 
                 view.InitializeThumbnails(ergs, rts, hasColorTarget, hasDepthStencil, renderTargetType, bGrayscale);
 
-                rrq.requestID = m_requestID;
-                rrq.requestSubID = m_requestSubID;
+                rrq.requestID = view.m_requestID;
+                rrq.requestSubID = view.m_requestSubID;
 
                 bool[] temp = new bool[hasColorTarget.Count];
                 hasColorTarget.CopyTo(temp);
