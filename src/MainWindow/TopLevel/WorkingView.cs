@@ -523,7 +523,7 @@ namespace Framealyzer.MainWindow.TopLevel
                 {
                     StateBlock sb = eh.IAmFiddlingWith(id);
 
-                    bool bument = true;
+                    bool bNotClear = true;
 
                     // In overdraw mode the first erg of a region is drawn as a solid color. Clear
                     // ergs get CUSTOM_DEPTH_CLEAR in place of the normal mode.
@@ -533,10 +533,10 @@ namespace Framealyzer.MainWindow.TopLevel
                     }
                     else if (m_sharedData.clearErgs.Contains(id))
                     {
-                        bument = false;
+                        bNotClear = false;
                     }
 
-                    sb.MyLiaison.SetCustomRenderingMode(bument ? CUSTOM_RENDERING_MODES.DEPTH_BUFFER : CUSTOM_RENDERING_MODES.CUSTOM_DEPTH_CLEAR);
+                    sb.MyLiaison.SetCustomRenderingMode(bNotClear ? CUSTOM_RENDERING_MODES.DEPTH_BUFFER : CUSTOM_RENDERING_MODES.CUSTOM_DEPTH_CLEAR);
                 }
             }
             else if (RENDER_TARGET_TYPE.DEPTH == renderTargetType ||
@@ -546,16 +546,16 @@ namespace Framealyzer.MainWindow.TopLevel
                 {
                     StateBlock sb = eh.IAmFiddlingWith(id);
 
-                    bool bument = true;
+                    bool bNotClear = true;
                     if (!firstErgIdsOfRTRegion.Contains(id))
                     {
                         if (m_sharedData.clearErgs.Contains(id))
                         {
-                            bument = false;
+                            bNotClear = false;
                         }
                     }
 
-                    sb.MyLiaison.SetCustomRenderingMode(bument ? CUSTOM_RENDERING_MODES.OVERDRAW : CUSTOM_RENDERING_MODES.CUSTOM_DEPTH_CLEAR);
+                    sb.MyLiaison.SetCustomRenderingMode(bNotClear ? CUSTOM_RENDERING_MODES.OVERDRAW : CUSTOM_RENDERING_MODES.CUSTOM_DEPTH_CLEAR);
                 }
             }
             else
@@ -718,8 +718,6 @@ namespace Framealyzer.MainWindow.TopLevel
                         {
                             if (ergsWithState.Contains(erg))
                             {
-                                var nomnom = erg.MyLiaison.GetCallSubType();
-
                                 if (erg.MyLiaison.GetCallSubType() != CALL_SUB_TYPE.END_TRANSMISION)
                                 {
                                     bHasClear = true;
