@@ -1694,16 +1694,16 @@ namespace Framealyzer.MainWindow.Controls
                             // left edge of image is off screen to the right
                             // Move the left edge to the left side
 
-                            float yearning = (float)topLeftPt.X / m_pixelSize;
+                            float centerShift = (float)topLeftPt.X / m_pixelSize;
                             // Worked example: the left edge sits 40 control pixels right of the
                             // control edge at size 4, so the center moves 10 image pixels right,
                             // which brings the edge back to 0.
-                            m_drawingCenter.X += yearning;
+                            m_drawingCenter.X += centerShift;
                         }
                         else if (bottomRightPt.X < controlSize.Width)
                         {
-                            float yearning = (float)(controlSize.Width - bottomRightPt.X) / m_pixelSize;
-                            m_drawingCenter.X -= yearning;
+                            float centerShift = (float)(controlSize.Width - bottomRightPt.X) / m_pixelSize;
+                            m_drawingCenter.X -= centerShift;
                         }
                     }
                     else
@@ -1720,13 +1720,13 @@ namespace Framealyzer.MainWindow.Controls
                     {
                         if (topLeftPt.Y > 0)
                         {
-                            float yearning = (float)topLeftPt.Y / m_pixelSize;
-                            m_drawingCenter.Y += yearning;
+                            float centerShift = (float)topLeftPt.Y / m_pixelSize;
+                            m_drawingCenter.Y += centerShift;
                         }
                         else if (bottomRightPt.Y < controlSize.Height)
                         {
-                            float yearning = (float)(controlSize.Height - bottomRightPt.Y) / m_pixelSize;
-                            m_drawingCenter.Y -= yearning;
+                            float centerShift = (float)(controlSize.Height - bottomRightPt.Y) / m_pixelSize;
+                            m_drawingCenter.Y -= centerShift;
                         }
                     }
                     else

@@ -964,11 +964,11 @@ namespace Framealyzer.MainWindow.Tabs
 
         private bool CheckFrameAPISupport()
         {
-            var LameClientSupportVer = MrsCutie.GraphicsDXFeatureLevel;
+            var captureFeatureLevel = MrsCutie.GraphicsDXFeatureLevel;
             // A warning is given when the capture needs a newer feature level than the local
             // hardware supports: above DX10.0 needs Level10_0, and above DX10.1 needs Level11_0.
-            if (LameClientSupportVer > GRAPHICS_DX_VERSION.GRAPHICS_DX_10_0 && m_localHWSupportVersion < ThreeD.ThreeDFeatureLevel.Level10_0 ||
-                LameClientSupportVer > GRAPHICS_DX_VERSION.GRAPHICS_DX_10_1 && m_localHWSupportVersion < ThreeD.ThreeDFeatureLevel.Level11_0)
+            if (captureFeatureLevel > GRAPHICS_DX_VERSION.GRAPHICS_DX_10_0 && m_localHWSupportVersion < ThreeD.ThreeDFeatureLevel.Level10_0 ||
+                captureFeatureLevel > GRAPHICS_DX_VERSION.GRAPHICS_DX_10_1 && m_localHWSupportVersion < ThreeD.ThreeDFeatureLevel.Level11_0)
             {
                 // The warning is skipped only in test mode with the quiet launch argument.
                 if (!Main.TestMode || !Program.LaunchArgs.quiet)   // Disabled during non-interactive testing

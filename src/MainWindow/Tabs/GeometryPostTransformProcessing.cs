@@ -427,14 +427,14 @@ namespace Framealyzer.MainWindow.Tabs
                         }
                     }
 
-                    var barry = BitConverter.GetBytes(transformed[i * 4 + 0]);
-                    barry.CopyTo(coordsRaw, (i * 4 + 0) * 4);
-                    barry = BitConverter.GetBytes(transformed[i * 4 + 1]);
-                    barry.CopyTo(coordsRaw, (i * 4 + 1) * 4);
-                    barry = BitConverter.GetBytes(transformed[i * 4 + 2]);
-                    barry.CopyTo(coordsRaw, (i * 4 + 2) * 4);
-                    barry = BitConverter.GetBytes(transformed[i * 4 + 3]);
-                    barry.CopyTo(coordsRaw, (i * 4 + 3) * 4);
+                    var valueBytes = BitConverter.GetBytes(transformed[i * 4 + 0]);
+                    valueBytes.CopyTo(coordsRaw, (i * 4 + 0) * 4);
+                    valueBytes = BitConverter.GetBytes(transformed[i * 4 + 1]);
+                    valueBytes.CopyTo(coordsRaw, (i * 4 + 1) * 4);
+                    valueBytes = BitConverter.GetBytes(transformed[i * 4 + 2]);
+                    valueBytes.CopyTo(coordsRaw, (i * 4 + 2) * 4);
+                    valueBytes = BitConverter.GetBytes(transformed[i * 4 + 3]);
+                    valueBytes.CopyTo(coordsRaw, (i * 4 + 3) * 4);
                 }
 
                 output = new GeometryPipelineProcessingComplete

@@ -281,9 +281,9 @@ namespace Framealyzer.MainWindow.Tabs
             // and the Tag holds the ID.
             foreach (ID ergId in currentlyActive ?? new List<ID>())
             {
-                bool callSubTypeIsIWantIt = ((LogEntry)Main.Cutie.GetErgById(ergId)).MyLiaison.GetCallSubType() == DBCommon.CALL_SUB_TYPE.ERG_StretchRect;
+                bool isStretchRect = ((LogEntry)Main.Cutie.GetErgById(ergId)).MyLiaison.GetCallSubType() == DBCommon.CALL_SUB_TYPE.ERG_StretchRect;
 
-                if (callSubTypeIsIWantIt)
+                if (isStretchRect)
                 {
                     DataGridViewRow row = new DataGridViewRow();
                     row.CreateCells(m_dgvErgs);

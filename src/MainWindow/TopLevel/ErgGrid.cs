@@ -2031,23 +2031,23 @@ namespace Framealyzer.MainWindow.TopLevel
             int regionIndex = 0;
             foreach (Region region in m_regions)
             {
-               RTLTreeNode tater = new RTLTreeNode( );
-               tater.Tag = region;
+               RTLTreeNode regionNode = new RTLTreeNode( );
+               regionNode.Tag = region;
 
                uint primitives = 0;
                
                int firstErg;
                int lastErg;
 
-               tater.Text = region.MyLiaison.GetNameIfAvailable();
-               if (string.IsNullOrEmpty(tater.Text))
+               regionNode.Text = region.MyLiaison.GetNameIfAvailable();
+               if (string.IsNullOrEmpty(regionNode.Text))
                {
                   // The first region is taken as the root and spans every erg. An unnamed nested
                   // region gets a label from its first and last erg positions, or a single
                   // position if both are the same.
                   if (ReferenceEquals(region, m_regions[0]))  // root region
                   {
-                     tater.Text = LocalizationStrings.ErgGrid_RootNode;
+                     regionNode.Text = LocalizationStrings.ErgGrid_RootNode;
                      firstErg = 0;
                      lastErg = m_ergs.Count - 1;
                   }
@@ -2057,11 +2057,11 @@ namespace Framealyzer.MainWindow.TopLevel
                      idToErg.TryGetValue(region.ErgEnd, out lastErg);
                      if (firstErg == lastErg)        // single erg region
                      {
-						 tater.Text = lastErg.ToString();
+						 regionNode.Text = lastErg.ToString();
                      }
                      else
                      {
-						 tater.Text = string.Format( LocalizationStrings.ErgGrid_RegionFormatString, firstErg, lastErg );
+						 regionNode.Text = string.Format( LocalizationStrings.ErgGrid_RegionFormatString, firstErg, lastErg );
                      }
                   }
                }
@@ -2077,13 +2077,13 @@ namespace Framealyzer.MainWindow.TopLevel
                   primitives += primitivesPerErg[index];
                }
 
-               tater.SubItems.Add( s_blank );
-               tater.SubItems.Add( primitives.ToString() );
+               regionNode.SubItems.Add( s_blank );
+               regionNode.SubItems.Add( primitives.ToString() );
 
                // add metric columns to region node
                for (int column = 0; column < (int)MetricVariation.Count; ++column)
                {
-                  RTLSubItem item = tater.SubItems.Add( s_blank );
+                  RTLSubItem item = regionNode.SubItems.Add( s_blank );
                   item.Tag = s_zeroMetricValue;
                }
 
@@ -2095,32 +2095,32 @@ namespace Framealyzer.MainWindow.TopLevel
                   if (viewROR == m_viewEverything)
                   {
                      // update mapping between id and node
-                     m_items[(int)ViewOption.Everything].Add(region.Id, tater);
+                     m_items[(int)ViewOption.Everything].Add(region.Id, regionNode);
                      int lastIndex = idToRegion[(ID)grt.m_id];
                      if (-1 != lastIndex)
                      {
                         current = previousEverythingView[lastIndex];
                      }
-                     previousEverythingView[regionIndex] = tater;
+                     previousEverythingView[regionIndex] = regionNode;
                   }
 
                   if (viewROR == m_viewRegions)
                   {
                      // Each view must own its own node objects, so the Regions view gets a clone.
                      // m_items for that view maps to the clone.
-                     tater = tater.Clone();
+                     regionNode = regionNode.Clone();
 
                      // update mapping between id and node
-                     m_items[(int)ViewOption.RegionsOnly].Add(region.Id, tater);
+                     m_items[(int)ViewOption.RegionsOnly].Add(region.Id, regionNode);
                      int lastIndex = idToRegion[(ID)grt.m_id];
                      if (-1 != lastIndex)
                      {
                         current = previousRegionsView[lastIndex];
                      }
-                     previousRegionsView[regionIndex] = tater;
+                     previousRegionsView[regionIndex] = regionNode;
                   }
 
-                  current.Nodes.Add(tater);
+                  current.Nodes.Add(regionNode);
                }
                regionIndex++;
             }
@@ -2170,14 +2170,14 @@ namespace Framealyzer.MainWindow.TopLevel
             int markerIdx = 0;
             for (int index = 0; index < everyone.Count; ++index)
             {
-               RTLTreeNode tater = new RTLTreeNode();
+               RTLTreeNode ergNode = new RTLTreeNode();
                LogEntry logEntry = everyone[index];
-               tater.Tag = logEntry;
+               ergNode.Tag = logEntry;
                Erg erg = logEntry as Erg;
                if (null != erg)
                {
                   Erg thisErg = erg;
-                  tater.Text = renumber.ToString();
+                  ergNode.Text = renumber.ToString();
                   string calType = string.Format("{0}({1})",
                      thisErg.MyLiaison.GetCall(),
                      thisErg.MyLiaison.GetPrimitiveType());
@@ -2188,10 +2188,10 @@ namespace Framealyzer.MainWindow.TopLevel
                   {
                      strings[calType] = ourInstance = calType;
                   }
-                  tater.SubItems.Add(ourInstance);
+                  ergNode.SubItems.Add(ourInstance);
                   // renumber counts only ergs, so it matches the erg's position in m_ergs and in
                   // primitivesPerErg.
-                  tater.SubItems.Add(primitivesPerErg[renumber].ToString());
+                  ergNode.SubItems.Add(primitivesPerErg[renumber].ToString());
                }
                else
                {
@@ -2200,32 +2200,32 @@ namespace Framealyzer.MainWindow.TopLevel
                   {
                      throw new ManagedException(MANAGED_ERROR_CLASS.CODE_ERROR, MANAGED_RETURN.NOT_FOUND, "Object was neither Erg nor Marker.");
                   }
-                  tater.Text = marker.MyLiaison.GetNameIfAvailable();
-                  if (string.IsNullOrEmpty(tater.Text))
+                  ergNode.Text = marker.MyLiaison.GetNameIfAvailable();
+                  if (string.IsNullOrEmpty(ergNode.Text))
                   {
-                     tater.Text = string.Concat(markerIdx.ToString(), "M");
+                     ergNode.Text = string.Concat(markerIdx.ToString(), "M");
                   }
-                  tater.SubItems[0].DisableCheckbox = true;
-                  tater.SubItems.Add(marker.Name);
-                  tater.SubItems.Add(s_blank);
+                  ergNode.SubItems[0].DisableCheckbox = true;
+                  ergNode.SubItems.Add(marker.Name);
+                  ergNode.SubItems.Add(s_blank);
                }
 
 
                // add metric columns to erg node
                for (int column = 0; column < (int)MetricVariation.Count; ++column)
                {
-                  RTLSubItem item = tater.SubItems.Add(s_blank);
+                  RTLSubItem item = ergNode.SubItems.Add(s_blank);
                   item.Tag = s_zeroMetricValue;
                }
 
-               // add tater to view(s)
+               // add ergNode to view(s)
                foreach (IRTLNodeDesc viewROR in viewsForErgs)
                {
                   IRTLNodeDesc current = viewROR;
                   if (viewROR == m_viewEverything)
                   {
                      // update mapping between id and node
-                     m_items[(int)ViewOption.Everything].Add(logEntry.Id, tater);
+                     m_items[(int)ViewOption.Everything].Add(logEntry.Id, ergNode);
                      // The node is added to the region picked for this id during nesting. Index 0
                      // is the root node.
                      current = previousEverythingView[idToNodeIndex[logEntry.Id]];
@@ -2246,11 +2246,11 @@ namespace Framealyzer.MainWindow.TopLevel
 
                      if (current.Nodes.Count == currentIndex)
                      {
-                        current.Nodes.Add(tater);
+                        current.Nodes.Add(ergNode);
                      }
                      else
                      {
-                        current.Nodes.Insert(currentIndex, tater);
+                        current.Nodes.Insert(currentIndex, ergNode);
                      }
                   }
 
@@ -2258,12 +2258,12 @@ namespace Framealyzer.MainWindow.TopLevel
                   {
                      // The clone made here goes into the Ergs view, while the node itself stays in
                      // the Everything view.
-                     tater = tater.Clone();
+                     ergNode = ergNode.Clone();
 
                      // update mapping between id and node
-                     m_items[(int)ViewOption.ErgsOnly].Add(logEntry.Id, tater);
+                     m_items[(int)ViewOption.ErgsOnly].Add(logEntry.Id, ergNode);
 
-                     current.Nodes.Add(tater);
+                     current.Nodes.Add(ergNode);
                   }
                }
 
