@@ -78,8 +78,9 @@ namespace Tests
                 Assert.Equal(new[] { "480", "780" }, lines.Skip(1).Select(l => l.Split(',')[pixels]));
 
                 // Every erg, copies too, has state; a run of ergs on one target gives one image, after its last erg.
+                // Each of three calls in one script waits for all its images before it prints their size.
                 m_app.UI(() => ((RichTextBox)Field(console, "rtbOutput")).Clear());
-                console.Python.RunPythonCode("capuchin.GetAllRenderTargets(False)");
+                console.Python.RunPythonCode(string.Join("\n", Enumerable.Repeat("capuchin.GetAllRenderTargets(False)", 3)));
                 output = m_app.UI(() => ((RichTextBox)Field(console, "rtbOutput")).Text).Replace("\r", "");
                 List<string> records = RenderTargetTests.ErgLines("sample.d3d11.gpa_frame");
                 var expected = new List<string>();
@@ -90,8 +91,18 @@ namespace Tests
                     if (rt != null && (next < 0 || RenderTargetTests.Field(records[next], "rt") != rt))
                         expected.Add("rtID: " + rt + "; ergID: " + (uint)ergs[i] + ";");
                 }
-                Assert.Contains("expecting " + expected.Count + " render targets\n", output);
-                Assert.Equal(expected, output.Split('\n').Where(l => l.StartsWith("rtID: ")));
+                string[] calls = output.Split(new[] { "expecting " + expected.Count + " render targets\n" }, StringSplitOptions.None);
+                Assert.Equal(4, calls.Length);
+                string size = calls[1].Split('\n').Single(l => l.StartsWith("size of RTs: "));
+                Assert.NotEqual("size of RTs: 0", size);
+                foreach (string call in calls.Skip(1))
+                {
+                    Assert.Equal(expected.Concat(new[] { size }), call.Split('\n').Where(l => l.StartsWith("rtID: ") || l.StartsWith("size of RTs: ")));
+                }
+                // The end-of-playback mark (both IDs 0, no image) is no render target: it leaves the next call's wait unset.
+                typeof(TestInterface).GetMethod("RenderTargetReady", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(tester, new object[] { null, (ID)0u, (ID)0u, (ID)0u, null, "", false });
+                Assert.False(((System.Threading.AutoResetEvent)Field(tester, "m_rtEvent")).WaitOne(0));
             }
             finally
             {

@@ -868,7 +868,7 @@ namespace Framealyzer.Internals {
             m_writer.WriteLine( "expecting {0:d} render targets", m_renderTargetRequestInfo.RT_IDs.Count );
             m_IRTLoader.PlaybackToGenerateRenderTargets( m_renderTargetRequestInfo, RenderTargetReady );
             // m_rtEvent is only set once m_rtRemaining drops below 1. A callback with a null
-            // bitmap still decrements before returning early.
+            // bitmap still decrements before returning early, but the end-of-playback mark does not.
             m_rtEvent.WaitOne();
 
             m_writer.WriteLine( "size of RTs: {0}", rtSize );
@@ -878,10 +878,11 @@ namespace Framealyzer.Internals {
         int m_rtRemaining;
         private void RenderTargetReady( IntermediateRenderTargetLoader loaderObject, ID rtID, ID rtViewID, ID ergID, SurfaceBitmap bmp, String dimensions, bool bIsScaled )
         {
-            // scaled image is null for default losses
+            // scaled image is null for default losses; both IDs 0 marks the end of the playback,
+            // which is no render target and is not counted
             if ( bmp == null )
             {
-                if ( Interlocked.Decrement( ref m_rtRemaining ) < 1 )
+                if ( ( rtID.value != 0 || ergID.value != 0 ) && Interlocked.Decrement( ref m_rtRemaining ) < 1 )
                 {
                     m_rtEvent.Set();
                 }
