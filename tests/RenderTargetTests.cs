@@ -88,6 +88,15 @@ namespace Tests
 
             // The strip has one entry per run of ergs on a target: the scene target, then the back buffer.
             Assert.Equal(new[] { 6, 3 }, sideshow.GetRenderTargetState().Select(s => s.RegionRepresented.ErgCount));
+            // Ergs selected while no target is shown yet are highlighted once one is: erg 2 alone
+            // writes (10, 20), in the palette's magenta.
+            sideshow.SelectRenderTarget(1);
+            m_app.UI(() => typeof(MainStage).GetField("m_currentRT", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(stage, null));
+            Select(2);
+            sideshow.SelectRenderTarget(0);
+            stage.GetBufferPlaybackRequestHashForBuffer(0);
+            stage.SelectBuffer(0);
+            Assert.Equal(Color.Magenta.ToArgb(), m_app.UI(() => Find<ImageViewer.mainImagePanel>((Control)stage).GetCurrentImage.GetPixel(10, 20)).ToArgb());
             Select();
             sideshow.SelectRenderTarget(0);
             // The scene target shows colour, depth, stencil and overdraw.

@@ -103,6 +103,15 @@ namespace Tests
                 typeof(TestInterface).GetMethod("RenderTargetReady", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(tester, new object[] { null, (ID)0u, (ID)0u, (ID)0u, null, "", false });
                 Assert.False(((System.Threading.AutoResetEvent)Field(tester, "m_rtEvent")).WaitOne(0));
+
+                // A line entered before the console reads is read; the next read waits for the next line.
+                var reader = new TextboxReader(new TextBox(), null);
+                reader.AddCommand("print('one')");
+                Assert.Equal("print('one')", reader.ReadLine());
+                var nextRead = System.Threading.Tasks.Task.Run(() => reader.ReadLine());
+                Assert.False(nextRead.Wait(200));
+                reader.AddCommand("print('two')");
+                Assert.Equal("print('two')", nextRead.Result);
             }
             finally
             {

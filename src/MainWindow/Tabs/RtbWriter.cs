@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Text;
 using System.Threading;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace Framealyzer.MainWindow.Tabs
 {
@@ -148,7 +148,7 @@ namespace Framealyzer.MainWindow.Tabs
         private TextBox m_tb;
         private bool m_bClear;
         private EventWaitHandle m_inputAvailable = new EventWaitHandle(false,EventResetMode.ManualReset);
-        private Queue<string> m_inputLines = new Queue<string>();
+        private ConcurrentQueue<string> m_inputLines = new ConcurrentQueue<string>();
         private RtbWriter m_writer;
 
         //When set, the output is cleared each time a line is read.
@@ -181,7 +181,8 @@ namespace Framealyzer.MainWindow.Tabs
         }
 
         private void AddTextLine(string line) {
-            // Runs on the UI thread without taking the lock that ReadLine holds while it waits.
+            // Runs on the UI thread without taking the lock that ReadLine holds while it waits; the
+            // queue is safe to use from both threads.
             m_inputLines.Enqueue(line);
             m_inputAvailable.Set();
         }
@@ -195,8 +196,9 @@ namespace Framealyzer.MainWindow.Tabs
             lock (m_inputLines)
             {
                 // With a manual-reset event, Reset after waking means the next read waits again
-                // once the queue is empty.
-                if (m_inputLines.Count <= 0)
+                // once the queue is empty; a set left from a line already read only repeats the check.
+                string line;
+                while (!m_inputLines.TryDequeue(out line))
                 {
                     m_inputAvailable.WaitOne();
                     m_inputAvailable.Reset();
@@ -207,7 +209,7 @@ namespace Framealyzer.MainWindow.Tabs
                 {
                     m_writer.Clear();
                 }
-                return m_inputLines.Dequeue();
+                return line;
             }
         }
     }

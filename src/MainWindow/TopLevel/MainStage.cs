@@ -186,6 +186,7 @@ namespace Framealyzer.MainWindow.TopLevel
         void IControl.DeleteContents()
         {
             CancelPendingImageLoadOperations();
+            MrsCutie.DirtyLiaisonsNotifications -= SomethingIsDirty;
 
             if (m_imageViewer != null)
             {
@@ -199,13 +200,13 @@ namespace Framealyzer.MainWindow.TopLevel
 
         void IControl.ErgSelectionChanged(List<ID> currentlyActive, List<ID> newlyActive, List<ID> newlyInactive)
         {
-            // With no render target shown yet, the selection is not stored either.
+            // The selection is stored even with no render target shown yet:
             // RenderTargetSelected reads m_currentlySelectedErgs later.
+            m_currentlySelectedErgs = currentlyActive;
             if (m_currentRT == null)
             {
                 return;
             }
-            m_currentlySelectedErgs = currentlyActive;
 
             // The list is passed to a sorted-range check that assumes ascending IDs.
             m_anyErgsSelectedInCurrentRegion = AreAnyOfTheseErgsInsideTheRegion(m_currentRT.RegionRepresented, currentlyActive);
@@ -819,32 +820,36 @@ namespace Framealyzer.MainWindow.TopLevel
         private ErgMappingForRenderTarget GetErgMappingForRenderTarget(RendertargetState rts)
         {
             ErgMappingForRenderTarget ergMapping;
-            if (!m_rendertargetStateToErgMapping.TryGetValue(rts, out ergMapping))
+            // Loads of earlier redraws may still be running on other threads.
+            lock (m_rendertargetStateToErgMapping)
             {
-                int count = rts.RegionRepresented.ErgCount;
-                ergMapping = new ErgMappingForRenderTarget(count);
-
-                // This assumes the region's ergs are contiguous in this list, starting at
-                // ErgStart, and that ErgStart is present.
-                List<Erg> ergs = Main.Cutie.GetErgs();
-                ID start = rts.RegionRepresented.ErgStart;
-                int index = ergs.FindIndex(e => e.Id == start);
-                int finalErg = index + count;
-                for (int i = index; i < finalErg; i++)
+                if (!m_rendertargetStateToErgMapping.TryGetValue(rts, out ergMapping))
                 {
-                    var erg = ergs[i];
-                    ID id = erg.Id;
-                    int indexWithinRT = i - index;
-                    ergMapping.ErgIdToIndexWithinRT[id] = indexWithinRT;
+                    int count = rts.RegionRepresented.ErgCount;
+                    ergMapping = new ErgMappingForRenderTarget(count);
 
-                    // As we walk forward, fill in the erg's useroverride property
-                    CALL_SUB_TYPE sub = erg.MyLiaison.GetCallSubType();
-                    // Only draws and clears may take rendering overrides. All other calls keep
-                    // flag 0 in CalculatePlaybackFlags.
-                    bool allowed = sub == CALL_SUB_TYPE.DRAW || sub == CALL_SUB_TYPE.CLEAR;
-                    ergMapping.OverridesAllowed[indexWithinRT] = allowed;
+                    // This assumes the region's ergs are contiguous in this list, starting at
+                    // ErgStart, and that ErgStart is present.
+                    List<Erg> ergs = Main.Cutie.GetErgs();
+                    ID start = rts.RegionRepresented.ErgStart;
+                    int index = ergs.FindIndex(e => e.Id == start);
+                    int finalErg = index + count;
+                    for (int i = index; i < finalErg; i++)
+                    {
+                        var erg = ergs[i];
+                        ID id = erg.Id;
+                        int indexWithinRT = i - index;
+                        ergMapping.ErgIdToIndexWithinRT[id] = indexWithinRT;
+
+                        // As we walk forward, fill in the erg's useroverride property
+                        CALL_SUB_TYPE sub = erg.MyLiaison.GetCallSubType();
+                        // Only draws and clears may take rendering overrides. All other calls keep
+                        // flag 0 in CalculatePlaybackFlags.
+                        bool allowed = sub == CALL_SUB_TYPE.DRAW || sub == CALL_SUB_TYPE.CLEAR;
+                        ergMapping.OverridesAllowed[indexWithinRT] = allowed;
+                    }
+                    m_rendertargetStateToErgMapping.Add(rts, ergMapping);
                 }
-                m_rendertargetStateToErgMapping.Add(rts, ergMapping);
             }
             return ergMapping;
         }
